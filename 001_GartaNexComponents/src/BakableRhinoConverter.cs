@@ -1,0 +1,100 @@
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+
+using Rhino.Inside.AutoCAD.Core.Interfaces;
+using Rhino.Inside.AutoCAD.Interop;
+using Dimension = Autodesk.AutoCAD.DatabaseServices.Dimension;
+
+namespace GartaNex.Components
+{
+    public class BakableRhinoConverter : IAutocadBakeable
+    {
+        private readonly IRhinoConvertible rhinoConvertible;
+
+        public BakableRhinoConverter(IRhinoConvertible rhinoConvertible)
+        {
+            this.rhinoConvertible = rhinoConvertible;
+        }
+
+        protected void ApplySettings(IBakeSettings settings, Entity entity)
+        {
+            // With no settings, the entity keeps the defaults it already has.
+            if (settings == null) return;
+
+            var color = settings.Color;
+
+            if (!string.IsNullOrEmpty(settings.LayerName))
+                entity.Layer = settings.LayerName;
+            if (settings.LineType != null)
+                entity.LinetypeId = settings.LineType.Id.Unwrap();
+
+            if (color != null)
+                entity.Color = color.Unwrap();
+        }
+
+        public List<IObjectId> BakeToAutocad(
+            IAutocadTransactionManager autocadTransactionManager,
+            IBakingComponent bakingComponent,
+            IBakeSettings settings = null)
+        {
+            List<IEntity> entities;
+
+            // Leaders go through ConvertForBake rather than Convert; every other convertible uses
+            // Convert.
+            if (rhinoConvertible is RhinoConvertibleLeader converterLeader)
+                entities = converterLeader.ConvertForBake(autocadTransactionManager);
+            else
+                entities = rhinoConvertible.Convert(autocadTransactionManager);
+
+
+            var autocadTransactionManagerwrapper = autocadTransactionManager.Unwrap();
+            var blkTbl = autocadTransactionManager.GetModelSpace(true).Unwrap();
+            var ids = new List<IObjectId>();
+
+            foreach (var entity in entities)
+            {
+                var unwrap = entity.Unwrap();
+
+                // Order matters: the entity is added to the transaction, given the database
+                // defaults, then given the bake settings, so layer, line type and colour from the
+                // settings override the defaults.
+                autocadTransactionManagerwrapper.AddNewlyCreatedDBObject(unwrap, true);
+                // The defaults are applied only when the manager is the concrete wrapper, since
+                // the database is reached through it.
+                if (autocadTransactionManager is AutocadTransactionManagerWrapper autocadTransactionManagerWrapper)
+                    unwrap.SetDatabaseDefaults(autocadTransactionManagerWrapper.Database);
+                ApplySettings(settings, unwrap);
+
+                var objId = blkTbl.AppendEntity(unwrap);
+
+                // Dimensions take the drawing's current dimension style, overriding any style set
+                // during conversion.
+                if (unwrap is Dimension dimension)
+                {
+                    if (autocadTransactionManager is AutocadTransactionManagerWrapper autocadTransactionManagerWrapper1)
+                        dimension.DimensionStyle =
+                            autocadTransactionManagerWrapper1.Database.Dimstyle;
+                }
+
+                var dimension2 = unwrap as Dimension;
+                if (dimension2 != null)
+                {
+                    // A failure to lay out the dimension is ignored so that the other entities
+                    // still bake and their IDs are returned.
+                    try
+                    {
+                        dimension2.GenerateLayout();
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                ids.Add(new AutocadObjectIdWrapper(objId));
+
+            }
+
+            return ids;
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Grasshopper;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
+using Rhino.Inside.AutoCAD.GrasshopperLibrary;
+using GartaNex.Components;
+
+namespace GartaNex.Components
+{
+    public partial class Param_AutocadText : Param_AutocadObjectBase<GH_AutocadText, MText>
+    {
+        protected override void OnVolatileDataCollected()
+        {
+            // Base collection runs first so m_data holds this solution's items before they are
+            // counted.
+            base.OnVolatileDataCollected();
+            // Diagnostics only; any exception is swallowed so logging never breaks data
+            // collection.
+            try
+            {
+                int vc = 0;
+                // AllData(true) skips nulls, so vc stays zero.
+                if (m_data != null)
+                    foreach (var g in m_data.AllData(true))
+                        if (g == null) vc++;
+                WbLog($"OnVolatileDataCollected: {CountPersistentState()} volatile={vc}");
+            }
+            catch { }
+        }
+    }
+}
