@@ -195,7 +195,7 @@ namespace Rhino.Inside.AutoCAD.Interop
             string sourceFont = TextContentCodecs.TryExtractInlineFont(cadText.Contents)
                                 ?? TryCaptureSourceFont(cadText);
             // 诊断：记录字体捕获路径
-            if (Core.GartaNexLogGate.Enabled)
+            if (GartaNexLogGate.Enabled)
             {
                 try
                 {
@@ -240,7 +240,7 @@ namespace Rhino.Inside.AutoCAD.Interop
                 catch { }
             }
             // 记录诊断日志：写入是否成功
-            if (Core.GartaNexLogGate.Enabled)
+            if (GartaNexLogGate.Enabled)
             {
                 try
                 {
@@ -371,7 +371,7 @@ namespace Rhino.Inside.AutoCAD.Interop
         private static void Log(string message)
         {
             // 性能：gate 关闭时跳过，省下 Environment 查询与字符串拼接的开销
-            if (!Core.GartaNexLogGate.Enabled) return;
+            if (!GartaNexLogGate.Enabled) return;
 
             try
             {
@@ -455,7 +455,7 @@ namespace Rhino.Inside.AutoCAD.Interop
         {
             // The gate is checked before any path or string work. Any I/O failure is swallowed so
             // logging can never break a conversion.
-            if (!Core.GartaNexLogGate.Enabled) return;
+            if (!GartaNexLogGate.Enabled) return;
 
             try
             {

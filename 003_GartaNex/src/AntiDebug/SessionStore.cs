@@ -11,7 +11,8 @@ namespace AntiDebug
     public static class SessionStore
     {
         private const int SessionVersion = 1;
-        public static readonly string BaseUrl = "https://auth.example";
+        // GartaNex.ini key ServerUrl points the client at another server; read on every use.
+        public static string BaseUrl => GartaNex.GartaNexSettings.GetString("ServerUrl", "https://auth.example");
         public static readonly TimeSpan VerifyInterval = TimeSpan.FromHours(24.0);
         public static readonly TimeSpan GraceWindow = TimeSpan.FromHours(72.0);
         public static readonly TimeSpan RefreshWindow = TimeSpan.FromMinutes(2.0);
@@ -377,6 +378,20 @@ namespace AntiDebug
             catch
             {
             }
+        }
+        /// <summary>
+        /// A token is present and the session expiry (CreatedAt) lies in the future.
+        /// </summary>
+        public static bool IsTokenValid(TaskRecord a)
+        {
+            return a != null && !string.IsNullOrEmpty(a.Code) && a.CreatedAt > DateTime.UtcNow;
+        }
+        /// <summary>
+        /// No account expiry (ModifiedAt null) means permanent; otherwise it must lie in the future.
+        /// </summary>
+        public static bool IsAccountActive(TaskRecord a)
+        {
+            return a != null && (a.ModifiedAt == null || a.ModifiedAt.Value > DateTime.UtcNow);
         }
         public static void LogMessage(string a)
         {

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Windows.Forms;
 using AntiDebug;
 using App.Auth;
+using GartaNex.Entry.Services;
 
 namespace GartaNex
 {
@@ -491,9 +492,9 @@ namespace GartaNex
                 var r = await GartaNex.Entry.UpdateClient.DownloadAndStage(
                     (got, total, rate) => ReportDownloadProgress(got, total, rate));
 
-                // Every status other than Staged counts as failure. An empty message is replaced
+                // Every status other than Ok counts as failure. An empty message is replaced
                 // with a generic "download failed" text.
-                if (r.Status != GartaNex.Entry.UpdateClient.DownloadStatus.Staged)
+                if (r.Status != GartaNex.Entry.UpdateClient.DownloadStatus.Ok)
                 {
                     _updateError = string.IsNullOrEmpty(r.Message) ? "下载失败，请稍后再试" : r.Message;
                     ShowDownloadProgress(false);
@@ -799,7 +800,7 @@ namespace GartaNex
                 _lblSource.ForeColor = Color.Gray;
 
                 // 服务地址：缓存优先，缺省用 SessionStore.BaseUrl。
-                AlneVia.AuthResult me = await AuthClient.LogoutAsync(
+                AlneVia.AuthResult me = await AuthClient.GetAccountInfoAsync(
                     string.IsNullOrWhiteSpace(cache.Description) ? SessionStore.BaseUrl : cache.Description,
                     cache.Code, SessionStore.GetMachineId());
 

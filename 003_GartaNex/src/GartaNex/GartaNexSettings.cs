@@ -65,6 +65,11 @@ namespace GartaNex
             });
         }
 
+        /// <summary>Plain string keys of GartaNex.ini for other parts (ServerUrl, update state).</summary>
+        internal static string GetString(string key, string defaultValue) => GetValue(key, defaultValue);
+
+        internal static void SaveValues(Dictionary<string, string> values) => WriteIni(values);
+
         private static string ResolveRhinoRoot()
         {
             var ini = GetValue("RhinoRoot", string.Empty);

@@ -8,6 +8,11 @@ namespace App.Auth
 {
     public static partial class AuthClient
     {
+        public static async Task<AlneVia.AuthResult> LoginWithTokenAsync(string serverUrl, string token, string machineId)
+        {
+            return await VerifyTokenAsync(token, machineId, serverUrl).ConfigureAwait(false);
+        }
+
         /// <summary>
         /// Verifies a saved session with the licensing server. Every failure path returns a failed
         /// AuthResult rather than throwing, since the catch below turns any exception into

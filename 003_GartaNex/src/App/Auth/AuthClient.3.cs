@@ -15,7 +15,7 @@ namespace App.Auth
         /// RSA signature verifies over the first two joined by the dot. Any exception counts as
         /// invalid, so callers get false rather than an error.
         /// </summary>
-        private static bool VerifySignature(string token)
+        internal static bool VerifySignature(string token)
         {
             try
             {
@@ -40,6 +40,38 @@ namespace App.Auth
             }
         }
 
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+        private static System.Net.Http.HttpClient sharedHttpClient;
+        private static readonly object SyncLock = new object();
+
+        private static System.Net.Http.HttpClient GetSharedHttpClient()
+        {
+            if (sharedHttpClient != null)
+            {
+                return sharedHttpClient;
+            }
+
+            lock (SyncLock)
+            {
+                if (sharedHttpClient != null)
+                {
+                    return sharedHttpClient;
+                }
+
+                // TLS 1.2/1.1 명시는 구버전 .NET에서 타입 미존재 시 예외 가능 → try/catch로 무시
+                try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12; } catch { }
+
+                // 프록시 우회, 제한 시간 지정.
+                System.Net.Http.HttpClient h = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseProxy = false })
+                {
+                    Timeout = AuthClient.Timeout
+                };
+
+                sharedHttpClient = h;
+                return sharedHttpClient;
+            }
+        }
+
         private static Task<HttpResponseMessage> PostJsonAsync(string baseUrl, string path, object body)
         {
             string requestUri = AuthClient.NormalizeBaseUrl(baseUrl) + path;
@@ -49,16 +81,9 @@ namespace App.Auth
             return AuthClient.GetSharedHttpClient().PostAsync(requestUri, content);
         }
 
-        private static Task<string> ReadResponseAsync(HttpResponseMessage response)
+        private static async Task<string> ReadResponseAsync(HttpResponseMessage response)
         {
-            // Starts an async read of the response by hand. The builder's task completes when the
-            // state machine finishes.
-            AuthClient.AsyncResponseState stateMachine = default(AuthClient.AsyncResponseState);
-            stateMachine.Builder = AsyncTaskMethodBuilder<string>.Create();
-            stateMachine.resp = response;
-            stateMachine.state = -1;
-            stateMachine.Builder.Start<AuthClient.AsyncResponseState>(ref stateMachine);
-            return stateMachine.Builder.Task;
+            return await response.Content.ReadAsStringAsync();
         }
 
         public static string NormalizeBaseUrl(string baseUrl)

@@ -8,6 +8,11 @@ namespace App.Auth
 {
     public static partial class AuthClient
     {
+        public static async Task<AlneVia.AuthResult> LoginAsync(string serverUrl, string username, string password, string machineId)
+        {
+            return await LoginInternalAsync(username, password, machineId, serverUrl).ConfigureAwait(false);
+        }
+
         /// <summary>
         /// 发起登录认证请求
         /// </summary>

@@ -15,6 +15,7 @@ using Autodesk.AutoCAD.EditorInput;
 
 using DialogResult = System.Windows.Forms.DialogResult;
 using Color = System.Drawing.Color;
+using Exception = System.Exception;
 using AlneVia;
 
 namespace App.Auth
@@ -47,7 +48,7 @@ namespace App.Auth
                     }
                     if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        return AuthResult.Ok();
+                        return AuthResult.Ok(null, DateTime.MinValue, null);
                     }
                     return AuthResult.Fail(AuthStatus.ServerError, "登出请求未成功（HTTP " + ((int)resp.StatusCode).ToString() + "）");
                 }
@@ -60,8 +61,8 @@ namespace App.Auth
 
         public static async Task<AuthResult> HeartbeatAsync(string serverUrl, string token, string machineId)
         {
-            // Despite its name, this forwards the token and machine id to LogoutInternalAsync.
-            return await LogoutInternalAsync(serverUrl, token, machineId).ConfigureAwait(false);
+            // Despite its name, this forwards the token to LogoutAsync; the machine id is not sent.
+            return await LogoutAsync(serverUrl, token).ConfigureAwait(false);
         }
     }
 }

@@ -12,46 +12,10 @@ namespace App.Auth
 {
     public static partial class AuthClient
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
-        private static System.Net.Http.HttpClient sharedHttpClient;
-        private static readonly object SyncLock = new object();
 
         // 라이선스 서명 검증용 RSA 공개키: modulus(base64url)와 exponent.
         private const string rsaModulus = "z87KPAeKPUu0_YalqNXHoTMoedeWEF0GRBNEhAjXZGPUJGGFPfzB9C438Vmmhq_DKqSB6RlrXcfVrdsTXfrUgGnh1imYxv-1xX-ZopSFyVbbCUpSebdXd5lfTCapmPUwxDEUd8aWvLbHw28yhOM4ApfkGubYDVLcDfUbUvONCQaZmzNx0RABbn9MwsLOMobeSHgsXLwF853G3I14wSxG59nFl9KsPR7rCgMLkIB6YmcOumZzbLsCj7i749SAYl44qQkqrG_RoMltrZOfuWoVyffnKj0NIkcLObyP_U-YSR3QtqnirEa25_k0v886n1EizJeKZClbVMvCb_mBUi3tJQ";
         private const string rsaExponent = "AQAB";
-
-        private static System.Net.Http.HttpClient GetSharedHttpClient()
-        {
-            if (sharedHttpClient != null)
-            {
-                return sharedHttpClient;
-            }
-
-            lock (SyncLock)
-            {
-                if (sharedHttpClient != null)
-                {
-                    return sharedHttpClient;
-                }
-
-                // TLS 1.2/1.1 명시는 구버전 .NET에서 타입 미존재 시 예외 가능 → try/catch로 무시
-                try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12; } catch { }
-
-                // 프록시 우회, 제한 시간 지정.
-                System.Net.Http.HttpClient h = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseProxy = false })
-                {
-                    Timeout = AuthClient.Timeout
-                };
-
-                sharedHttpClient = h;
-                return sharedHttpClient;
-            }
-        }
-
-        public static async Task<AuthResult> LoginAsync(string serverUrl, string username, string password, string machineId)
-        {
-            return await LoginInternalAsync(serverUrl, username, password, machineId).ConfigureAwait(false);
-        }
 
         private static async Task<AuthResult> LoginInternalAsync(string serverUrl, string username, string password, string machineId)
         {
@@ -247,11 +211,6 @@ namespace App.Auth
                 jwtAlg: verifyInfo.JwtAlg,
                 jwtKid: verifyInfo.JwtKid
             );
-        }
-
-        public static async Task<AuthResult> LoginWithTokenAsync(string serverUrl, string token, string machineId)
-        {
-            return await LoginWithTokenInternalAsync(serverUrl, token, machineId).ConfigureAwait(false);
         }
 
         private static Task<AuthResult> LoginWithTokenInternalAsync(string serverUrl, string token, string machineId)

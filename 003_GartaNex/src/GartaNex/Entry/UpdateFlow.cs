@@ -175,7 +175,7 @@ namespace GartaNex.Entry
         /// The message is held until AutoCAD's next Idle event, which is raised on the UI thread,
         /// so WriteMessage is never called from the background thread.
         /// </summary>
-        private static void NotifyOnIdle(string msg)
+        internal static void NotifyOnIdle(string msg)
         {
             try
             {
@@ -283,7 +283,7 @@ namespace GartaNex.Entry
                 try { r = _task.Result; }
                 catch (Exception ex) { r = new UpdateClient.DownloadResult { Status = UpdateClient.DownloadStatus.NetworkError, Message = ex.Message }; }
 
-                if (r.Status != UpdateClient.DownloadStatus.OK)
+                if (r.Status != UpdateClient.DownloadStatus.Ok)
                 {
                     UpdateFlow.OnDownloadFinished();
                     CloseDialog();

@@ -1,0 +1,60 @@
+// Stand-in for the Rhino.Inside.AutoCAD framework (Core, Core.State, Services, UI.Resources.Models): plain stand-in, not the real product.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Rhino.Inside.AutoCAD.Core.Interfaces;
+
+namespace Rhino.Inside.AutoCAD.Core
+{
+    public enum RhinoInsideMode { Rhino, Grasshopper }
+
+    public enum ChangeType { AddedOrUpdated, Erased }
+}
+
+namespace Rhino.Inside.AutoCAD.Core.State
+{
+    public static class ApplicationState
+    {
+        public static bool IsShuttingDown { get; set; }
+    }
+}
+
+namespace Rhino.Inside.AutoCAD.Services
+{
+    public class LoggerService
+    {
+        public static LoggerService Instance { get; } = new LoggerService();
+        readonly List<string> _errors = new List<string>();
+
+        public IReadOnlyList<string> Errors { get { lock (_errors) return _errors.ToArray(); } }
+
+        public void LogError(Exception exception, string message)
+        {
+            var line = $"[{DateTime.Now:HH:mm:ss}] {message} {exception?.GetType().Name}: {exception?.Message}".Trim();
+            lock (_errors) _errors.Add(line);
+            Console.Error.WriteLine(line);
+        }
+    }
+}
+
+namespace Rhino.Inside.AutoCAD.UI.Resources.Models
+{
+    // The splash screen without a window: it keeps its state and plays a clip of MediaDuration.
+    public class LoadingScreenManager
+    {
+        public static TimeSpan MediaDuration { get; set; } = TimeSpan.FromMilliseconds(300);
+        readonly Stopwatch _clock = new Stopwatch();
+
+        public LoadingScreenManager(IRhinoInsideAutoCadApplication application) { Application = application; }
+
+        public IRhinoInsideAutoCadApplication Application { get; }
+        public bool IsShown { get; private set; }
+        public string FailureMessage { get; private set; }
+        public bool IsMediaPlayedToEnd => _played && _clock.Elapsed >= MediaDuration;
+
+        bool _played;
+        public void Show() { IsShown = _played = true; _clock.Restart(); }
+        public void Close() { IsShown = false; _clock.Stop(); }
+        public void ShowFailureMessage(string message) => FailureMessage = message;
+    }
+}
