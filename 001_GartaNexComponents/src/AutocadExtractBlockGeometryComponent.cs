@@ -46,6 +46,26 @@ namespace GartaNex.Components
             pManager.AddGeometryParameter("块对象", "Obj", "块中的对象", GH_ParamAccess.list);
         }
 
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            IGH_Goo block = null;
+            if (!DA.GetData(0, ref block)) return;
+
+            // 块表记录：逐个读取其中的实体；块引用：展开 Rhino 侧的图块定义并按引用变换放置。
+            if (block is GH_AutocadBlockTableRecord record && record.Value != null)
+                DA.SetDataList(0, LoadBlockObjects(record.Value.Id, tm =>
+                {
+                    var tr = tm.Unwrap();
+                    var entities = new EntitySet();
+                    foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId id in (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(record.Value.Id.Unwrap(), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead))
+                        if (tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity entity)
+                            entities.Add(new AutocadEntityWrapper(entity));
+                    return entities;
+                }));
+            else if (block is GH_InstanceReference instanceReference)
+                DA.SetDataList(0, ExtractInstanceGeometry(instanceReference));
+        }
+
         private IEnumerable<IGH_GeometricGoo> LoadBlockObjects(IObjectId objectId, Func<IAutocadTransactionManager, IEntitySet> getObjectsFunc)
         {
             IAutocadDocument doc = GetDocumentForObjectId(objectId);
@@ -139,10 +159,10 @@ namespace GartaNex.Components
 
                     if (geom is InstanceReferenceGeometry nested)
                     {
-                        // The outer transform is applied after the nested reference's own
-                        // placement, so parts of a nested block land where the outermost instance
-                        // puts them.
-                        var nestedXform = Rhino.Geometry.Transform.Multiply(xform, nested.Xform);
+                        // The copy was transformed above, so its Xform is already the outer
+                        // transform applied after the nested reference's own placement; parts of a
+                        // nested block land where the outermost instance puts them.
+                        var nestedXform = nested.Xform;
                         // Nested definitions are looked up by parent id in the active document's
                         // list, which excludes deleted definitions; a reference whose definition
                         // is missing contributes nothing.

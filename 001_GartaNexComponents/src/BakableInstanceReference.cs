@@ -73,7 +73,7 @@ namespace GartaNex.Components
                     "“" + _blockName + "”是布局空间记录，不能作为块定义烘焙");
             }
 
-            var reference = new BlockReference(Point3d.Origin, definitionId);
+            var reference = new BlockReference(Autodesk.AutoCAD.Geometry.Point3d.Origin, definitionId);
             try
             {
                 // The placement is set whole as a matrix, so the origin passed to the constructor

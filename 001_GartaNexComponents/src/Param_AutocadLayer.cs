@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using Grasshopper.Kernel;
 using Rhino.Inside.AutoCAD.Core.Interfaces;
 using Rhino.Inside.AutoCAD.GrasshopperLibrary;

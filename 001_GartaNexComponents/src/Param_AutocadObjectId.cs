@@ -8,9 +8,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using Grasshopper.Kernel;
 using Rhino.Inside.AutoCAD.GrasshopperLibrary;
-using Rhino.Inside.AutoCAD.Core.Extensions;
 using Rhino.Inside.AutoCAD.Core.Interfaces;
-using Rhino.Inside.AutoCAD.Core.Events;
 
 using NaturalSort.Extension;
 using Rhino.Inside.AutoCAD.Interop;

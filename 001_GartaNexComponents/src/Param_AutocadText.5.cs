@@ -36,7 +36,7 @@ namespace GartaNex.Components
                     // Copy under the lock so the chunks are written without holding it.
                     sortedNulls = new List<KeyValuePair<string, (GH_Path path, int index)>>();
                     foreach (var kvp in _nullSlotHandles)
-                        sortedNulls.Add(new KeyValuePair<string, (GH_Path path, int index)>(kvp.Key, (kvp.Value.path, kvp.Value.index)));
+                        sortedNulls.Add(new KeyValuePair<string, (GH_Path path, int index)>(kvp.Key, (kvp.Value.Path, kvp.Value.Index)));
                 }
                 writer.SetInt32("GartaNexNullSlotCount", sortedNulls.Count);
                 for (int i = 0; i < sortedNulls.Count; i++)

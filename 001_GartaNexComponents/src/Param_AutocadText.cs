@@ -189,13 +189,13 @@ namespace GartaNex.Components
             // it null first lets the lambda refer to its own variable.
             cleanup = (s, _) =>
             {
-                try { Application.Idle -= cleanup; }
+                try { Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= cleanup; }
                 catch { }
                 // graceTicks 0 asks for immediate cleanup on the first idle pass rather than
                 // waiting.
                 CleanupNullSlots(instanceId, graceTicks: 0);
             };
-            try { Application.Idle += cleanup; }
+            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += cleanup; }
             catch { }
 
             try

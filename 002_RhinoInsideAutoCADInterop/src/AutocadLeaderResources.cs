@@ -11,7 +11,7 @@ namespace Rhino.Inside.AutoCAD.Interop
     public static class AutocadLeaderResources
     {
         /// <summary>
-        /// Re-applies the Rhino leader's text, text height, arrow size and landing, which
+        /// Re-applies the Rhino leader's text, text height, arrow size and landing on/off, which
         /// SetDatabaseDefaults overwrites with the drawing's defaults. Lengths are the Rhino values
         /// times DimensionScale, converted by UnitConverter; zero sizes keep the defaults.
         /// </summary>
@@ -28,8 +28,6 @@ namespace Rhino.Inside.AutoCAD.Interop
             // Rhino's landing is AutoCAD's dogleg: the short horizontal segment before the text.
             mleader.EnableLanding = leader.LeaderHasLanding;
             mleader.EnableDogleg = leader.LeaderHasLanding;
-            if (leader.LeaderHasLanding && leader.LeaderLandingLength > 0)
-                mleader.DoglegLength = UnitConverter.ToAutoCadLength(leader.LeaderLandingLength * scale);
 
             // A leader without text keeps whatever content the MLeader already has.
             string text = leader.PlainText ?? string.Empty;

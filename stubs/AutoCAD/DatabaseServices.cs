@@ -215,6 +215,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier) => TryGetObjectId(objHandle, out var id) ? id : ObjectId.Null;
         public bool TryGetObjectId(Handle handle, out ObjectId id) { id = _objects.TryGetValue(handle.Value, out var o) ? o.ObjectId : ObjectId.Null; return !id.IsNull; }
         internal IEnumerable<DBObject> AllObjects => _objects.Values;
+        internal void Rename(SymbolTableRecord record, string oldName)
+        {
+            foreach (var e in AllObjects.OfType<Entity>())
+                if (record is LayerTableRecord && string.Equals(e.Layer, oldName, StringComparison.OrdinalIgnoreCase)) e.Layer = record.Name;
+                else if (record is LinetypeTableRecord && string.Equals(e.Linetype, oldName, StringComparison.OrdinalIgnoreCase)) e.Linetype = record.Name;
+        }
         public void Dispose() => IsDisposed = true;
     }
 
@@ -242,14 +248,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             End();
             foreach (var o in _opened) if (!_new.Contains(o) && !o.IsErased && o.Database != null) o.Database.RaiseModified(o);
+            _tm.RaiseEnded(this);
         }
-        public void Abort() { End(); for (int i = _new.Count - 1; i >= 0; i--) _new[i].Database?.Rollback(_new[i]); }
+        public void Abort() { End(); for (int i = _new.Count - 1; i >= 0; i--) _new[i].Database?.Rollback(_new[i]); _tm.RaiseEnded(this); }
         public void Dispose() { if (!_ended) Abort(); }
     }
 
     public class TransactionManager
     {
         readonly List<Transaction> _stack = new List<Transaction>();
+        // Raised after a transaction has committed (its modification events sent) or aborted.
+        public event EventHandler TransactionEnded;
+        internal void RaiseEnded(Transaction t) => TransactionEnded?.Invoke(t, EventArgs.Empty);
         public Transaction StartTransaction() { var t = new Transaction(this); _stack.Add(t); return t; }
         public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
@@ -303,7 +313,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class SymbolTableRecord : DBObject
     {
-        public string Name { get; set; } = "";
+        string _name = "";
+        // Entities name their layer and linetype; renaming a record in a drawing renames it on them too, as AutoCAD's id link does.
+        public string Name { get => _name; set { var old = _name; _name = value; if (Database != null && old != value) Database.Rename(this, old); } }
         public bool IsDependent => Name.Contains("|");
     }
 

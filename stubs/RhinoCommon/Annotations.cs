@@ -139,6 +139,7 @@ namespace Rhino.Geometry
     public Point3d[] Points3D { get => P.Select(P3).ToArray(); set => P = (value ?? new Point3d[0]).Select(P2).ToArray(); }
     public double LeaderArrowSize { get; set; } = 1.0;
     public bool LeaderHasLanding { get; set; } = true;
+    public DimensionStyle.ArrowType LeaderArrowType { get; set; } = DimensionStyle.ArrowType.SolidTriangle;
     public NurbsCurve Curve => P.Length < 2 ? null : NurbsCurve.Create(false, 1, Points3D);
   }
 

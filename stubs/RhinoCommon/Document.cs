@@ -103,6 +103,7 @@ namespace Rhino.DocObjects
 
   public class DimensionStyle
   {
+    public enum ArrowType { None, SolidTriangle, Dot, Tick, OpenArrow, Rectangle }
     public string Name { get; set; } = string.Empty;
     public Guid Id { get; } = Guid.NewGuid();
     public Font Font { get; set; } = new Font("Arial");

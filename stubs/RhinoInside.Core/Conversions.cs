@@ -110,6 +110,7 @@ namespace Rhino.Inside.AutoCAD.Interop
 
         static void ReadSubObjects(AD.Entity container, Action<AD.DBObject> read)
         {
+            if (container.Database == null) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.NotInDatabase);
             using (var transaction = container.Database.TransactionManager.StartTransaction())
             {
                 foreach (AD.ObjectId id in (System.Collections.IEnumerable)container)
