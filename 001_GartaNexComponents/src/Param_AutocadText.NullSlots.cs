@@ -54,7 +54,7 @@ namespace GartaNex.Components
         }
 
         /// <summary>
-        /// 撤销删除后在空闲时调用：按句柄在各打开文档中重新找到文字，放进 _nullSlotSnapshot，
+        /// 撤销删除后在空闲时调用：按句柄重新找到文字（活动图纸优先），放进 _nullSlotSnapshot，
         /// 再由 OnNullSlotsRestored 回填到仍为空的槽位。找不到对象时槽位保持为空。
         /// </summary>
         private void RestoreNullSlot(GH_Path path, int index, string handleHex)
@@ -64,11 +64,13 @@ namespace GartaNex.Components
             if (string.IsNullOrEmpty(handleHex) || !long.TryParse(handleHex, System.Globalization.NumberStyles.HexNumber, null, out value))
                 return;
 
-            foreach (Autodesk.AutoCAD.ApplicationServices.Document doc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+            // 句柄只在各自图纸内唯一：活动图纸（引用所在的图纸）优先，其次其他打开的图纸，且只认文字对象。
+            var documents = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            var active = documents.MdiActiveDocument;
+            foreach (var doc in new[] { active }.Concat(documents.Cast<Autodesk.AutoCAD.ApplicationServices.Document>().Where(d => d != active)))
             {
-                var db = doc.Database;
+                var db = doc?.Database;
                 ObjectId id;
-                // The first open drawing holding a live object with this handle wins.
                 if (db == null || db.IsDisposed || !db.TryGetObjectId(new Handle(value), out id) || id.IsErased) continue;
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
@@ -77,7 +79,7 @@ namespace GartaNex.Components
                         restored = GH_AutocadText.CreateFromTextEntityWithReference(new AutocadEntityWrapper(entity));
                     tr.Commit();
                 }
-                break;
+                if (restored != null) break;
             }
 
             if (restored == null)

@@ -79,6 +79,9 @@ namespace GhHost
             Gh.NewSolution(false);
             Set<GH_Boolean>(create, 4, true);
             Gh.NewSolution(false);
+            // AutoCAD goes idle: drawing changes made during the solve (the new layer) expire their readers, which solve again.
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseIdle();
+            Gh.NewSolution(false);
 
             Console.WriteLine();
             Console.WriteLine("Layers in the drawing: " + string.Join(", ", Read(Db.LayerTableId, o => ((LayerTable)o).Cast<ObjectId>()
