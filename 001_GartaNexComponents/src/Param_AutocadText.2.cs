@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Rhino.Inside.AutoCAD.Core.Interfaces;
 using Grasshopper.Kernel;
 using Rhino.Inside.AutoCAD.Core;
 using Rhino.Inside.AutoCAD.GrasshopperLibrary;

@@ -11,7 +11,7 @@ namespace Rhino.Inside.AutoCAD.Interop
     public static class AutocadLeaderResources
     {
         /// <summary>
-        /// Re-applies the Rhino leader's text, text height, arrow size and landing on/off, which
+        /// Re-applies the Rhino leader's text, text height and arrow size, which
         /// SetDatabaseDefaults overwrites with the drawing's defaults. Lengths are the Rhino values
         /// times DimensionScale, converted by UnitConverter; zero sizes keep the defaults.
         /// </summary>
@@ -24,10 +24,6 @@ namespace Rhino.Inside.AutoCAD.Interop
             double arrowSize = UnitConverter.ToAutoCadLength(leader.LeaderArrowSize * scale);
             if (arrowSize > 0)
                 mleader.ArrowSize = arrowSize;
-
-            // Rhino's landing is AutoCAD's dogleg: the short horizontal segment before the text.
-            mleader.EnableLanding = leader.LeaderHasLanding;
-            mleader.EnableDogleg = leader.LeaderHasLanding;
 
             // A leader without text keeps whatever content the MLeader already has.
             string text = leader.PlainText ?? string.Empty;

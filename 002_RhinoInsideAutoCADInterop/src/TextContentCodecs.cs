@@ -1,12 +1,10 @@
-using System.Collections.Generic;
 using System.Text;
 
 namespace Rhino.Inside.AutoCAD.Interop
 {
     /// <summary>
     /// Codecs for AutoCAD text contents: DBText control codes (%%d, %%c, %%p ...) to MText
-    /// contents, MText formatting codes to plain text and to an RTF "rich" form, and the inline
-    /// font name of an MText.
+    /// contents, MText formatting codes to plain text, and the inline font name of an MText.
     /// </summary>
     public static class TextContentCodecs
     {
@@ -52,40 +50,29 @@ namespace Rhino.Inside.AutoCAD.Interop
         }
 
         /// <summary>
-        /// MText contents → (plain text, RTF rich text). The plain form drops every formatting code
+        /// MText contents → (plain text, rich text). The plain form drops every formatting code
         /// (\f \H \W \Q \T \A \C \c \p …; \L \O \K toggles, {} groups), turns \P into a line break,
         /// \~ into a no-break space, \\ \{ \} into the characters, \U+XXXX into its character and a
-        /// stack \Sa^b; into a/b. The rich form keeps the same text as RTF with the inline fonts,
-        /// bold/italic, underline and strike-through, and the {} groups.
+        /// stack \Sa^b; into a/b. The rich form is the contents as given, formatting codes kept.
         /// </summary>
         public static (string plain, string rich) ConvertMTextContent(string? contents)
         {
             string s = contents ?? string.Empty;
             var plain = new StringBuilder(s.Length);
-            var rich = new StringBuilder(s.Length + 16);
-            var fonts = new List<string>();
-            int depth = 0;
             int i = 0;
             while (i < s.Length)
             {
                 char ch = s[i];
-                if (ch == '{') { depth++; rich.Append('{'); i++; continue; }
-                if (ch == '}')
-                {
-                    // An unmatched closing brace is dropped so the RTF stays balanced.
-                    if (depth > 0) { depth--; rich.Append('}'); }
-                    i++;
-                    continue;
-                }
+                if (ch == '{' || ch == '}') { i++; continue; }
                 if (ch == '%' && TryDecodePercentCode(s, i, out char decoded, out int length))
                 {
-                    AppendText(plain, rich, decoded);
+                    plain.Append(decoded);
                     i += length;
                     continue;
                 }
                 if (ch != '\\' || i + 1 >= s.Length)
                 {
-                    AppendText(plain, rich, ch);
+                    plain.Append(ch);
                     i++;
                     continue;
                 }
@@ -97,28 +84,24 @@ namespace Rhino.Inside.AutoCAD.Interop
                     case 'P':
                     case 'N':
                         plain.Append(NewLine);
-                        rich.Append("\\par ");
                         break;
                     case '~':
-                        AppendText(plain, rich, '\u00A0');
+                        plain.Append('\u00A0');
                         break;
                     case '\\':
                     case '{':
                     case '}':
-                        AppendText(plain, rich, code);
+                        plain.Append(code);
                         break;
-                    case 'L': rich.Append("\\ul "); break;
-                    case 'l': rich.Append("\\ulnone "); break;
-                    case 'K': rich.Append("\\strike "); break;
-                    case 'k': rich.Append("\\strike0 "); break;
+                    case 'L':
+                    case 'l':
+                    case 'K':
+                    case 'k':
                     case 'O':
                     case 'o':
-                        // RTF has no overline; it is dropped from both forms.
                         break;
                     case 'f':
                     case 'F':
-                        AppendFontSwitch(rich, fonts, ReadArgument(s, ref i), code == 'F');
-                        break;
                     case 'H':
                     case 'W':
                     case 'Q':
@@ -130,34 +113,19 @@ namespace Rhino.Inside.AutoCAD.Interop
                         ReadArgument(s, ref i);
                         break;
                     case 'S':
-                        foreach (char c in DecodeStack(ReadArgument(s, ref i)))
-                            AppendText(plain, rich, c);
+                        plain.Append(DecodeStack(ReadArgument(s, ref i)));
                         break;
                     case 'U' when TryParseUnicode(s, i, out char unicode):
-                        AppendText(plain, rich, unicode);
+                        plain.Append(unicode);
                         i += 5;
                         break;
                     default:
                         // An unknown code is shown as written.
-                        AppendText(plain, rich, '\\');
-                        AppendText(plain, rich, code);
+                        plain.Append('\\').Append(code);
                         break;
                 }
             }
-
-            while (depth-- > 0)
-                rich.Append('}');
-
-            var rtf = new StringBuilder("{\\rtf1\\ansi\\deff0");
-            if (fonts.Count > 0)
-            {
-                rtf.Append("{\\fonttbl");
-                for (int f = 0; f < fonts.Count; f++)
-                    rtf.Append("{\\f").Append(f).Append(' ').Append(fonts[f]).Append(";}");
-                rtf.Append('}');
-            }
-            rtf.Append(' ').Append(rich).Append('}');
-            return (plain.ToString(), rtf.ToString());
+            return (plain.ToString(), s);
         }
 
         /// <summary>
@@ -320,51 +288,6 @@ namespace Rhino.Inside.AutoCAD.Interop
                 || name.EndsWith(".ttf", System.StringComparison.OrdinalIgnoreCase))
                 name = name.Substring(0, name.Length - 4);
             return name;
-        }
-
-        private static void AppendFontSwitch(StringBuilder rich, List<string> fonts, string arg, bool fontFile)
-        {
-            string face = FaceName(arg, fontFile);
-            if (face.Length > 0)
-            {
-                int index = fonts.IndexOf(face);
-                if (index < 0)
-                {
-                    index = fonts.Count;
-                    fonts.Add(face);
-                }
-                rich.Append("\\f").Append(index);
-            }
-            foreach (var flag in arg.Split('|'))
-            {
-                if (flag == "b1") rich.Append("\\b");
-                else if (flag == "b0") rich.Append("\\b0");
-                else if (flag == "i1") rich.Append("\\i");
-                else if (flag == "i0") rich.Append("\\i0");
-            }
-            rich.Append(' ');
-        }
-
-        /// <summary>
-        /// Appends one text character to both forms; the RTF side escapes it.
-        /// </summary>
-        private static void AppendText(StringBuilder plain, StringBuilder rich, char ch)
-        {
-            plain.Append(ch);
-            switch (ch)
-            {
-                case '\\': rich.Append("\\\\"); break;
-                case '{': rich.Append("\\{"); break;
-                case '}': rich.Append("\\}"); break;
-                case '\n': rich.Append("\\par "); break;
-                case '\r': break;
-                default:
-                    if (ch > 127)
-                        rich.Append("\\u").Append((short)ch).Append('?');
-                    else
-                        rich.Append(ch);
-                    break;
-            }
         }
     }
 }

@@ -13,8 +13,8 @@ namespace AuthServerStub
         readonly HttpListener _listener = new HttpListener();
         readonly string _root;
 
-        public int Port { get; }
-        public string Folder { get; }
+        int Port { get; }
+        string Folder { get; }
         public string Url => "http://127.0.0.1:" + Port;
 
         public AuthServer(int port, string folder)
@@ -27,7 +27,6 @@ namespace AuthServerStub
             new Thread(Loop) { IsBackground = true, Name = "AuthServer" }.Start();
         }
 
-        public static AuthServer Start(int port, string folder) => new AuthServer(port, folder);
         public static AuthServer Start(string folder) => new AuthServer(FreePort(), folder);
 
         public static int FreePort()

@@ -188,8 +188,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockContentId { get; set; }
         public double LandingGap { get; set; } = 2;
         public double DoglegLength { get; set; } = 8;
-        public bool EnableDogleg { get; set; } = true;
-        public bool EnableLanding { get; set; } = true;
         public bool EnableFrameText { get; set; }
         public LeaderType LeaderLineType { get; set; } = LeaderType.StraightLeader;
         public Color LeaderLineColor { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);

@@ -19,13 +19,9 @@ namespace Grasshopper.Kernel
 
     public interface IGH_DataAccess
     {
-        int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
-        bool GetData<T>(string name, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
-        bool GetDataList<T>(string name, List<T> list);
         bool SetData(int index, object data);
-        bool SetData(string name, object data);
         bool SetDataList(int index, IEnumerable data);
         bool SetDataList(string name, IEnumerable data);
     }
@@ -51,7 +47,6 @@ namespace Grasshopper.Kernel
             return true;
         }
         public void OnParametersChanged() { _owner.Attributes.ExpireLayout(); _owner.OnObjectChanged(GH_ObjectEventType.Layout); }
-        public int IndexOfInputParam(string name) => Input.FindIndex(p => p.Name == name || p.NickName == name);
         public int IndexOfOutputParam(string name) => Output.FindIndex(p => p.Name == name || p.NickName == name);
         public IEnumerator<IGH_Param> GetEnumerator() => Input.Concat(Output).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -73,7 +68,6 @@ namespace Grasshopper.Kernel
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
         protected abstract void SolveInstance(IGH_DataAccess DA);
         protected virtual void BeforeSolveInstance() { }
-        protected virtual void AfterSolveInstance() { }
         public override void CreateAttributes() => m_attributes = new Grasshopper.Kernel.Attributes.GH_ComponentAttributes(this);
         public override void ClearData() { base.ClearData(); foreach (var p in Params) p.ClearData(); }
         internal override IEnumerable<GH_ActiveObject> Downstream() => Params.Output.OfType<GH_ActiveObject>().SelectMany(o => o.Downstream());
@@ -102,7 +96,6 @@ namespace Grasshopper.Kernel
                     da.Store(n);
                 }
             }
-            AfterSolveInstance();
             foreach (var p in Params.Output) p.Phase = GH_SolutionPhase.Computed;
             Phase = RuntimeMessageLevel == GH_RuntimeMessageLevel.Error ? GH_SolutionPhase.Failed : GH_SolutionPhase.Computed;
         }
@@ -158,8 +151,6 @@ namespace Grasshopper.Kernel
             public int AddParameter(IGH_Param p, string name, string nickname, string description, GH_ParamAccess access)
             { p.Name = name; p.NickName = nickname; p.Description = description; p.Access = access; return AddParameter(p); }
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => AddParameter(new Param_String(), name, nickname, description, access);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => AddParameter(new Param_Integer(), name, nickname, description, access);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => AddParameter(new Param_Number(), name, nickname, description, access);
             public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => AddParameter(new Param_Boolean(), name, nickname, description, access);
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => AddParameter(new Param_Colour(), name, nickname, description, access);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => AddParameter(new Param_GenericObject(), name, nickname, description, access);
@@ -173,7 +164,7 @@ namespace Grasshopper.Kernel
         readonly GH_Component _c; readonly List<List<IGH_Goo>> _in;
         readonly Dictionary<int, (object Value, bool IsList)> _out = new Dictionary<int, (object, bool)>();
         public GH_DataAccess(GH_Component c, List<List<IGH_Goo>> inputs, int iteration) { _c = c; _in = inputs; Iteration = iteration; }
-        public int Iteration { get; }
+        int Iteration { get; }
 
         IEnumerable<IGH_Goo> Items(int index)
         {
@@ -199,16 +190,13 @@ namespace Grasshopper.Kernel
             if (goo == null || !Convert(goo, out T v)) return false;
             destination = v; return true;
         }
-        public bool GetData<T>(string name, ref T destination) => GetData(_c.Params.IndexOfInputParam(name), ref destination);
         public bool GetDataList<T>(int index, List<T> list)
         {
             var items = Items(index).ToList();
             foreach (var g in items) if (g != null && Convert(g, out T v)) list.Add(v);
             return items.Count > 0;
         }
-        public bool GetDataList<T>(string name, List<T> list) => GetDataList(_c.Params.IndexOfInputParam(name), list);
         public bool SetData(int index, object data) { if (index < 0 || index >= _c.Params.Output.Count) return false; _out[index] = (data, false); return true; }
-        public bool SetData(string name, object data) => SetData(_c.Params.IndexOfOutputParam(name), data);
         public bool SetDataList(int index, IEnumerable data) { if (index < 0 || index >= _c.Params.Output.Count) return false; _out[index] = (data, true); return true; }
         public bool SetDataList(string name, IEnumerable data) => SetDataList(_c.Params.IndexOfOutputParam(name), data);
 

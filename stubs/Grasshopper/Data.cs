@@ -13,7 +13,6 @@ namespace Grasshopper.Kernel.Data
         public GH_Path() { _idx = new[] { 0 }; }
         public GH_Path(params int[] indices) { _idx = indices.Length == 0 ? new[] { 0 } : (int[])indices.Clone(); }
         public GH_Path(GH_Path other) { _idx = (int[])other._idx.Clone(); }
-        public int[] Indices => (int[])_idx.Clone();
         public override string ToString() => "{" + string.Join(";", _idx) + "}";
         public bool FromString(string s)
         {

@@ -157,7 +157,7 @@ namespace Grasshopper.Kernel.Parameters
         public void DrawViewportWires(IGH_PreviewArgs args) => Preview_DrawWires(args);
         public void DrawViewportMeshes(IGH_PreviewArgs args) => Preview_DrawMeshes(args);
         public Param_Geometry() : base(new GH_InstanceDescription("Geometry", "Geo", "Contains a collection of generic geometry", "Params", "Geometry")) { }
-        public override Guid ComponentGuid => new Guid("AC2BC2CB-70FB-4DD5-9C78-7E1EA97FE278");
+        public override Guid ComponentGuid => new Guid("E856C4C7-F5AE-4493-853B-7EACDBDE5247");
     }
     public class Param_Mesh : GH_PersistentGeometryParam<GH_Mesh>, IGH_PreviewObject
     {
@@ -167,7 +167,7 @@ namespace Grasshopper.Kernel.Parameters
         public void DrawViewportWires(IGH_PreviewArgs args) => Preview_DrawWires(args);
         public void DrawViewportMeshes(IGH_PreviewArgs args) => Preview_DrawMeshes(args);
         public Param_Mesh() : base(new GH_InstanceDescription("Mesh", "M", "Contains a collection of polygon meshes", "Params", "Geometry")) { }
-        public override Guid ComponentGuid => new Guid("1E936DF3-0EEA-4246-8549-514CB8862B7A");
+        public override Guid ComponentGuid => new Guid("86FCD32E-156B-467E-BADC-0A4256FDA5F3");
     }
 }
 
@@ -177,14 +177,10 @@ namespace Grasshopper.Kernel.Types
     {
         BoundingBox Boundingbox { get; }
         Guid ReferenceID { get; set; }
-        bool IsReferencedGeometry { get; }
-        bool IsGeometryLoaded { get; }
         IGH_GeometricGoo DuplicateGeometry();
         BoundingBox GetBoundingBox(Transform xform);
         IGH_GeometricGoo Transform(Transform xform);
         IGH_GeometricGoo Morph(SpaceMorph xmorph);
-        bool LoadGeometry();
-        void ClearCaches();
     }
 
     public abstract class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo
@@ -193,15 +189,11 @@ namespace Grasshopper.Kernel.Types
         protected GH_GeometricGoo(T value) : base(value) { }
         public abstract BoundingBox Boundingbox { get; }
         public virtual Guid ReferenceID { get; set; }
-        public virtual bool IsReferencedGeometry => ReferenceID != Guid.Empty;
-        public virtual bool IsGeometryLoaded => m_value != null;
         public override IGH_Goo Duplicate() => DuplicateGeometry();
         public abstract IGH_GeometricGoo DuplicateGeometry();
         public abstract BoundingBox GetBoundingBox(Transform xform);
         public abstract IGH_GeometricGoo Transform(Transform xform);
         public abstract IGH_GeometricGoo Morph(SpaceMorph xmorph);
-        public virtual bool LoadGeometry() => IsGeometryLoaded;
-        public virtual void ClearCaches() { }
     }
 
     // Stand-in helper base: goo over a RhinoCommon geometry object (duplicate, transform and box come from the geometry itself).
@@ -348,10 +340,6 @@ namespace Grasshopper.Kernel.Types
         public override IGH_Goo Duplicate() => DuplicateGeometry();
         public virtual IGH_GeometricGoo DuplicateGeometry() { var g = (GH_InstanceReference)MemberwiseClone(); g.m_value = (InstanceReferenceGeometry)m_value?.Duplicate(); return g; }
         public Guid ReferenceID { get; set; }
-        public bool IsReferencedGeometry => ReferenceID != Guid.Empty;
-        public bool IsGeometryLoaded => m_value != null;
-        public bool LoadGeometry() => IsGeometryLoaded;
-        public void ClearCaches() { }
         public BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
         public BoundingBox GetBoundingBox(Rhino.Geometry.Transform xform) => m_value?.GetBoundingBox(xform) ?? BoundingBox.Empty;
         IGH_GeometricGoo IGH_GeometricGoo.Transform(Rhino.Geometry.Transform xform) { var g = (GH_InstanceReference)DuplicateGeometry(); g.m_value?.Transform(xform); g.ReferenceID = Guid.Empty; return g; }

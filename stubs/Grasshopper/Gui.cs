@@ -7,27 +7,11 @@ using Grasshopper.GUI.Canvas;
 
 namespace Grasshopper.GUI.Canvas
 {
-    public enum GH_ObjectResponse { Ignore, Capture, Release, Handled }
-    public enum GH_CanvasChannel { First, Groups, Wires, Objects, Overlay, Last }
-    public enum GH_Palette { Normal, Hidden, Locked, Warning, Error, White, Grey, Black, Pink, Blue, Transparent }
+    public enum GH_ObjectResponse { Ignore, Handled }
 
     public class GH_Canvas : Control
     {
         public Kernel.GH_Document Document { get; set; }
-        public Graphics Graphics { get; set; }
-    }
-
-    // Capsules are only kept as boxes and text; rendering them draws nothing.
-    public class GH_Capsule : IDisposable
-    {
-        GH_Capsule(RectangleF box, string text) { Box = box; Text = text; }
-        public RectangleF Box { get; }
-        public string Text { get; }
-        public static GH_Capsule CreateCapsule(RectangleF box, GH_Palette palette, int radius = 3, int highlight = 0) => new GH_Capsule(box, null);
-        public static GH_Capsule CreateTextCapsule(RectangleF box, RectangleF textbox, GH_Palette palette, string text, int radius = 3, int highlight = 0) => new GH_Capsule(box, text);
-        public void Render(Graphics graphics, bool selected, bool locked, bool hidden) { }
-        public void Render(Graphics graphics, Color colour) { }
-        public void Dispose() { }
     }
 }
 
@@ -50,41 +34,25 @@ namespace Grasshopper.Kernel
 {
     public interface IGH_Attributes
     {
-        IGH_DocumentObject DocObject { get; }
-        IGH_Attributes Parent { get; }
-        IGH_Attributes GetTopLevel { get; }
         RectangleF Bounds { get; set; }
-        PointF Pivot { get; set; }
         bool Selected { get; set; }
         void ExpireLayout();
         void PerformLayout();
-        void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel);
         GH_ObjectResponse RespondToMouseDown(GH_Canvas sender, GH_CanvasMouseEvent e);
-        GH_ObjectResponse RespondToMouseUp(GH_Canvas sender, GH_CanvasMouseEvent e);
-        GH_ObjectResponse RespondToMouseMove(GH_Canvas sender, GH_CanvasMouseEvent e);
-        GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e);
     }
 
     public abstract class GH_Attributes<T> : IGH_Attributes where T : class, IGH_DocumentObject
     {
         protected GH_Attributes(T owner) { Owner = owner; }
         public T Owner { get; }
-        public IGH_DocumentObject DocObject => Owner;
-        public IGH_Attributes Parent => (Owner as GH_DocumentObject)?.m_parent?.Attributes;
-        public IGH_Attributes GetTopLevel => Parent ?? this;
         public virtual RectangleF Bounds { get; set; }
         public virtual PointF Pivot { get; set; }
         public bool Selected { get; set; }
-        public bool LayoutExpired { get; private set; } = true;
-        public virtual void ExpireLayout() => LayoutExpired = true;
-        public void PerformLayout() { Layout(); LayoutExpired = false; }
+        // Layout is done when asked for (PerformLayout), so expiring it has nothing to mark.
+        public void ExpireLayout() { }
+        public void PerformLayout() => Layout();
         protected virtual void Layout() => Bounds = new RectangleF(Pivot, new SizeF(50, 20));
-        public void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel) => Render(canvas, canvas?.Graphics, channel);
-        protected virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel) { }
         public virtual GH_ObjectResponse RespondToMouseDown(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
-        public virtual GH_ObjectResponse RespondToMouseUp(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
-        public virtual GH_ObjectResponse RespondToMouseMove(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
-        public virtual GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
     }
 }
 

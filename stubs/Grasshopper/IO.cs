@@ -5,29 +5,23 @@ using System.Linq;
 
 namespace GH_IO.Serialization
 {
-    public interface GH_IChunk { string Name { get; } int Index { get; } int ItemCount { get; } int ChunkCount { get; } }
-
-    public interface GH_IWriter : GH_IChunk
+    public interface GH_IWriter
     {
         GH_IWriter CreateChunk(string name);
         GH_IWriter CreateChunk(string name, int index);
-        void SetString(string name, string value); void SetString(string name, int index, string value);
-        void SetInt32(string name, int value); void SetInt32(string name, int index, int value);
-        void SetBoolean(string name, bool value); void SetBoolean(string name, int index, bool value);
-        void SetDouble(string name, double value); void SetDouble(string name, int index, double value);
+        void SetString(string name, string value);
+        void SetInt32(string name, int value);
+        void SetBoolean(string name, bool value);
+        void SetDouble(string name, double value);
         void SetGuid(string name, Guid value); void SetGuid(string name, int index, Guid value);
     }
 
-    public interface GH_IReader : GH_IChunk
+    public interface GH_IReader
     {
         GH_IReader FindChunk(string name); GH_IReader FindChunk(string name, int index);
-        List<GH_IReader> Chunks { get; }
-        bool ItemExists(string name); bool ItemExists(string name, int index);
-        string GetString(string name); string GetString(string name, int index);
-        int GetInt32(string name); int GetInt32(string name, int index);
-        bool GetBoolean(string name); bool GetBoolean(string name, int index);
-        double GetDouble(string name); double GetDouble(string name, int index);
-        Guid GetGuid(string name); Guid GetGuid(string name, int index);
+        string GetString(string name);
+        int GetInt32(string name);
+        Guid GetGuid(string name, int index);
         bool TryGetString(string name, ref string value); bool TryGetInt32(string name, ref int value);
         bool TryGetBoolean(string name, ref bool value); bool TryGetDouble(string name, ref double value);
         bool TryGetGuid(string name, ref Guid value);
@@ -41,9 +35,6 @@ namespace GH_IO.Serialization
         public GH_Chunk(string name = "Root", int index = -1) { Name = name; Index = index; }
         public string Name { get; }
         public int Index { get; }
-        public int ItemCount => _items.Count;
-        public int ChunkCount => _chunks.Count;
-        public List<GH_IReader> Chunks => _chunks.Cast<GH_IReader>().ToList();
 
         public GH_IWriter CreateChunk(string name) => CreateChunk(name, -1);
         public GH_IWriter CreateChunk(string name, int index) { _chunks.RemoveAll(c => c.Name == name && c.Index == index); var c2 = new GH_Chunk(name, index); _chunks.Add(c2); return c2; }
@@ -55,27 +46,14 @@ namespace GH_IO.Serialization
         bool TryGet<T>(string n, ref T value) { if (_items.TryGetValue((n, -1), out var v) && v is T t) { value = t; return true; } return false; }
 
         public void SetString(string name, string value) => Set(name, -1, value);
-        public void SetString(string name, int index, string value) => Set(name, index, value);
         public void SetInt32(string name, int value) => Set(name, -1, value);
-        public void SetInt32(string name, int index, int value) => Set(name, index, value);
         public void SetBoolean(string name, bool value) => Set(name, -1, value);
-        public void SetBoolean(string name, int index, bool value) => Set(name, index, value);
         public void SetDouble(string name, double value) => Set(name, -1, value);
-        public void SetDouble(string name, int index, double value) => Set(name, index, value);
         public void SetGuid(string name, Guid value) => Set(name, -1, value);
         public void SetGuid(string name, int index, Guid value) => Set(name, index, value);
 
-        public bool ItemExists(string name) => _items.ContainsKey((name, -1));
-        public bool ItemExists(string name, int index) => _items.ContainsKey((name, index));
         public string GetString(string name) => Get<string>(name, -1);
-        public string GetString(string name, int index) => Get<string>(name, index);
         public int GetInt32(string name) => Get<int>(name, -1);
-        public int GetInt32(string name, int index) => Get<int>(name, index);
-        public bool GetBoolean(string name) => Get<bool>(name, -1);
-        public bool GetBoolean(string name, int index) => Get<bool>(name, index);
-        public double GetDouble(string name) => Get<double>(name, -1);
-        public double GetDouble(string name, int index) => Get<double>(name, index);
-        public Guid GetGuid(string name) => Get<Guid>(name, -1);
         public Guid GetGuid(string name, int index) => Get<Guid>(name, index);
         public bool TryGetString(string name, ref string value) => TryGet(name, ref value);
         public bool TryGetInt32(string name, ref int value) => TryGet(name, ref value);

@@ -14,10 +14,9 @@ namespace Grasshopper.Kernel
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
     public enum GH_GetterResult { cancel, success, accept }
-    public enum GH_ObjectEventType { NickName, Icon, Sources, Selected, Enabled, Preview, PersistentData, Options, Layout, Custom }
-    public enum GH_ProcessStep { PreProcess, Process, PostProcess }
-    public enum GH_SolutionPhase { Blank, Collecting, Collected, Computing, Computed, Failed }
-    public enum GH_ParamKind { unknown, floating, input, output }
+    public enum GH_ObjectEventType { Sources, PersistentData, Layout }
+    public enum GH_ProcessStep { Process, PostProcess }
+    public enum GH_SolutionPhase { Blank, Collected, Computing, Computed, Failed }
 
     public interface IGH_InstanceDescription
     {
@@ -65,17 +64,9 @@ namespace Grasshopper.Kernel
         void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
         GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
-        void ClearRuntimeMessages();
         void ClearData();
         void CollectData();
         void ComputeData();
-    }
-
-    public class GH_ObjectChangedEventArgs : EventArgs
-    {
-        public GH_ObjectChangedEventArgs(IGH_DocumentObject sender, GH_ObjectEventType type) { Sender = sender; Type = type; }
-        public IGH_DocumentObject Sender { get; }
-        public GH_ObjectEventType Type { get; }
     }
 
     public abstract class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentObject
@@ -96,8 +87,8 @@ namespace Grasshopper.Kernel
         public virtual void RemovedFromDocument(GH_Document document) { }
         public virtual void ExpireSolution(bool recompute) { }
         public virtual void ExpirePreview(bool redraw) { }
-        public event EventHandler<GH_ObjectChangedEventArgs> ObjectChanged;
-        public void OnObjectChanged(GH_ObjectEventType type) => ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs(this, type));
+        // Nothing in the stand-in host listens for object changes.
+        public void OnObjectChanged(GH_ObjectEventType type) { }
         // Undo is not rebuilt: records are ignored.
         public void RecordUndoEvent(string undoName) { }
 
@@ -144,8 +135,7 @@ namespace Grasshopper.Kernel
         public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) { if (!_messages.Contains((level, text))) _messages.Add((level, text)); }
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
         public GH_RuntimeMessageLevel RuntimeMessageLevel => _messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : _messages.Max(m => m.Level);
-        public virtual void ClearRuntimeMessages() => _messages.Clear();
-        public virtual void ClearData() { ClearRuntimeMessages(); Phase = GH_SolutionPhase.Blank; }
+        public virtual void ClearData() { _messages.Clear(); Phase = GH_SolutionPhase.Blank; }
         public virtual void CollectData() { }
         public virtual void ComputeData() { }
 
@@ -182,7 +172,6 @@ namespace Grasshopper.Kernel
         void AddVolatileDataList(GH_Path path, IEnumerable list);
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
-        GH_ParamKind Kind { get; }
         Type Type { get; }
         string TypeName { get; }
     }
@@ -206,7 +195,6 @@ namespace Grasshopper.Kernel
         public int ProxySourceCount => _proxySources.Count;
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
-        public GH_ParamKind Kind => m_parent is GH_Component c ? (c.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output) : GH_ParamKind.floating;
         public Type Type => typeof(T);
         public virtual string TypeName => (!typeof(T).IsAbstract && typeof(T).GetConstructor(Type.EmptyTypes) != null ? (Activator.CreateInstance(typeof(T)) as IGH_Goo)?.TypeName : null) ?? typeof(T).Name;
         public override void CreateAttributes() => m_attributes = new Grasshopper.Kernel.Attributes.GH_FloatingParamAttributes(this);
@@ -395,31 +383,21 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_String : GH_PersistentParam<GH_String>
     {
         public Param_String() : base(new GH_InstanceDescription("Text", "Txt", "Contains a collection of text fragments", "Params", "Primitive")) { }
-        public override Guid ComponentGuid => new Guid("3581F42A-9592-4549-BD6B-1C0FC39D067B");
-    }
-    public class Param_Integer : GH_PersistentParam<GH_Integer>
-    {
-        public Param_Integer() : base(new GH_InstanceDescription("Integer", "Int", "Contains a collection of integer numbers", "Params", "Primitive")) { }
-        public override Guid ComponentGuid => new Guid("2E3AB970-8545-46BB-836C-1C11E5610BCE");
-    }
-    public class Param_Number : GH_PersistentParam<GH_Number>
-    {
-        public Param_Number() : base(new GH_InstanceDescription("Number", "Num", "Contains a collection of floating point numbers", "Params", "Primitive")) { }
-        public override Guid ComponentGuid => new Guid("3E8CA6BE-FDA8-4AAF-B5C0-3C54C8BB7312");
+        public override Guid ComponentGuid => new Guid("8964D33F-4F1E-4A7D-AA34-ED53BAF325CB");
     }
     public class Param_Boolean : GH_PersistentParam<GH_Boolean>
     {
         public Param_Boolean() : base(new GH_InstanceDescription("Boolean", "Bool", "Contains a collection of boolean values", "Params", "Primitive")) { }
-        public override Guid ComponentGuid => new Guid("CB95DB89-6165-43B6-9C41-5702BC5BF137");
+        public override Guid ComponentGuid => new Guid("474E43A2-A3D4-4AD6-B263-C58B941B68E5");
     }
     public class Param_Colour : GH_PersistentParam<GH_Colour>
     {
         public Param_Colour() : base(new GH_InstanceDescription("Colour", "Col", "Contains a collection of RGB colours", "Params", "Primitive")) { }
-        public override Guid ComponentGuid => new Guid("203A91C3-287A-43B6-A9C5-EBB96240A650");
+        public override Guid ComponentGuid => new Guid("C14FA2F2-13FB-48E5-9A33-6B5A23122CE0");
     }
     public class Param_GenericObject : GH_PersistentParam<IGH_Goo>
     {
         public Param_GenericObject() : base(new GH_InstanceDescription("Generic Data", "Generic", "Contains a collection of generic data", "Params", "Primitive")) { }
-        public override Guid ComponentGuid => new Guid("8EC86459-BF01-4409-BAEE-174D0D2B13D0");
+        public override Guid ComponentGuid => new Guid("1E1D54CC-55D0-460B-83DD-FEC633E60CA1");
     }
 }

@@ -20,7 +20,7 @@ namespace Grasshopper
 namespace Grasshopper.Kernel
 {
     [Flags]
-    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8, quarternary = 16, quinary = 32, senary = 64, septenary = 128, obscure = 65536 }
+    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8, obscure = 65536 }
 
     public interface IGH_ObjectProxy
     {

@@ -35,7 +35,6 @@ namespace Rhino.Geometry
     }
     public double TextHeight { get; set; } = 1.0;
     public double DimensionScale { get; set; } = 1.0;
-    public bool MaskEnabled { get; set; }
     public DimensionStyle DimensionStyle { get => _ds ??= new DimensionStyle(); set => _ds = value; }
     public Font Font { get => DimensionStyle.Font; set => DimensionStyle.Font = value; }
     internal Point3d P3(Point2d p) => Plane.PointAt(p.X, p.Y);
@@ -101,7 +100,6 @@ namespace Rhino.Geometry
     }
     public TextJustification Justification { get; set; } = TextJustification.BottomLeft;
     public double FormatWidth { get; set; }
-    public bool TextIsWrapped { get => FormatWidth > 0; set { if (!value) FormatWidth = 0; } }
     public TextHorizontalAlignment TextHorizontalAlignment
     {
       get => (Justification & TextJustification.Right) != 0 ? TextHorizontalAlignment.Right : (Justification & TextJustification.Center) != 0 ? TextHorizontalAlignment.Center : TextHorizontalAlignment.Left;
@@ -138,15 +136,11 @@ namespace Rhino.Geometry
     public Point2d[] Points2D { get => (Point2d[])P.Clone(); set => P = value?.ToArray() ?? new Point2d[0]; }
     public Point3d[] Points3D { get => P.Select(P3).ToArray(); set => P = (value ?? new Point3d[0]).Select(P2).ToArray(); }
     public double LeaderArrowSize { get; set; } = 1.0;
-    public bool LeaderHasLanding { get; set; } = true;
     public DimensionStyle.ArrowType LeaderArrowType { get; set; } = DimensionStyle.ArrowType.SolidTriangle;
     public NurbsCurve Curve => P.Length < 2 ? null : NurbsCurve.Create(false, 1, Points3D);
   }
 
-  public abstract class Dimension : AnnotationBase
-  {
-    public virtual double NumericValue => 0;
-  }
+  public abstract class Dimension : AnnotationBase { }
 
   public class LinearDimension : Dimension
   {
@@ -166,16 +160,6 @@ namespace Rhino.Geometry
     public Point2d ExtensionLine1End { get => P[0]; set => P[0] = value; }
     public Point2d ExtensionLine2End { get => P[1]; set => P[1] = value; }
     public Point2d DimensionLinePoint { get => P[2]; set => P[2] = value; }
-    Vector2d Dir { get { var d = Aligned ? P[1] - P[0] : new Vector2d(1, 0); if (!d.Unitize()) d = new Vector2d(1, 0); return d; } }
-    Point2d Arrow(Point2d e) { var n = new Vector2d(-Dir.Y, Dir.X); return e + n * ((P[2] - e) * n); }
-    public Point2d Arrowhead1End => Arrow(P[0]);
-    public Point2d Arrowhead2End => Arrow(P[1]);
-    public override double NumericValue => Math.Abs((P[1] - P[0]) * Dir);
-    public bool Get3dPoints(out Point3d extensionLine1End, out Point3d extensionLine2End, out Point3d arrowhead1End, out Point3d arrowhead2End, out Point3d dimlinepoint, out Point3d textpoint)
-    {
-      extensionLine1End = P3(P[0]); extensionLine2End = P3(P[1]); arrowhead1End = P3(Arrowhead1End); arrowhead2End = P3(Arrowhead2End);
-      dimlinepoint = P3(P[2]); textpoint = (arrowhead1End + arrowhead2End) * 0.5; return true;
-    }
   }
 
   public class RadialDimension : Dimension
@@ -192,7 +176,6 @@ namespace Rhino.Geometry
     public Point2d CenterPoint { get => P[0]; set => P[0] = value; }
     public Point2d RadiusPoint { get => P[1]; set => P[1] = value; }
     public Point2d DimlinePoint { get => P[2]; set => P[2] = value; }
-    public override double NumericValue => P[0].DistanceTo(P[1]) * (IsDiameterDimension ? 2 : 1);
   }
 
   public class AngularDimension : Dimension
@@ -207,11 +190,7 @@ namespace Rhino.Geometry
       return d;
     }
     public Point2d CenterPoint { get => P[0]; set => P[0] = value; }
-    public Point2d DefPoint1 { get => P[1]; set => P[1] = value; }
-    public Point2d DefPoint2 { get => P[2]; set => P[2] = value; }
     public Point2d DimlinePoint { get => P[3]; set => P[3] = value; }
-    public double AngleRadians => Vector3d.VectorAngle(new Vector3d(P[1].X - P[0].X, P[1].Y - P[0].Y, 0), new Vector3d(P[2].X - P[0].X, P[2].Y - P[0].Y, 0));
-    public override double NumericValue => RhinoMath.ToDegrees(AngleRadians);
   }
 
   public class Hatch : GeometryBase

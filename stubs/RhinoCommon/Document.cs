@@ -18,51 +18,25 @@ namespace Rhino
     public static RhinoDoc ActiveDoc { get; set; }
     // A new document becomes the active one when none is active yet.
     public static RhinoDoc Create(string modelTemplateFileName) { var d = new RhinoDoc(); if (ActiveDoc == null) ActiveDoc = d; return d; }
-    public static RhinoDoc CreateHeadless(string modelTemplateFileName) => new RhinoDoc();
     RhinoDoc() { InstanceDefinitions = new InstanceDefinitionTable(); HatchPatterns = new HatchPatternTable(); }
     public string Name { get; set; } = string.Empty;
     public InstanceDefinitionTable InstanceDefinitions { get; }
     public HatchPatternTable HatchPatterns { get; }
-    public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
     public double ModelAbsoluteTolerance { get; set; } = 0.001;
-    public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
   }
 }
 
 namespace Rhino.Collections
 {
-  public class ArchivableDictionary : IEnumerable<KeyValuePair<string, object>>
+  public class ArchivableDictionary
   {
     Dictionary<string, object> _d = new Dictionary<string, object>();
-    public int Count => _d.Count;
-    public IEnumerable<string> Keys => _d.Keys.ToList();
-    public object this[string key] { get => _d.TryGetValue(key, out var v) ? v : null; set => _d[key] = value; }
-    public bool ContainsKey(string key) => _d.ContainsKey(key);
-    public bool Remove(string key) => _d.Remove(key);
-    public void Clear() => _d.Clear();
-    bool S(string key, object v) { if (key == null) return false; _d[key] = v; return true; }
-    public bool Set(string key, string val) => S(key, val);
-    public bool Set(string key, int val) => S(key, val);
-    public bool Set(string key, double val) => S(key, val);
-    public bool Set(string key, bool val) => S(key, val);
-    public bool Set(string key, Guid val) => S(key, val);
-    public bool Set(string key, Point3d val) => S(key, val);
-    public bool Set(string key, Vector3d val) => S(key, val);
-    public bool Set(string key, ArchivableDictionary val) => S(key, val);
+    public bool Set(string key, string val) { if (key == null) return false; _d[key] = val; return true; }
     bool T<V>(string key, out V v) { if (key != null && _d.TryGetValue(key, out var o) && o is V x) { v = x; return true; } v = default; return false; }
-    public bool TryGetValue(string key, out object value) => T(key, out value);
     public bool TryGetString(string key, out string value) => T(key, out value);
-    public bool TryGetInteger(string key, out int value) => T(key, out value);
     public bool TryGetDouble(string key, out double value) => T(key, out value);
-    public bool TryGetBool(string key, out bool value) => T(key, out value);
-    public bool TryGetGuid(string key, out Guid value) => T(key, out value);
-    public bool TryGetPoint3d(string key, out Point3d value) => T(key, out value);
-    public bool TryGetVector3d(string key, out Vector3d value) => T(key, out value);
-    public bool TryGetDictionary(string key, out ArchivableDictionary value) => T(key, out value);
     public string GetString(string key) => TryGetString(key, out var v) ? v : null;
-    public ArchivableDictionary Clone() { var c = new ArchivableDictionary(); foreach (var kv in _d) c._d[kv.Key] = kv.Value is ArchivableDictionary a ? a.Clone() : kv.Value; return c; }
-    public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _d.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    public ArchivableDictionary Clone() => new ArchivableDictionary { _d = new Dictionary<string, object>(_d) };
   }
 }
 
@@ -77,7 +51,6 @@ namespace Rhino.DocObjects
 
   public enum TextHorizontalAlignment { Left = 0, Center = 1, Right = 2, Auto = 3 }
   public enum TextVerticalAlignment { Top = 0, MiddleOfTop = 1, BottomOfTop = 2, Middle = 3, MiddleOfBottom = 4, Bottom = 5, BottomOfBoundingBox = 6 }
-  public enum HatchPatternFillType { Solid = 0, Lines = 1, Gradient = 2 }
 
   public class Font
   {
@@ -85,19 +58,13 @@ namespace Rhino.DocObjects
     public enum FontStyle { Unset = 0, Upright = 1, Italic = 2, Oblique = 3 }
     public Font(string familyName) : this(familyName, FontWeight.Normal, FontStyle.Upright, false, false) { }
     public Font(string familyName, FontWeight weight, FontStyle style, bool underlined, bool strikethrough)
-    { FamilyName = familyName ?? string.Empty; Weight = weight; Style = style; Underlined = underlined; Strikeout = strikethrough; }
-    public static Font FromQuartetProperties(string quartetName, bool bold, bool italic) =>
-      string.IsNullOrEmpty(quartetName) ? null : new Font(quartetName, bold ? FontWeight.Bold : FontWeight.Normal, italic ? FontStyle.Italic : FontStyle.Upright, false, false);
+    { FamilyName = familyName ?? string.Empty; Weight = weight; Style = style; }
     public string FamilyName { get; }
-    public string EnglishFamilyName => FamilyName;
-    public string QuartetName => FamilyName;
     public string FaceName => FamilyName + (Bold ? " Bold" : "") + (Italic ? " Italic" : "");
     public FontWeight Weight { get; }
     public FontStyle Style { get; }
     public bool Bold => Weight >= FontWeight.Semibold;
     public bool Italic => Style == FontStyle.Italic || Style == FontStyle.Oblique;
-    public bool Underlined { get; }
-    public bool Strikeout { get; }
     public override string ToString() => FaceName;
   }
 
@@ -109,8 +76,6 @@ namespace Rhino.DocObjects
     public Font Font { get; set; } = new Font("Arial");
     public double TextHeight { get; set; } = 1.0;
     public double DimensionScale { get; set; } = 1.0;
-    public double ArrowLength { get; set; } = 1.0;
-    public double LeaderArrowLength { get; set; } = 1.0;
     public TextVerticalAlignment TextVerticalAlignment { get; set; } = TextVerticalAlignment.Bottom;
     public TextHorizontalAlignment TextHorizontalAlignment { get; set; } = TextHorizontalAlignment.Left;
     public DimensionStyle Duplicate() => (DimensionStyle)MemberwiseClone();
@@ -139,12 +104,8 @@ namespace Rhino.DocObjects
     public string Description { get; set; } = string.Empty;
     public Guid Id { get; } = Guid.NewGuid();
     public int Index { get; internal set; } = -1;
-    public HatchPatternFillType FillType { get; set; } = HatchPatternFillType.Lines;
     public IEnumerable<HatchLine> HatchLines => _l.ToList();
-    public int HatchLineCount => _l.Count;
     public int AddHatchLine(HatchLine line) { _l.Add(line); return _l.Count - 1; }
-    public bool RemoveHatchLine(int index) { if (index < 0 || index >= _l.Count) return false; _l.RemoveAt(index); return true; }
-    public void RemoveAllHatchLines() => _l.Clear();
     // Parses a .pat file: "*NAME, description" headers, then "angle, x-origin, y-origin, delta-x, delta-y [, dashes]" lines (angles in degrees, kept in radians); text after ';' is a comment.
     // A null file name asks for the modeller's own default pattern file, which this stand-in does not ship, so it gives no patterns.
     public static HatchPattern[] ReadFromFile(string filename, bool quiet)
@@ -168,7 +129,6 @@ namespace Rhino.DocObjects
         var dashes = new List<double>(); for (int i = 5; i < parts.Length; i++) if (D(parts[i], out var d)) dashes.Add(d);
         hl.SetDashes(dashes); cur.AddHatchLine(hl);
       }
-      foreach (var p in r) if (p.HatchLineCount == 0) p.FillType = HatchPatternFillType.Solid;
       return r.ToArray();
     }
     public override string ToString() => Name;
@@ -176,12 +136,7 @@ namespace Rhino.DocObjects
 
   public class ObjectAttributes
   {
-    ArchivableDictionary _ud;
-    public string Name { get; set; } = string.Empty;
-    public int LayerIndex { get; set; }
-    public Color ObjectColor { get; set; } = Color.Black;
-    public ArchivableDictionary UserDictionary => _ud ??= new ArchivableDictionary();
-    public ObjectAttributes Duplicate() { var a = (ObjectAttributes)MemberwiseClone(); a._ud = _ud?.Clone(); return a; }
+    public ObjectAttributes Duplicate() => (ObjectAttributes)MemberwiseClone();
   }
 
   public class RhinoObject
@@ -202,8 +157,6 @@ namespace Rhino.DocObjects
     public string Name { get; }
     public string Description { get; }
     public bool IsDeleted { get; internal set; }
-    public int ObjectCount => _o.Count;
-    public RhinoObject Object(int index) => _o[index];
     public RhinoObject[] GetObjects() => _o.ToArray();
     public override string ToString() => Name;
   }
@@ -211,11 +164,9 @@ namespace Rhino.DocObjects
 
 namespace Rhino.DocObjects.Tables
 {
-  public class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
+  public class InstanceDefinitionTable
   {
     readonly List<InstanceDefinition> _l = new List<InstanceDefinition>();
-    public int Count => _l.Count;
-    public int ActiveCount => _l.Count(d => !d.IsDeleted);
     public InstanceDefinition this[int index] => index >= 0 && index < _l.Count ? _l[index] : null;
     // The geometry is copied into the definition and moved so that basePoint lands on the origin; a taken or empty name fails with -1.
     public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
@@ -230,79 +181,39 @@ namespace Rhino.DocObjects.Tables
       var d = new InstanceDefinition(name, description ?? string.Empty, _l.Count, objs); _l.Add(d);
       return d.Index;
     }
-    public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry) => Add(name, description, basePoint, geometry, null);
-    public int Add(string name, string description, Point3d basePoint, GeometryBase geometry, ObjectAttributes attributes) => Add(name, description, basePoint, new[] { geometry }, new[] { attributes });
-    public InstanceDefinition Find(string instanceDefinitionName) => Find(instanceDefinitionName, true);
-    public InstanceDefinition Find(string instanceDefinitionName, bool ignoreDeletedInstanceDefinitions) =>
-      _l.FirstOrDefault(d => (!ignoreDeletedInstanceDefinitions || !d.IsDeleted) && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
-    public InstanceDefinition FindId(Guid id) => _l.FirstOrDefault(d => !d.IsDeleted && d.Id == id);
+    public InstanceDefinition Find(string instanceDefinitionName) => _l.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
     public bool Delete(int idefIndex, bool deleteReferences, bool quiet)
     {
       var d = this[idefIndex]; if (d == null || d.IsDeleted) return false;
       d.IsDeleted = true; return true;
     }
-    public bool Delete(InstanceDefinition idef) => idef != null && Delete(idef.Index, true, true);
     public InstanceDefinition[] GetList(bool ignoreDeleted) => _l.Where(d => !ignoreDeleted || !d.IsDeleted).ToArray();
-    public IEnumerator<InstanceDefinition> GetEnumerator() => _l.Where(d => !d.IsDeleted).GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
-  public class HatchPatternTable : IEnumerable<HatchPattern>
+  public class HatchPatternTable
   {
     readonly List<HatchPattern> _l = new List<HatchPattern>();
     internal HatchPatternTable() { }
-    public int Count => _l.Count;
-    public HatchPattern this[int index] => FindIndex(index);
     public HatchPattern FindIndex(int index) => index >= 0 && index < _l.Count ? _l[index] : null;
     // Document lookup matches the name exactly (case-sensitive); adding a name taken in any case fails with -1.
     public HatchPattern FindName(string name) => _l.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.Ordinal));
-    public int Find(string name, bool ignoreDeleted) => FindName(name)?.Index ?? -1;
     public int Add(HatchPattern pattern)
     {
       if (pattern == null || string.IsNullOrWhiteSpace(pattern.Name) || _l.Any(p => string.Equals(p.Name, pattern.Name, StringComparison.OrdinalIgnoreCase))) return -1;
       pattern.Index = _l.Count; _l.Add(pattern); return pattern.Index;
     }
-    public IEnumerator<HatchPattern> GetEnumerator() => _l.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 }
 
 namespace Rhino.Display
 {
-  public class DisplayMaterial
-  {
-    public DisplayMaterial() { }
-    public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
-    public DisplayMaterial(Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
-    public Color Diffuse { get; set; } = Color.White;
-    public Color Emission { get; set; } = Color.Black;
-    public double Transparency { get; set; }
-    public bool IsTwoSided { get; set; }
-  }
+  public class DisplayMaterial { }
 
-  // Drawing is not rebuilt: each draw call is recorded with what it was given.
+  // Drawing is not rebuilt: the draw calls are ignored.
   public class DisplayPipeline
   {
-    public List<object> Drawn { get; } = new List<object>();
-    void R(params object[] a) => Drawn.Add(a);
-    public void DrawCurve(Curve curve, Color color) => R(curve, color);
-    public void DrawCurve(Curve curve, Color color, int thickness) => R(curve, color, thickness);
-    public void DrawLine(Line line, Color color) => R(line, color);
-    public void DrawLine(Line line, Color color, int thickness) => R(line, color, thickness);
-    public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => R(polyline, color, thickness);
-    public void DrawPoint(Point3d point, Color color) => R(point, color);
-    public void DrawPoints(IEnumerable<Point3d> points, PointStyle style, int radius, Color color) => R(points, style, radius, color);
-    public void DrawText(TextEntity text, Color color) => R(text, color);
-    public void DrawText(TextEntity text, Color color, double scale) => R(text, color, scale);
-    public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => R(mesh, material);
-    public void DrawMeshWires(Mesh mesh, Color color) => R(mesh, color);
-    public void DrawMeshWires(Mesh mesh, Color color, int thickness) => R(mesh, color, thickness);
-    public void DrawBrepShaded(Brep brep, DisplayMaterial material) => R(brep, material);
-    public void DrawBrepWires(Brep brep, Color color) => R(brep, color);
-    public void DrawBrepWires(Brep brep, Color color, int wireDensity) => R(brep, color, wireDensity);
-    public void DrawHatch(Hatch hatch, Color hatchColor, Color boundaryColor) => R(hatch, hatchColor, boundaryColor);
-    public void DrawAnnotation(AnnotationBase annotation, Color color) => R(annotation, color);
+    public void DrawCurve(Curve curve, Color color, int thickness) { }
+    public void DrawText(TextEntity text, Color color, double scale) { }
+    public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) { }
   }
-
-  public enum PointStyle { Simple = 0, ControlPoint = 1, RoundControlPoint = 2, Square = 3, RoundSimple = 4, X = 5 }
 }

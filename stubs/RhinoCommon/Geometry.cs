@@ -65,10 +65,6 @@ namespace Rhino.Geometry
     public virtual bool TryGetPolyline(out Polyline polyline) { polyline = null; return false; }
     public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, 1e-6);
     public bool TryGetPlane(out Plane plane, double tolerance) => Geo.FitPlane(Pts, tolerance, out plane);
-    public bool IsPlanar() => IsPlanar(1e-6);
-    public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
-    public bool IsLinear() => IsLinear(1e-6);
-    public bool IsLinear(double tolerance) { var p = Pts; var l = new Line(p[0], p[p.Count - 1]); return l.Length > 0 && p.All(q => l.ClosestPoint(q, false).DistanceTo(q) <= tolerance); }
     public bool IsPolyline() => TryGetPolyline(out _);
     public virtual NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, Pts);
     public Curve DuplicateCurve() => (Curve)Duplicate();
@@ -92,7 +88,6 @@ namespace Rhino.Geometry
     public PolylineCurve(IEnumerable<Point3d> points) { _p = points.ToList(); }
     internal override List<Point3d> Pts => _p;
     internal override void DeepCopy() { _p = new List<Point3d>(_p); }
-    public int PointCount => _p.Count;
     public Point3d Point(int index) => _p[index];
     public void SetPoint(int index, Point3d p) { _p[index] = p; }
     public Polyline ToPolyline() => new Polyline(_p);
@@ -105,9 +100,6 @@ namespace Rhino.Geometry
     public ArcCurve(Arc arc) { Arc = arc; }
     public ArcCurve(Circle circle) : this(new Arc(circle, new Interval(0, 2 * Math.PI))) { }
     public Arc Arc { get; private set; }
-    public double Radius => Arc.Radius;
-    public double AngleRadians => Arc.Angle;
-    public bool IsCompleteCircle => Arc.IsCircle;
     public override Interval Domain => Arc.AngleDomain;
     public override Point3d PointAt(double t) => Arc.PointAt(t);
     public override bool IsClosed => Arc.IsCircle;
@@ -176,7 +168,6 @@ namespace Rhino.Geometry
     public int Order => Degree + 1;
     public NurbsCurvePointList Points { get; private set; } = new NurbsCurvePointList();
     public NurbsCurveKnotList Knots { get; private set; } = new NurbsCurveKnotList();
-    public bool IsRational => Points.Any(p => p.Weight != 1);
     internal override void DeepCopy()
     {
       var p = new NurbsCurvePointList(); p.L.AddRange(Points.L); Points = p;
@@ -221,7 +212,6 @@ namespace Rhino.Geometry
     public int C { get; set; }
     public int D { get; set; }
     public bool IsQuad => C != D;
-    public bool IsTriangle => C == D;
     public bool IsValid() => A >= 0 && B >= 0 && C >= 0 && D >= 0 && A != B && B != C && A != C;
     public bool IsValid(int vertexCount) => IsValid() && A < vertexCount && B < vertexCount && C < vertexCount && D < vertexCount;
     public override string ToString() => IsQuad ? $"Q({A}, {B}, {C}, {D})" : $"T({A}, {B}, {C})";
@@ -236,11 +226,8 @@ namespace Rhino.Geometry
     public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
     public int Add(Point3d p) => Add(p.X, p.Y, p.Z);
     public int Add(Point3f p) { L.Add(p); return L.Count - 1; }
-    public int[] AddVertices(IEnumerable<Point3d> pts) => pts.Select(Add).ToArray();
     public bool SetVertex(int i, Point3d p) { L[i] = new Point3f((float)p.X, (float)p.Y, (float)p.Z); return true; }
     public bool SetVertex(int i, double x, double y, double z) => SetVertex(i, new Point3d(x, y, z));
-    public Point3d Point3dAt(int i) => L[i];
-    public Point3d[] ToPoint3dArray() => L.Select(p => (Point3d)p).ToArray();
     public void Clear() => L.Clear();
     public IEnumerator<Point3f> GetEnumerator() => L.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -250,35 +237,13 @@ namespace Rhino.Geometry
   {
     internal List<MeshFace> L = new List<MeshFace>();
     public int Count => L.Count;
-    public int QuadCount => L.Count(f => f.IsQuad);
-    public int TriangleCount => L.Count(f => f.IsTriangle);
     public MeshFace this[int i] { get => L[i]; set => L[i] = value; }
     public MeshFace GetFace(int i) => L[i];
     public int AddFace(MeshFace f) { L.Add(f); return L.Count - 1; }
     public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
     public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
-    public int[] AddFaces(IEnumerable<MeshFace> faces) => faces.Select(AddFace).ToArray();
-    public bool SetFace(int i, MeshFace f) { L[i] = f; return true; }
     public void Clear() => L.Clear();
     public IEnumerator<MeshFace> GetEnumerator() => L.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-  }
-
-  public class MeshVertexNormalList : IEnumerable<Vector3f>
-  {
-    internal Mesh M; internal List<Vector3f> L = new List<Vector3f>();
-    public int Count => L.Count;
-    public Vector3f this[int i] { get => L[i]; set => L[i] = value; }
-    public int Add(Vector3d v) { L.Add(new Vector3f((float)v.X, (float)v.Y, (float)v.Z)); return L.Count - 1; }
-    public void Clear() => L.Clear();
-    public bool ComputeNormals()
-    {
-      var acc = new Vector3d[M.Vertices.Count];
-      foreach (var f in M.Faces) { var n = M.FaceNormal(f); foreach (var i in f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C }) acc[i] += n; }
-      L = acc.Select(v => { v.Unitize(); return new Vector3f((float)v.X, (float)v.Y, (float)v.Z); }).ToList();
-      return true;
-    }
-    public IEnumerator<Vector3f> GetEnumerator() => L.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
@@ -287,7 +252,6 @@ namespace Rhino.Geometry
     public MeshingParameters() { }
     public static MeshingParameters Default => new MeshingParameters();
     public static MeshingParameters FastRenderMesh => new MeshingParameters();
-    public static MeshingParameters QualityRenderMesh => new MeshingParameters();
   }
 
   public class Mesh : GeometryBase
@@ -295,29 +259,22 @@ namespace Rhino.Geometry
     public Mesh() { Init(); }
     void Init()
     {
-      Vertices = new MeshVertexList(); Faces = new MeshFaceList(); Normals = new MeshVertexNormalList { M = this };
+      Vertices = new MeshVertexList(); Faces = new MeshFaceList(); 
     }
     public MeshVertexList Vertices { get; private set; }
     public MeshFaceList Faces { get; private set; }
-    public MeshVertexNormalList Normals { get; private set; }
     public override ObjectType ObjectType => ObjectType.Mesh;
     public override bool IsValid => Vertices.Count > 0 && Faces.Count > 0 && Faces.All(f => f.IsValid(Vertices.Count));
     internal override IEnumerable<Point3d> BoxPts => Vertices.L.Select(p => (Point3d)p);
     internal override void DeepCopy()
     {
-      var v = Vertices; var f = Faces; var n = Normals; Init();
-      Vertices.L.AddRange(v.L); Faces.L.AddRange(f.L); Normals.L.AddRange(n.L);
+      var v = Vertices; var f = Faces; Init();
+      Vertices.L.AddRange(v.L); Faces.L.AddRange(f.L);
     }
     public Mesh DuplicateMesh() => (Mesh)Duplicate();
-    internal Vector3d FaceNormal(MeshFace f)
-    {
-      Point3d a = Vertices[f.A], b = Vertices[f.B], c = Vertices[f.C], d = Vertices[f.D];
-      return f.IsQuad ? Vector3d.CrossProduct(c - a, d - b) : Vector3d.CrossProduct(b - a, c - a);
-    }
     public override bool Transform(Transform x)
     {
       for (int i = 0; i < Vertices.Count; i++) Vertices.SetVertex(i, x * (Point3d)Vertices[i]);
-      if (Normals.Count > 0) Normals.ComputeNormals();
       return true;
     }
     public void Append(Mesh other)
@@ -325,7 +282,6 @@ namespace Rhino.Geometry
       int o = Vertices.Count;
       Vertices.L.AddRange(other.Vertices.L);
       foreach (var f in other.Faces) Faces.AddFace(f.A + o, f.B + o, f.C + o, f.D + o);
-      if (Normals.Count > 0 || other.Normals.Count > 0) Normals.ComputeNormals();
     }
     public bool IsClosed => Faces.Count > 0 && GetNakedEdges().Length == 0;
     public Polyline[] GetNakedEdges()
@@ -366,35 +322,19 @@ namespace Rhino.Geometry
         foreach (var p in all) m.Vertices.Add(p);
         var tris = Geo.Triangulate(face.L.Select(l => Geo.To2d(face.Pl, l)).ToList());
         for (int i = 0; i + 2 < tris.Count; i += 3) m.Faces.AddFace(tris[i], tris[i + 1], tris[i + 2]);
-        m.Normals.ComputeNormals(); r.Add(m);
+        r.Add(m);
       }
       return r.ToArray();
     }
-    public static Mesh CreateFromSubD(SubD subd, int displayDensity) => subd?.M.DuplicateMesh();
   }
 
-  public class BrepLoop
-  {
-    internal BrepFace F; internal int I;
-    public BrepLoopType LoopType => I == 0 ? BrepLoopType.Outer : BrepLoopType.Inner;
-    public BrepFace Face => F;
-    public Curve To3dCurve() { var p = new List<Point3d>(F.L[I]) { F.L[I][0] }; return new PolylineCurve(p); }
-  }
-  public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2 }
 
   public class BrepFace
   {
     internal Plane Pl; internal List<List<Point3d>> L;
-    public Brep Brep { get; internal set; }
-    public int FaceIndex => Brep.F.IndexOf(this);
-    public BrepLoop OuterLoop => new BrepLoop { F = this, I = 0 };
-    public IReadOnlyList<BrepLoop> Loops => L.Select((_, i) => new BrepLoop { F = this, I = i }).ToList();
-    public bool IsPlanar() => true;
-    public bool IsPlanar(double tolerance) => true;
     public bool TryGetPlane(out Plane plane) { plane = Pl; return true; }
     public Interval Domain(int direction) { var p = Geo.To2d(Pl, L[0]); return direction == 0 ? new Interval(p.Min(q => q.X), p.Max(q => q.X)) : new Interval(p.Min(q => q.Y), p.Max(q => q.Y)); }
     public Point3d PointAt(double u, double v) => Pl.PointAt(u, v);
-    public Vector3d NormalAt(double u, double v) => Pl.ZAxis;
   }
 
   public class BrepFaceList : IEnumerable<BrepFace>
@@ -413,15 +353,14 @@ namespace Rhino.Geometry
     internal static Brep FromFaces(IEnumerable<(Plane, List<List<Point3d>>)> faces)
     {
       var b = new Brep();
-      foreach (var (pl, loops) in faces) b.F.Add(new BrepFace { Pl = pl, L = loops.Select(l => new List<Point3d>(l)).ToList(), Brep = b });
+      foreach (var (pl, loops) in faces) b.F.Add(new BrepFace { Pl = pl, L = loops.Select(l => new List<Point3d>(l)).ToList() });
       return b;
     }
     public override ObjectType ObjectType => ObjectType.Brep;
     public override bool IsValid => F.Count > 0;
     public BrepFaceList Faces => new BrepFaceList { B = this };
     internal override IEnumerable<Point3d> BoxPts => F.SelectMany(f => f.L.SelectMany(l => l));
-    internal override void DeepCopy() { var old = F; F = new List<BrepFace>(); foreach (var f in old) F.Add(new BrepFace { Pl = f.Pl, L = f.L.Select(l => new List<Point3d>(l)).ToList(), Brep = this }); }
-    public Brep DuplicateBrep() => (Brep)Duplicate();
+    internal override void DeepCopy() { var old = F; F = new List<BrepFace>(); foreach (var f in old) F.Add(new BrepFace { Pl = f.Pl, L = f.L.Select(l => new List<Point3d>(l)).ToList() }); }
     IEnumerable<(Point3d, Point3d)> Segs() => F.SelectMany(f => f.L.SelectMany(l => l.Select((p, i) => (p, l[(i + 1) % l.Count]))));
     static string Key(Point3d a, Point3d b) { var s = new[] { a.ToString(), b.ToString() }; Array.Sort(s, StringComparer.Ordinal); return s[0] + "|" + s[1]; }
     public Curve[] Curves3D
@@ -473,7 +412,6 @@ namespace Rhino.Geometry
     public bool IsCapped { get; private set; }
     public Point3d PathStart => _p[0];
     public Point3d PathEnd => _p[0] + _v;
-    public Vector3d PathTangent { get { var v = _v; v.Unitize(); return v; } }
     public Curve Profile3d(int profileIndex, double s) => new PolylineCurve(_p.Select(q => q + _v * s));
     internal override void DeepCopy() { _p = new List<Point3d>(_p); }
     internal override IEnumerable<Point3d> BoxPts => _p.Concat(_p.Select(q => q + _v));
@@ -503,7 +441,6 @@ namespace Rhino.Geometry
   public class SubD : GeometryBase
   {
     internal Mesh M = new Mesh();
-    public static SubD CreateFromMesh(Mesh mesh) => mesh == null ? null : new SubD { M = mesh.DuplicateMesh() };
     public override ObjectType ObjectType => ObjectType.SubD;
     public override bool IsValid => M.IsValid;
     internal override IEnumerable<Point3d> BoxPts => M.BoxPts;

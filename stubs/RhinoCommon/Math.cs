@@ -7,22 +7,13 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
-  public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9 }
-
   public static class RhinoMath
   {
     public const double UnsetValue = -1.23432101234321E+308;
     public const double ZeroTolerance = 2.3283064365386963e-10;
-    public const double SqrtEpsilon = 1.490116119385e-8;
     public static double ToRadians(double deg) => deg * Math.PI / 180.0;
     public static double ToDegrees(double rad) => rad * 180.0 / Math.PI;
     public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
-    static double Meters(UnitSystem u) => u switch
-    {
-      UnitSystem.Microns => 1e-6, UnitSystem.Millimeters => 1e-3, UnitSystem.Centimeters => 1e-2, UnitSystem.Kilometers => 1e3,
-      UnitSystem.Inches => 0.0254, UnitSystem.Feet => 0.3048, _ => 1.0
-    };
-    public static double UnitScale(UnitSystem from, UnitSystem to) => from == UnitSystem.None || to == UnitSystem.None ? 1.0 : Meters(from) / Meters(to);
   }
 }
 
@@ -89,7 +80,6 @@ namespace Rhino.Geometry
     public static Vector3d Zero => new Vector3d(0, 0, 0);
     public static Vector3d Unset => new Vector3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
     public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-    public double SquareLength => X * X + Y * Y + Z * Z;
     public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
     public bool IsZero => X == 0 && Y == 0 && Z == 0;
     public bool IsTiny(double tol = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tol && Math.Abs(Y) <= tol && Math.Abs(Z) <= tol;
@@ -180,8 +170,6 @@ namespace Rhino.Geometry
     public double Mid => (T0 + T1) / 2;
     public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
     public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
-    public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
-    public bool IncludesParameter(double t) => t >= Min && t <= Max;
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", T0, T1);
   }
 
@@ -193,7 +181,6 @@ namespace Rhino.Geometry
     public Point3d To { get; set; }
     public double Length => From.DistanceTo(To);
     public Vector3d Direction => To - From;
-    public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
     public bool IsValid => From.IsValid && To.IsValid && From != To;
     public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
     public Point3d PointAt(double t) => From + (To - From) * t;
@@ -203,7 +190,6 @@ namespace Rhino.Geometry
       var t = ClosestParameter(p); if (limitToFiniteSegment) t = Math.Max(0, Math.Min(1, t)); return PointAt(t);
     }
     public bool Transform(Transform x) { From = x * From; To = x * To; return true; }
-    public void Flip() { var f = From; From = To; To = f; }
     public LineCurve ToNurbsCurve() => new LineCurve(this);
     public override string ToString() => From + "," + To;
   }
@@ -250,7 +236,6 @@ namespace Rhino.Geometry
       if (px.IsTiny() || py.IsTiny()) return false;
       this = new Plane(o, px, py); return true;
     }
-    public void Flip() { var x = XAxis; XAxis = YAxis; YAxis = x; ZAxis = -ZAxis; }
     public override string ToString() => string.Format("Origin={0} XAxis={1}, YAxis={2}, ZAxis={3}", Origin, XAxis, YAxis, ZAxis);
   }
 
@@ -267,7 +252,6 @@ namespace Rhino.Geometry
     public Vector3d Diagonal => Max - Min;
     public Point3d Center => (Min + Max) * 0.5;
     public double Area { get { var d = Diagonal; return 2 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X); } }
-    public double Volume { get { var d = Diagonal; return d.X * d.Y * d.Z; } }
     public void Union(Point3d p)
     {
       if (!IsValid) { Min = Max = p; return; }
@@ -277,7 +261,6 @@ namespace Rhino.Geometry
     public void Union(BoundingBox b) { if (!b.IsValid) return; Union(b.Min); Union(b.Max); }
     public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
     public bool Contains(Point3d p) => IsValid && p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z;
-    public void Inflate(double d) { if (!IsValid) return; var v = new Vector3d(d, d, d); Min -= v; Max += v; }
     public Point3d[] GetCorners()
     {
       if (!IsValid) return null;
@@ -324,7 +307,6 @@ namespace Rhino.Geometry
     public static Transform ZeroTransformation => new Transform(0);
     public static Transform Unset { get { var t = new Transform(); for (int i = 0; i < 16; i++) t[i / 4, i % 4] = RhinoMath.UnsetValue; return t; } }
     public bool IsValid { get { for (int i = 0; i < 16; i++) if (!RhinoMath.IsValidDouble(this[i / 4, i % 4])) return false; return true; } }
-    public bool IsIdentity => this == Identity;
     public static Transform Translation(Vector3d v) { var t = Identity; t.M03 = v.X; t.M13 = v.Y; t.M23 = v.Z; return t; }
     public static Transform Translation(double dx, double dy, double dz) => Translation(new Vector3d(dx, dy, dz));
     public static Transform Scale(Point3d anchor, double f) => Scale(new Plane(anchor, Vector3d.ZAxis), f, f, f);
@@ -361,7 +343,6 @@ namespace Rhino.Geometry
       return t;
     }
     public static Transform PlaneToPlane(Plane from, Plane to) { FromPlane(from).TryGetInverse(out var inv); return FromPlane(to) * inv; }
-    public static Transform ChangeBasis(Plane plane0, Plane plane1) { FromPlane(plane1).TryGetInverse(out var inv); return inv * FromPlane(plane0); }
     public static Transform Multiply(Transform a, Transform b) => a * b;
     public static Transform operator *(Transform a, Transform b)
     {
@@ -416,12 +397,10 @@ namespace Rhino.Geometry
     public int SegmentCount => Math.Max(0, Count - 1);
     public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
     public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-    public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
     public Point3d PointAt(double t) { int i = Math.Max(0, Math.Min(SegmentCount - 1, (int)Math.Floor(t))); return SegmentAt(i).PointAt(t - i); }
     public BoundingBox BoundingBox => new BoundingBox(this);
     public bool Transform(Transform x) { for (int i = 0; i < Count; i++) this[i] = x * this[i]; return true; }
     public Polyline Duplicate() => new Polyline(this);
-    public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
     public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, this);
   }
 
@@ -472,7 +451,6 @@ namespace Rhino.Geometry
     public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) < 1e-12;
     public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
     public Point3d StartPoint => PointAt(StartAngle);
-    public Point3d MidPoint => PointAt(AngleDomain.Mid);
     public Point3d EndPoint => PointAt(EndAngle);
     public BoundingBox BoundingBox => new ArcCurve(this).GetBoundingBox(true);
     public bool Transform(Transform x)
@@ -528,7 +506,6 @@ namespace Rhino.Geometry
     public Interval Z { get; set; }
     public bool IsValid => Plane.IsValid && X.Length >= 0 && Y.Length >= 0 && Z.Length >= 0;
     public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
-    public double Volume => Math.Abs(X.Length * Y.Length * Z.Length);
     public Point3d[] GetCorners()
     {
       var r = new Point3d[8];

@@ -39,22 +39,19 @@ namespace Rhino.Inside.AutoCAD.Services
 
 namespace Rhino.Inside.AutoCAD.UI.Resources.Models
 {
-    // The splash screen without a window: it keeps its state and plays a clip of MediaDuration.
+    // The splash screen without a window: its clip plays for MediaDuration after Show; a failure message goes to standard error.
     public class LoadingScreenManager
     {
-        public static TimeSpan MediaDuration { get; set; } = TimeSpan.FromMilliseconds(300);
+        static readonly TimeSpan MediaDuration = TimeSpan.FromMilliseconds(300);
         readonly Stopwatch _clock = new Stopwatch();
 
-        public LoadingScreenManager(IRhinoInsideAutoCadApplication application) { Application = application; }
+        public LoadingScreenManager(IRhinoInsideAutoCadApplication application) { }
 
-        public IRhinoInsideAutoCadApplication Application { get; }
-        public bool IsShown { get; private set; }
-        public string FailureMessage { get; private set; }
         public bool IsMediaPlayedToEnd => _played && _clock.Elapsed >= MediaDuration;
 
         bool _played;
-        public void Show() { IsShown = _played = true; _clock.Restart(); }
-        public void Close() { IsShown = false; _clock.Stop(); }
-        public void ShowFailureMessage(string message) => FailureMessage = message;
+        public void Show() { _played = true; _clock.Restart(); }
+        public void Close() => _clock.Stop();
+        public void ShowFailureMessage(string message) => Console.Error.WriteLine(message);
     }
 }

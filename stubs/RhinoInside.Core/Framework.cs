@@ -14,17 +14,11 @@ namespace Rhino.Inside.AutoCAD.Interop
         public System.Drawing.Color Color { get; }
     }
 
+    // The collected preview geometry; the factory and the selection state are not needed to hold it.
     public class GrasshopperPreviewData : IGrasshopperPreviewData
     {
-        readonly IRhinoConvertibleFactory _factory;
+        public GrasshopperPreviewData(IRhinoConvertibleFactory rhinoConvertibleFactory, bool isSelected) { }
 
-        public GrasshopperPreviewData(IRhinoConvertibleFactory rhinoConvertibleFactory, bool isSelected)
-        {
-            _factory = rhinoConvertibleFactory;
-            IsSelected = isSelected;
-        }
-
-        public bool IsSelected { get; }
         public List<Curve> Wires { get; } = new List<Curve>();
         public List<Mesh> Meshes { get; } = new List<Mesh>();
         public List<Point> Points { get; } = new List<Point>();
@@ -32,17 +26,6 @@ namespace Rhino.Inside.AutoCAD.Interop
         public List<Dimension> Dimensions { get; } = new List<Dimension>();
         public List<Leader> Leaders { get; } = new List<Leader>();
         public List<ColoredPreviewMesh> ColoredMeshes { get; } = new List<ColoredPreviewMesh>();
-
-        // One converter per collected geometry that the factory accepts (coloured meshes are left to the caller).
-        public List<IRhinoConvertible> GetConvertibles()
-        {
-            var result = new List<IRhinoConvertible>();
-            var all = Wires.Cast<GeometryBase>().Concat(Meshes).Concat(Points).Concat(Texts).Concat(Dimensions).Concat(Leaders);
-            foreach (var geometry in all)
-                if (geometry != null && _factory.MakeConvertible(geometry, out var convertible) && convertible != null)
-                    result.Add(convertible);
-            return result;
-        }
     }
 
     public abstract class RhinoConvertibleStandIn<T> : IRhinoConvertibleTyped<T> where T : GeometryBase
@@ -86,7 +69,6 @@ namespace Rhino.Inside.AutoCAD.Interop
     public class StartUpLogger : IStartUpLogger
     {
         readonly List<string> _errors = new List<string>();
-        public IReadOnlyList<string> Errors => _errors;
         public bool HasError => _errors.Count > 0;
         public string GetLastErrorMessage() => _errors.LastOrDefault() ?? string.Empty;
         public void LogError(string message) => _errors.Add(message);
@@ -96,7 +78,6 @@ namespace Rhino.Inside.AutoCAD.Interop
     {
         public bool IsVisible { get; private set; }
         public void ShowWindow() => IsVisible = true;
-        public void HideWindow() => IsVisible = false;
     }
 
     // The Rhino core inside AutoCAD: loading it is bookkeeping here; the document and Grasshopper are validated by their instances.

@@ -82,14 +82,12 @@ namespace Rhino.Inside.AutoCAD.Core.Interfaces
     // Grasshopper preview
     public interface IGrasshopperPreviewData
     {
-        bool IsSelected { get; }
         List<Curve> Wires { get; }
         List<Mesh> Meshes { get; }
         List<Point> Points { get; }
         List<TextEntity> Texts { get; }
         List<Dimension> Dimensions { get; }
         List<Leader> Leaders { get; }
-        List<IRhinoConvertible> GetConvertibles();
     }
     public interface IGrasshopperGeometryExtractor { IGrasshopperPreviewData ExtractPreviewGeometry(IGH_DocumentObject ghDocumentObject); }
     public interface IGH_AutocadGeometryPreview { void DrawAutocadPreview(IGrasshopperPreviewData previewData); }

@@ -16,9 +16,7 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
     [AttributeUsage(AttributeTargets.Class)]
     public class ComponentVersionAttribute : Attribute
     {
-        public ComponentVersionAttribute(string introduced, string updated = null) { Introduced = introduced; Updated = updated ?? introduced; }
-        public string Introduced { get; }
-        public string Updated { get; }
+        public ComponentVersionAttribute(string introduced, string updated = null) { }
     }
 
     public abstract class RhinoInsideAutocad_ComponentBase : GH_Component
@@ -93,14 +91,13 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
 
     public class CanvasToggleButtonGroup
     {
-        readonly Func<int, bool> _isPressed;
         readonly Action<int> _onToggle;
+        // Whether a button shows pressed only matters to drawing, which is not rebuilt.
         public CanvasToggleButtonGroup(string[] labels, Func<int, bool> isPressed, Action<int> onToggle, int rows, float widthRatio)
-        { Labels = labels; _isPressed = isPressed; _onToggle = onToggle; Rows = Math.Max(1, rows); WidthRatio = widthRatio; }
+        { Labels = labels; _onToggle = onToggle; Rows = Math.Max(1, rows); WidthRatio = widthRatio; }
         public string[] Labels { get; }
         public int Rows { get; }
         public float WidthRatio { get; }
-        public bool IsPressed(int index) => _isPressed(index);
         public void Toggle(int index) => _onToggle(index);
     }
 
@@ -127,19 +124,6 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
             if (e.Button != System.Windows.Forms.MouseButtons.Left || i < 0) return base.RespondToMouseDown(sender, e);
             Group.Toggle(i);
             return GH_ObjectResponse.Handled;
-        }
-    }
-
-    // Canvas refresh requests; the canvas stand-in draws nothing, so a refresh only invalidates it.
-    public static class CanvasUIRefresh
-    {
-        public static void RefreshParameter(IGH_Param parameter, bool expirePreview) { parameter?.Attributes?.ExpireLayout(); if (expirePreview) parameter?.ExpirePreview(true); Grasshopper.Instances.ActiveCanvas?.Invalidate(); }
-        public static bool TryRefreshCanvas(GH_Document document)
-        {
-            var canvas = Grasshopper.Instances.ActiveCanvas;
-            if (canvas == null || (document != null && canvas.Document != document)) return false;
-            canvas.Invalidate();
-            return true;
         }
     }
 }

@@ -46,7 +46,6 @@ namespace Rhino.Inside.AutoCAD.Interop
     public class GrasshopperInstance : IGrasshopperInstance
     {
         public static string LibraryFolder { get; set; } = Path.GetDirectoryName(typeof(GrasshopperInstance).Assembly.Location);
-        public List<IGH_DocumentObject> PreviewRequests { get; } = new List<IGH_DocumentObject>();
 
         public void ValidateGrasshopperLibrary(IStartUpLogger logger)
         {
@@ -54,6 +53,6 @@ namespace Rhino.Inside.AutoCAD.Interop
             catch (Exception e) { logger.LogError(e.Message); }
         }
 
-        public void TriggerPreviewUpdate(IGH_DocumentObject documentObject) { PreviewRequests.Add(documentObject); documentObject.ExpirePreview(true); }
+        public void TriggerPreviewUpdate(IGH_DocumentObject documentObject) => documentObject.ExpirePreview(true);
     }
 }

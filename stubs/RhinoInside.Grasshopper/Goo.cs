@@ -75,8 +75,6 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
         protected void ClearRhinoGeometry() => _rhino = null;
         public IDbObject ObjectValue => m_value == null ? null : new AutocadEntityWrapper(m_value);
         public override string TypeName => "AutoCAD " + typeof(TEntity).Name;
-        public override string TypeDescription => "AutoCAD " + typeof(TEntity).Name + " entity";
-        public override bool IsReferencedGeometry => Reference.IsValid;
 
         protected abstract GH_AutocadGeometricGoo<TEntity, TRhinoAdapter> CreateClonedInstance(TEntity entity);
         protected abstract GH_AutocadGeometricGoo<TEntity, TRhinoAdapter> CreateInstance(TEntity entity);

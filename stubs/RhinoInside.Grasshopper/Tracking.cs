@@ -90,7 +90,7 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
             Flush();
         }
 
-        public static void Dispatch(IAutocadDocumentChange change)
+        static void Dispatch(IAutocadDocumentChange change)
         {
             foreach (var doc in Documents)
                 foreach (var obj in doc.Objects.ToList())

@@ -75,13 +75,9 @@ namespace GartaNex.Tests
         [Fact]
         public void UnsignedOrUnreachableRepliesFail()
         {
+            // The unsigned login reply is read through LoginForm in AcadPluginTests; here the verify's.
             using (var server = new Server())
-            {
-                var refused = AuthClient.LoginAsync(server.Auth.Url, "u", "p", "m").Result;
-                Assert.Equal(AuthStatus.NetworkError, refused.Status);
-                Assert.Equal("服务器连接异常，请检查网络后重试", refused.ErrorMessage);
                 Assert.Equal(AuthStatus.NetworkError, AuthClient.LoginWithTokenAsync(server.Auth.Url, "t", "m").Result.Status);
-            }
             var port = AuthServerStub.AuthServer.FreePort();
             var unreachable = AuthClient.LoginAsync("http://127.0.0.1:" + port, "u", "p", "m").Result;
             Assert.Equal(AuthStatus.NetworkError, unreachable.Status);

@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -84,6 +86,20 @@ namespace GartaNex.Tests
             Assert.Equal(GH_Exposure.primary, meshProxy.Exposure);
             GartaNexUnstableComponents.Apply(false);
             Assert.Equal(GH_Exposure.obscure, meshProxy.Exposure);
+
+            // GartaNex.ini beside the library, read once per process (the cache is cleared as a new process starts without it).
+            string ini = Path.Combine(Path.GetDirectoryName(typeof(VelmeRaInfo).Assembly.Location), "GartaNex.ini");
+            string before = File.Exists(ini) ? File.ReadAllText(ini) : null;
+            var cache = typeof(GartaNexExposure).GetField("_visible", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                foreach (var (line, exposure) in new[] { ("UnstableComponentsVisible=false", GH_Exposure.hidden), ("UnstableComponentsVisible = \"True\"", GH_Exposure.primary) })
+                {
+                    File.WriteAllText(ini, line); cache.SetValue(null, null);
+                    Assert.Equal(exposure, new ConvertFromAutoCadMeshComponent().Exposure);
+                }
+            }
+            finally { if (before != null) File.WriteAllText(ini, before); else File.Delete(ini); cache.SetValue(null, null); }
         }
 
         [Fact]

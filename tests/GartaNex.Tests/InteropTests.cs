@@ -249,6 +249,8 @@ namespace GartaNex.Tests
             RhinoInsideAutoCadCommands.GRASSHOPPER();
             Assert.True(RhinoCoreExtension.IsRhinoCoreLoaded);
             Assert.NotNull(RhinoDoc.ActiveDoc);
+            // The component library beside the framework is loaded (GartaNex.Components sits in the test folder).
+            Assert.Contains(Grasshopper.Instances.ComponentServer.Libraries, l => l.Name == "野猪CAD组件");
             RhinoInsideAutoCadCommands.RHINO();
             Assert.True(RhinoCoreExtension.Instance.WindowManager.IsVisible);
             Assert.Equal(errors, LoggerService.Instance.Errors.Count);

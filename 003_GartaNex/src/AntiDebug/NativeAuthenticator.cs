@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -24,16 +24,22 @@ namespace AntiDebug
         }
 
         /// <summary>
-        /// 0 = development build (the file carries no strong-name key), 2 = the file carries the
-        /// key this assembly was built with, 1 = another key (tampered).
+        /// 0 = development build (the file carries no strong-name key); otherwise the runtime's own
+        /// strong-name check (mscoree) decides: 2 = the signature matches the file, 1 = it does not
+        /// (tampered). Where mscoree is missing the call throws and the caller decides.
         /// </summary>
         public static int CheckKeyStatus(string assemblyPath)
         {
             byte[] key = AssemblyName.GetAssemblyName(assemblyPath).GetPublicKey();
             if (key == null || key.Length == 0) return 0;
-            byte[] own = typeof(NativeAuthenticator).Assembly.GetName().GetPublicKey() ?? new byte[0];
-            return key.SequenceEqual(own) ? 2 : 1;
+            bool verified = false;
+            return StrongNameSignatureVerificationEx(assemblyPath, true, ref verified) ? 2 : 1;
         }
+
+        [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        private static extern bool StrongNameSignatureVerificationEx(string wszFilePath,
+            [MarshalAs(UnmanagedType.U1)] bool fForceVerification, [MarshalAs(UnmanagedType.U1)] ref bool pfWasVerified);
 
         // 令牌按当前用户加密（DPAPI），跨用户/跨机器复制后无法解密。
         public static byte[] ReadProtectedBlob(string text)
