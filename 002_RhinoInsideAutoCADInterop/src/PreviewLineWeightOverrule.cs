@@ -3,8 +3,7 @@ namespace Rhino.Inside.AutoCAD.Interop
     // Point-preview settings of the Grasshopper preview: whether points show as an X marker and
     // the marker size in pixels. Drawing itself is the renderer's; this keeps the values it reads.
     // The start values equal GartaNex's settings defaults (GartaNex.ini PreviewPointXEnabled /
-    // PreviewPointSizePixels); GartaNex hands the saved values on before it launches Rhino or
-    // Grasshopper, and again whenever the settings tab saves them.
+    // PreviewPointSizePixels); GartaNex's settings tab hands on the values it saves.
     public sealed class PreviewLineWeightOverrule
     {
         public static PreviewLineWeightOverrule Instance { get; } = new PreviewLineWeightOverrule();

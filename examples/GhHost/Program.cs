@@ -1,4 +1,5 @@
-// Stands in for Grasshopper's part of the start: loading the GartaNex.Components library, a document with its components, a solve.
+// Stands in for Grasshopper's part of the start: loading the GartaNex.Components library, a document with its components, a solve;
+// then the framework's part after it: the preview of each object and a bake of the outputs into model space.
 using System;
 using System.Drawing;
 using System.IO;
@@ -11,6 +12,7 @@ using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
+using Rhino.Inside.AutoCAD.Core.Interfaces;
 using Rhino.Inside.AutoCAD.GrasshopperLibrary;
 using Rhino.Inside.AutoCAD.Interop;
 using Acad = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -54,6 +56,14 @@ namespace GhHost
             Add(new DBText { TextString = "D1", Position = new Point3d(1, 1, 0), Height = 1 }, "0", door);
             Add(new BlockReference(new Point3d(5, 10, 0), knob), "0", door);
             var doorRef = Add(new BlockReference(new Point3d(100, 0, 0), door), "A-Door");
+            var hatch = new Hatch { PatternName = "ANSI31" };
+            hatch.AppendLoop(HatchLoopTypes.External, new Point2dCollection { new Point2d(40, 0), new Point2d(50, 0), new Point2d(50, 10), new Point2d(40, 10) }, null);
+            Add(hatch, "A-Wall");
+            // AutoCAD's own pattern file, on a support path.
+            string support = Path.Combine(Path.GetTempPath(), "ghhost-support");
+            Directory.CreateDirectory(support);
+            File.WriteAllText(Path.Combine(support, "acadiso.pat"), "*ANSI31, ANSI Iron, Brick, Stone masonry\n45, 0,0, 0,3.175\n");
+            HostApplicationServices.Current.SupportPaths.Add(support);
 
             // The components on a Grasshopper document, with their inputs.
             var create = Place<IGH_Component>("创建CAD图层");
@@ -89,6 +99,55 @@ namespace GhHost
             foreach (var obj in Gh.Objects) Print(obj);
             Console.WriteLine("DXF组码 items: " + string.Join(" ", dxf.ListItems.Take(6).Select(i => $"{i.Name}={i.Expression}")) + " ...");
             Console.WriteLine("CAD几何过滤器类型 items: " + string.Join(" ", filter.ListItems.Select(i => i.Name)));
+
+            // The framework's preview pass: what each object shows in the drawing.
+            Console.WriteLine();
+            Console.WriteLine("Preview:");
+            var factory = new RhinoConvertibleFactory();
+            var extractor = new GrasshopperGeometryExtractor(factory);
+            foreach (var obj in Gh.Objects)
+            {
+                var d = extractor.ExtractPreviewGeometry(obj);
+                Console.WriteLine($"  [{obj.Name}]{((obj as IGH_PreviewObject)?.Hidden == true ? " hidden" : "")} wires {d.Wires.Count}, meshes {d.Meshes.Count}, texts {d.Texts.Count}, points {d.Points.Count}");
+            }
+
+            // The framework's bake: every solved output into model space, inside one transaction of the drawing.
+            var tm = new AutocadDocument(Acad.DocumentManager.MdiActiveDocument).CreateTransactionManager();
+            var bakeables = Gh.Objects.OfType<IGH_Component>().SelectMany(c => c.Params.Output).SelectMany(p => p.VolatileData.AllData(true))
+                .Select(g => Bakeable(g, factory)).Where(b => b != null).ToList();
+            var baked = tm.PerformTask(() => bakeables.SelectMany(b => b.BakeToAutocad(tm, null)).ToList());
+            Console.WriteLine();
+            Console.WriteLine($"Baked into model space ({bakeables.Count} outputs):");
+            foreach (var id in baked) Console.WriteLine("  " + Read(id.Unwrap(), Landed));
+        }
+
+        // Each kind the way its class is made to be used: instance references by block name, Rhino geometry through a convertible,
+        // goo that bakes itself as it is.
+        static IAutocadBakeable Bakeable(IGH_Goo goo, IRhinoConvertibleFactory factory)
+        {
+            switch (goo)
+            {
+                case GH_InstanceReference reference: return BakableInstanceReference.Create(reference);
+                case IAutocadBakeable bakeable: return bakeable;
+                case IGH_GeometricGoo g when g.ScriptVariable() is Rhino.Geometry.GeometryBase geometry && factory.MakeConvertible(geometry, out var convertible):
+                    return new BakableRhinoConverter(convertible);
+                default: return null;
+            }
+        }
+
+        static string Landed(DBObject o)
+        {
+            var e = (Entity)o;
+            string what = e switch
+            {
+                DBText t => $"\"{t.TextString}\" at {t.Position}",
+                MText m => $"\"{m.Text}\" at {m.Location}",
+                BlockReference b => $"{b.Name} at {b.Position}",
+                Hatch h => h.PatternName,
+                Curve c => $"{c.StartPoint} → {c.EndPoint}",
+                _ => ""
+            };
+            return $"{e.GetType().Name} on {e.Layer} {what}";
         }
 
         static void Print(IGH_DocumentObject obj)

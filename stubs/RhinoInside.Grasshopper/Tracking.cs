@@ -106,7 +106,7 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
     }
 
     // Marks a component's output stale when a relevant drawing object changes after its last solve; with auto refresh on,
-    // the change expires the component as well.
+    // the component solves again at AutoCAD's next idle, once the change is committed.
     public class StaleDataTracker : IStaleDataTracker
     {
         const string AutoRefreshKey = "StaleDataAutoRefresh";
@@ -135,7 +135,13 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
             if (IsStale || !_isRelevant(new AutocadDbObjectWrapper(obj))) return;
             IsStale = true;
             if (_component.OnPingDocument()?.SolutionState == GH_ProcessStep.Process) return;
-            if (AutoRefresh) _component.ExpireSolution(true);
+            if (AutoRefresh) Acad.Idle += Refresh;
+        }
+
+        void Refresh(object sender, EventArgs e)
+        {
+            Acad.Idle -= Refresh;
+            if (AutoRefresh && IsStale) _component.ExpireSolution(true);
         }
 
         public void AppendMenuItems(ToolStripDropDown menu) =>

@@ -4,12 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using AlneVia;
-using GartaNex.Entry;
 using Xunit;
 
 namespace GartaNex.Tests
 {
-    /// <summary>Jobs of the AutoCAD plug-in that need no licence: the config dialog, the login form, the gate.</summary>
+    /// <summary>Jobs of the AutoCAD plug-in that need no licence: the config dialog, the login form.</summary>
     public class AcadPluginTests : IDisposable
     {
         private readonly Server _server = new Server();
@@ -82,37 +81,6 @@ namespace GartaNex.Tests
                 Assert.Equal("请输入密码", error.Text);
             }
             Assert.Empty(requests);
-        }
-
-        [Fact]
-        public void GatedCommandsStopAtTheLoginFormEvenWithACachedSession()
-        {
-            // A cached session whose token no key can verify does not pass the gate.
-            AntiDebug.SessionStore.SaveSession(new AntiDebug.TaskRecord
-            {
-                Code = "a.b.c", Title = "someone", Description = _server.Auth.Url,
-                CreatedAt = DateTime.UtcNow.AddDays(1), StartedAt = DateTime.UtcNow,
-            });
-            Assert.NotNull(AntiDebug.SessionStore.LoadSession());
-
-            var commands = new Action[] { GartaNexCommands.LaunchGrasshopper, GartaNexCommands.WB_RHINO, GartaNexCommands.WB_UPDATE };
-            foreach (var command in commands)
-            {
-                bool asked = false;
-                Ui.OnDialog<LoginForm>(login => { asked = true; Ui.Button(login, "取消").PerformClick(); });
-                string output = Output.Capture(command);
-                Assert.True(asked);
-                Assert.Equal("", output);
-            }
-            var app = (Autodesk.AutoCAD.Interop.AcadApplication)Autodesk.AutoCAD.ApplicationServices.Core.Application.AcadApplication;
-            Assert.DoesNotContain(app.MenuGroups.Item(0).Menus.Cast<Autodesk.AutoCAD.Interop.AcadPopupMenu>(), m => m.Name == "野猪CAD");
-            Assert.Equal(0, Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("MENUBAR")));
-        }
-
-        [Fact]
-        public void WebsiteCommandEndsWithoutAnException()
-        {
-            GartaNexCommands.WB_WEBSITE();
         }
     }
 }

@@ -193,6 +193,19 @@ namespace GartaNex.Tests
         }
 
         [Fact]
+        public void ObjectsByLayer_AutoRefreshSolvesAgainOnceTheChangeIsCommitted()
+        {
+            var c = Place<GetAutocadObjectsByLayerComponent>("3E8B7A1C-9F2D-4C5E-B6A3-8D1F7E2C4B59");
+            Set<GH_String>(c, 1, "A*");
+            Assert.Empty(Out<IGH_Goo>(c, 0));
+            Menu(c, "CAD 变化时自动刷新");
+            Add(new Line(Point3d.Origin, new Point3d(10, 0, 0)), "A-Wall");
+            Acad.RaiseIdle();
+            Assert.Equal(GH_SolutionPhase.Computed, c.Phase);
+            Assert.IsType<GH_AutocadNativeCurve>(c.Params.Output[0].VolatileData.AllData(true).Single());
+        }
+
+        [Fact]
         public void ExtractBlock_DefinitionGivesItsGeometry_InstanceGivesItTransformed()
         {
             var knob = AddBlock("Knob");

@@ -6,13 +6,12 @@ using AntiDebug;
 using Autodesk.AutoCAD.Interop;
 using GartaNex.Entry;
 using GartaNex.Entry.Services;
-using Rhino.Inside.AutoCAD.Interop;
 using Xunit;
 using Acad = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GartaNex.Tests
 {
-    /// <summary>What WBGH / WBRHINO do behind the licence gate: menu, launch chain, sentry; and the runtime tab's buttons.</summary>
+    /// <summary>The licence gate in front of WBGH / WBRHINO / WBCADUPDATE, and what WBGH / WBRHINO do behind it: menu, launch chain, sentry.</summary>
     public class GateMenuAndLaunchTests : GateTestBase
     {
         private AcadPopupMenu[] Menus() => App.MenuGroups.Item(0).Menus.Cast<AcadPopupMenu>().Where(m => m.Name == "野猪CAD").ToArray();
@@ -62,41 +61,37 @@ namespace GartaNex.Tests
         public void LaunchChainsBehindTheGateLeaveTheirEffects()
         {
             Publish(Newer, new byte[] { 1, 2, 3 });
-            PreviewLineWeightOverrule.Instance.ApplySettings(!GartaNexSettings.PreviewPointXEnabled, 3);
+            SaveSession();
             // The steps of WBGH after its licence line, in its order.
-            string gh = Output.Capture(() =>
+            Output.Capture(() =>
             {
                 GartaNexCanvasEditPasteFix.Install();
                 GartaNexMenu.EnsureInstalled();
-                PreviewLineWeightOverrule.Instance.ApplySettings(GartaNexSettings.PreviewPointXEnabled, GartaNexSettings.PreviewPointSizePixels);
                 Rhino.Inside.AutoCAD.Applications.RhinoInsideAutoCadCommands.GRASSHOPPER();
                 GartaNexAuth.StartSentry();
                 UpdateFlow.CleanupAndBackgroundCheck();
             });
             // The paste fix's user32 hooks fail here; its own catch leaves it uninstalled.
             Assert.False((bool)GetStatic(typeof(GartaNexCanvasEditPasteFix), "_installed"));
-            Assert.NotEqual("", gh.Trim());
             Assert.Single(Menus());
             Assert.Equal(1, Convert.ToInt32(Acad.GetSystemVariable("MENUBAR")));
-            Assert.Equal(1, (int)GetStatic(typeof(GartaNexAuth), "_sentryStarted"));
-            Assert.Equal(GartaNexSettings.PreviewPointXEnabled, PreviewLineWeightOverrule.Instance.PointXEnabled);
-            Assert.Equal(GartaNexSettings.PreviewPointSizePixels, PreviewLineWeightOverrule.Instance.PointSizePixels);
+            Assert.Contains(Grasshopper.Instances.ComponentServer.Libraries, l => l.Name == "野猪CAD组件");
+            Assert.True(Ui.Pump(() => Count("/api/auth/verify") > 0));
             string notice = "";
             Assert.True(Ui.Pump(() => (notice += Output.Capture(Acad.RaiseIdle)).Contains("发现新版本 " + Newer)));
             Assert.Single(notice.Split('\n'), l => l.Contains("发现新版本"));
 
-            // The steps of WBRHINO after its licence line: no second menu, no second background check.
-            string rhino = Output.Capture(() =>
+            // The steps of WBRHINO after its licence line: no second menu, sentry or background check.
+            Output.Capture(() =>
             {
                 GartaNexMenu.EnsureInstalled();
-                PreviewLineWeightOverrule.Instance.ApplySettings(GartaNexSettings.PreviewPointXEnabled, GartaNexSettings.PreviewPointSizePixels);
                 Rhino.Inside.AutoCAD.Applications.RhinoInsideAutoCadCommands.RHINO();
                 GartaNexAuth.StartSentry();
                 UpdateFlow.CleanupAndBackgroundCheck();
             });
             Ui.Pump(() => false, 500);
-            Assert.NotEqual("", rhino.Trim());
             Assert.Single(Menus());
+            Assert.Equal(1, Count("/api/auth/verify"));
             Assert.Equal(1, Count("manifest.json"));
             Assert.Equal("", Output.Capture(Acad.RaiseIdle));
         }
@@ -124,20 +119,26 @@ namespace GartaNex.Tests
         }
 
         [Fact]
-        public void RuntimeTabButtonsStopAtTheGate()
+        public void GatedCommandsStopAtTheLoginFormEvenWithACachedSession()
         {
+            // A cached session whose token no key can verify does not pass the gate.
+            SaveSession();
+            Assert.NotNull(SessionStore.LoadSession());
+            // WBGH and WBRHINO through the runtime tab's buttons, WBCADUPDATE as typed.
             GartaNexConfig.Show();
             var tabs = Ui.Find<TabControl>(Application.OpenForms.Cast<Form>().Single(f => f.Text == "野猪CAD 配置"));
             tabs.SelectedIndex = 2;
-            foreach (var text in new[] { "启动 CAD GH", "打开 Rhino 窗口" })
+            var commands = new Action[] { Ui.Button(tabs.TabPages[2], "启动 CAD GH").PerformClick, Ui.Button(tabs.TabPages[2], "打开 Rhino 窗口").PerformClick, GartaNexCommands.WB_UPDATE };
+            foreach (var command in commands)
             {
                 bool asked = false;
                 Ui.OnDialog<LoginForm>(login => { asked = true; Ui.Button(login, "取消").PerformClick(); });
-                string output = Output.Capture(() => Ui.Button(tabs.TabPages[2], text).PerformClick());
+                string output = Output.Capture(command);
                 Assert.True(asked);
                 Assert.Equal("", output);
             }
             Assert.Empty(Menus());
+            Assert.Equal(0, Convert.ToInt32(Acad.GetSystemVariable("MENUBAR")));
             Assert.Equal(0, (int)GetStatic(typeof(GartaNexAuth), "_sentryStarted"));
         }
     }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using GartaNex.Entry.Services;
-using Rhino.Inside.AutoCAD.Interop;
 
 namespace GartaNex.Entry
 {
@@ -18,8 +17,6 @@ namespace GartaNex.Entry
             // The paste fix is installed only on the Grasshopper path; the Rhino command skips it.
             GartaNexCanvasEditPasteFix.Install();
             GartaNexMenu.EnsureInstalled();
-            // The preview starts from the saved settings (GartaNex.ini).
-            PreviewLineWeightOverrule.Instance.ApplySettings(GartaNexSettings.PreviewPointXEnabled, GartaNexSettings.PreviewPointSizePixels);
             Rhino.Inside.AutoCAD.Applications.RhinoInsideAutoCadCommands.GRASSHOPPER();
             // Licence monitoring and the update check start only after the editor or modeller has
             // been launched.
@@ -33,7 +30,6 @@ namespace GartaNex.Entry
             if (!GartaNexAuth.EnsureAuthorized()) return;
 
             GartaNexMenu.EnsureInstalled();
-            PreviewLineWeightOverrule.Instance.ApplySettings(GartaNexSettings.PreviewPointXEnabled, GartaNexSettings.PreviewPointSizePixels);
             Rhino.Inside.AutoCAD.Applications.RhinoInsideAutoCadCommands.RHINO();
             GartaNexAuth.StartSentry();
             UpdateFlow.CleanupAndBackgroundCheck();
