@@ -14,7 +14,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     // ---- hatch ----
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
     [Flags] public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16, NotClosed = 32, SelfIntersecting = 64, TextIsland = 128, Duplicate = 256 }
-    public enum HatchStyle { Normal = 0, Outer = 1, Ignore = 2 }
 
     public class BulgeVertex
     {
@@ -40,39 +39,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PatternAngle { get; set; }
         public double PatternScale { get; set; } = 1;
         public double PatternSpace { get; set; } = 1;
-        public bool PatternDouble { get; set; }
-        public bool Associative { get; set; }
-        public HatchStyle HatchStyle { get; set; }
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public Point2d Origin { get; set; }
-        public bool IsSolidFill => string.Equals(PatternName, "SOLID", StringComparison.OrdinalIgnoreCase);
         public int NumberOfLoops => _loops.Count;
         public HatchLoop GetLoopAt(int loopIndex) => _loops[loopIndex];
-        public void AppendLoop(HatchLoop loop) => _loops.Add(loop);
         public void AppendLoop(HatchLoopTypes loopType, Point2dCollection vertices, DoubleCollection bulges)
         {
             var l = new HatchLoop(loopType | HatchLoopTypes.Polyline);
             for (int i = 0; i < vertices.Count; i++) l.Polyline.Add(new BulgeVertex(vertices[i], bulges != null && i < bulges.Count ? bulges[i] : 0));
             _loops.Add(l);
         }
-        // Boundary objects: polylines give their vertices and bulges, circles two half arcs.
-        public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)
-        {
-            var w = Matrix3d.WorldToPlane(Normal);
-            foreach (var id in dbObjIds)
-            {
-                var l = new HatchLoop(loopType | HatchLoopTypes.Polyline);
-                Point2d P(Point3d p) { var q = p.TransformBy(w); return new Point2d(q.X, q.Y); }
-                if (id.Obj is Polyline pl) for (int i = 0; i < pl.NumberOfVertices; i++) l.Polyline.Add(new BulgeVertex(P(pl.GetPoint3dAt(i)), pl.GetBulgeAt(i)));
-                else if (id.Obj is Circle c) { l.Polyline.Add(new BulgeVertex(P(c.GetPointAtParameter(0)), 1)); l.Polyline.Add(new BulgeVertex(P(c.GetPointAtParameter(Math.PI)), 1)); }
-                else throw new Exception(ErrorStatus.InvalidInput, "boundary");
-                _loops.Add(l);
-            }
-        }
-        public void RemoveLoopAt(int loopIndex) => _loops.RemoveAt(loopIndex);
         public void SetHatchPattern(HatchPatternType patternType, string patternName) { PatternType = patternType; PatternName = patternName; }
-        public void EvaluateHatch(bool underEstimateNumLines) { }
         Polyline AsPolyline(HatchLoop l)
         {
             var pl = new Polyline { Normal = Normal, Elevation = Elevation, Closed = true };
@@ -102,17 +79,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract class Dimension : Entity
     {
         public ObjectId DimensionStyle { get; set; }
-        public string DimensionStyleName => (DimensionStyle.Obj as SymbolTableRecord)?.Name ?? "";
         public string DimensionText { get; set; } = "";
         public Point3d TextPosition { get; set; }
-        public double TextRotation { get; set; }
         public bool UsingDefaultTextPosition { get; set; } = true;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId TextStyleId { get; set; }
         public double Dimtxt { get; set; } = 2.5;
         public double Dimasz { get; set; } = 2.5;
         public double Dimscale { get; set; } = 1;
-        public abstract double Measurement { get; }
         protected abstract Point3d[] DefPoints { get; set; }
         public void GenerateLayout() { if (UsingDefaultTextPosition) { var p = DefPoints; TextPosition = p[p.Length - 1]; } }
         public override void SetDatabaseDefaults(Database db)
@@ -130,8 +104,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
         { XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? ""; DimensionStyle = dimStyle; }
         public Point3d XLine1Point { get; set; } public Point3d XLine2Point { get; set; } public Point3d DimLinePoint { get; set; }
-        public double Oblique { get; set; }
-        public override double Measurement => XLine1Point.DistanceTo(XLine2Point);
         protected override Point3d[] DefPoints { get => new[] { XLine1Point, XLine2Point, DimLinePoint }; set { XLine1Point = value[0]; XLine2Point = value[1]; DimLinePoint = value[2]; } }
     }
 
@@ -142,15 +114,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         { Rotation = rotation; XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? ""; DimensionStyle = dimStyle; }
         public double Rotation { get; set; }
         public Point3d XLine1Point { get; set; } public Point3d XLine2Point { get; set; } public Point3d DimLinePoint { get; set; }
-        public double Oblique { get; set; }
-        public override double Measurement => Math.Abs((XLine2Point - XLine1Point).DotProduct(Geo.Dir(Rotation, Normal)));
         protected override Point3d[] DefPoints { get => new[] { XLine1Point, XLine2Point, DimLinePoint }; set { XLine1Point = value[0]; XLine2Point = value[1]; DimLinePoint = value[2]; } }
         public override void TransformBy(Matrix3d m) { var d = Geo.Dir(Rotation, Normal).TransformBy(m); base.TransformBy(m); Rotation = Geo.AngleIn(d, Normal); }
     }
 
     // ---- multileader ----
     public enum ContentType { NoneContent = 0, BlockContent = 1, MTextContent = 2, ToleranceContent = 3 }
-    public enum LeaderType { InVisibleLeader = 0, StraightLeader = 1, SplineLeader = 2 }
 
     // Leaders hold leader lines; each line holds its vertices (first = arrow end). Indexes are never reused.
     public class MLeader : Entity
@@ -161,37 +130,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         MText _mtext;
         public int AddLeader() { _leaders[_next] = new List<int>(); return _next++; }
         public int AddLeaderLine(int leaderIndex) { if (!_leaders.ContainsKey(leaderIndex)) throw new Exception(ErrorStatus.InvalidIndex); _leaders[leaderIndex].Add(_next); _lines[_next] = new List<Point3d>(); return _next++; }
-        public void RemoveLeader(int leaderIndex) { foreach (var l in _leaders[leaderIndex]) _lines.Remove(l); _leaders.Remove(leaderIndex); }
-        public void RemoveLeaderLine(int leaderLineIndex) { _lines.Remove(leaderLineIndex); foreach (var l in _leaders.Values) l.Remove(leaderLineIndex); }
         List<Point3d> Line(int i) => _lines.TryGetValue(i, out var l) ? l : throw new Exception(ErrorStatus.InvalidIndex);
         public void AddFirstVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).Insert(0, point);
         public void AddLastVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).Add(point);
-        public void RemoveLastVertex(int leaderLineIndex) { var l = Line(leaderLineIndex); l.RemoveAt(l.Count - 1); }
         public Point3d GetFirstVertex(int leaderLineIndex) => Line(leaderLineIndex)[0];
         public Point3d GetLastVertex(int leaderLineIndex) { var l = Line(leaderLineIndex); return l[l.Count - 1]; }
         public Point3d GetVertex(int leaderLineIndex, int index) => Line(leaderLineIndex)[index];
-        public void SetVertex(int leaderLineIndex, int index, Point3d point) => Line(leaderLineIndex)[index] = point;
         public int VerticesCount(int leaderLineIndex) => Line(leaderLineIndex).Count;
         public ArrayList GetLeaderIndexes() => new ArrayList(_leaders.Keys.ToList());
         public ArrayList GetLeaderLineIndexes(int leaderIndex) => new ArrayList(_leaders[leaderIndex]);
-        public int LeaderCount => _leaders.Count;
-        public int LeaderLineCount => _lines.Count;
         public ContentType ContentType { get; set; } = ContentType.MTextContent;
         public MText MText { get => (MText)_mtext?.Clone(); set => _mtext = (MText)value?.Clone(); }
-        public Point3d TextLocation { get => _mtext?.Location ?? Point3d.Origin; set { if (_mtext != null) _mtext.Location = value; } }
         public double TextHeight { get; set; } = 2.5;
         public ObjectId TextStyleId { get; set; }
-        public Color TextColor { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
-        public AttachmentPoint TextAttachmentPoint { get; set; } = AttachmentPoint.MiddleLeft;
         public double ArrowSize { get; set; } = 2.5;
         public ObjectId ArrowSymbolId { get; set; }
-        public ObjectId BlockContentId { get; set; }
-        public double LandingGap { get; set; } = 2;
-        public double DoglegLength { get; set; } = 8;
-        public bool EnableFrameText { get; set; }
-        public LeaderType LeaderLineType { get; set; } = LeaderType.StraightLeader;
-        public Color LeaderLineColor { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
-        public double Scale { get; set; } = 1;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public override void SetDatabaseDefaults(Database db) { base.SetDatabaseDefaults(db); TextStyleId = db.Textstyle; if (_mtext != null) _mtext.TextStyleId = db.Textstyle; }
         protected internal override IEnumerable<Point3d> ExtentPoints() => _lines.Values.SelectMany(l => l).Concat(_mtext == null ? new Point3d[0] : _mtext.ExtentPoints()).ToList();
@@ -218,8 +171,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetSubDMesh(Point3dCollection vertexArray, Int32Collection indexArray, int smoothLevel) { _vertices = vertexArray.ToList(); _faces = indexArray.ToList(); SmoothLevel = smoothLevel; }
         public Point3dCollection Vertices => new Point3dCollection(_vertices);
         public Int32Collection FaceArray => new Int32Collection(_faces);
-        public int NumberOfVertices => _vertices.Count;
-        public int NumberOfFaces { get { int n = 0; for (int i = 0; i < _faces.Count; i += _faces[i] + 1) n++; return n; } }
         protected internal override IEnumerable<Point3d> ExtentPoints() => _vertices;
         public override void TransformBy(Matrix3d m) => _vertices = _vertices.Select(p => p.TransformBy(m)).ToList();
         protected internal override void CopyState(DBObject source) { _vertices = new List<Point3d>(_vertices); _faces = new List<int>(_faces); }
@@ -230,28 +181,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId AppendVertex(PolyFaceMeshVertex vertexToAppend) { CheckWrite(); return AddKid(vertexToAppend); }
         public ObjectId AppendFaceRecord(FaceRecord faceRecord) { CheckWrite(); return AddKid(faceRecord); }
         IEnumerable<DBObject> Live => (Kids ?? new List<DBObject>()).Where(k => !k.IsErased);
-        public short NumVertices => (short)Live.Count(k => k is PolyFaceMeshVertex);
-        public short NumFaces => (short)Live.Count(k => k is FaceRecord);
         protected internal override IEnumerable<Point3d> ExtentPoints() => Live.OfType<PolyFaceMeshVertex>().Select(v => v.Position).ToList();
         public override void TransformBy(Matrix3d m) { foreach (var v in Live.OfType<PolyFaceMeshVertex>()) v.TransformBy(m); }
         public IEnumerator<ObjectId> GetEnumerator() => LiveKidIds().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public enum PolyMeshType { SimpleMesh = 0, QuadSurfaceMesh = 5, CubicSurfaceMesh = 6, BezierSurfaceMesh = 8 }
-
     // Vertices run row by row: M rows of N vertices.
     public class PolygonMesh : Entity, IEnumerable<ObjectId>
     {
         public PolygonMesh() { }
-        public PolygonMesh(PolyMeshType meshType, int mSize, int nSize, Point3dCollection vertices, bool isMClosed, bool isNClosed)
-        { PolyMeshType = meshType; MSize = (short)mSize; NSize = (short)nSize; IsMClosed = isMClosed; IsNClosed = isNClosed; foreach (var p in vertices) KidList.Add(new PolygonMeshVertex(p)); }
-        public PolyMeshType PolyMeshType { get; set; }
         public short MSize { get; set; }
         public short NSize { get; set; }
         public bool IsMClosed { get; set; }
         public bool IsNClosed { get; set; }
-        public ObjectId AppendVertex(PolygonMeshVertex vertexToAppend) { CheckWrite(); return AddKid(vertexToAppend); }
         IEnumerable<Vertex> Live => (Kids ?? new List<DBObject>()).Where(k => !k.IsErased).Cast<Vertex>();
         protected internal override IEnumerable<Point3d> ExtentPoints() => Live.Select(v => v.Position).ToList();
         public override void TransformBy(Matrix3d m) { foreach (var v in Live) v.TransformBy(m); }
@@ -266,10 +209,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Solid() { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) : this(pointer1, pointer2, pointer3, pointer3) { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) { _p = new[] { pointer1, pointer2, pointer3, pointer4 }; }
-        public Point3d GetPointAt(short index) => _p[index];
-        public void SetPointAt(short index, Point3d point) => _p[index] = point;
-        public double Thickness { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         protected internal override IEnumerable<Point3d> ExtentPoints() => _p;
         public override void TransformBy(Matrix3d m) => _p = _p.Select(p => p.TransformBy(m)).ToArray();
         protected internal override void CopyState(DBObject source) => _p = (Point3d[])_p.Clone();
@@ -292,8 +231,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Region : BoundedBody
     {
         public Vector3d Normal { get; private set; } = Vector3d.ZAxis;
-        // Area of the (planar) boundary polygon.
-        public double Area { get { var s = new Vector3d(0, 0, 0); for (int i = 0; i < Points.Count; i++) s += Points[i].GetAsVector().CrossProduct(Points[(i + 1) % Points.Count].GetAsVector()); return Math.Abs(s.DotProduct(Normal)) / 2; } }
         // One region per closed curve; the boundary is the curve's sampled outline.
         public static DBObjectCollection CreateFromCurves(DBObjectCollection curveSegments)
         {

@@ -14,7 +14,6 @@ namespace Autodesk.AutoCAD.Colors
 
         public static Color FromRgb(byte red, byte green, byte blue) => new Color(ColorMethod.ByColor, Nearest(red, green, blue), red, green, blue);
         static short Nearest(int r, int g, int b) { short best = 1; int d0 = int.MaxValue; for (short i = 1; i < 256; i++) { var c = Aci(i); int d = (c.R - r) * (c.R - r) + (c.G - g) * (c.G - g) + (c.B - b) * (c.B - b); if (d < d0) { d0 = d; best = i; } } return best; }
-        public static Color FromColor(System.Drawing.Color c) => FromRgb(c.R, c.G, c.B);
         public static Color FromColorIndex(ColorMethod method, short index)
         {
             if (method == ColorMethod.ByLayer || index == 256) return new Color(ColorMethod.ByLayer, 256, 255, 255, 255);
@@ -22,11 +21,9 @@ namespace Autodesk.AutoCAD.Colors
             var c = Aci(index); return new Color(ColorMethod.ByAci, index, c.R, c.G, c.B);
         }
 
-        public byte Red => _r; public byte Green => _g; public byte Blue => _b;
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(255, _r, _g, _b);
         public string ColorNameForDisplay => IsByLayer ? "ByLayer" : IsByBlock ? "ByBlock" : IsByAci ? (ColorIndex >= 1 && ColorIndex <= 7 ? AciNames[ColorIndex] : ColorIndex.ToString()) : $"{_r},{_g},{_b}";
         static readonly string[] AciNames = { "", "red", "yellow", "green", "cyan", "blue", "magenta", "white" };
@@ -58,7 +55,5 @@ namespace Autodesk.AutoCAD.Colors
         public byte Alpha { get; }
         public Transparency(byte alpha) { Alpha = alpha; TransparencyMethod = TransparencyMethod.ByAlpha; }
         public Transparency(TransparencyMethod method) { Alpha = 255; TransparencyMethod = method; }
-        public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
-        public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
     }
 }

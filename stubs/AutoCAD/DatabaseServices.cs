@@ -15,7 +15,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
     public enum MeasurementValue { English = 0, Metric = 1 }
-    public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Miles = 3, Millimeters = 4, Centimeters = 5, Meters = 6, Kilometers = 7 }
     public enum FindFileHint { Default = 0, FontFile, CompiledShapeFile, TrueTypeFontFile, EmbeddedImageFile, XRefDrawing, PatternFile, ARXApplication, FontMapFile }
 
     public struct Handle : IEquatable<Handle>
@@ -25,8 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Equals(Handle o) => Value == o.Value;
         public override bool Equals(object o) => o is Handle h && Equals(h);
         public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
         public override string ToString() => Value.ToString("X");
     }
 
@@ -51,12 +48,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + (Obj == null ? "0" : Obj.Handle.ToString()) + ")";
     }
 
-    public class ObjectIdCollection : Collection<ObjectId>
-    {
-        public ObjectIdCollection() { }
-        public ObjectIdCollection(ObjectId[] ids) { foreach (var id in ids) Add(id); }
-    }
-
     public struct Extents3d
     {
         Point3d _min, _max;
@@ -64,9 +55,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d MinPoint => _min;
         public Point3d MaxPoint => _max;
         public void AddPoint(Point3d p) { _min = new Point3d(Math.Min(_min.X, p.X), Math.Min(_min.Y, p.Y), Math.Min(_min.Z, p.Z)); _max = new Point3d(Math.Max(_max.X, p.X), Math.Max(_max.Y, p.Y), Math.Max(_max.Z, p.Z)); }
-        public void AddExtents(Extents3d e) { AddPoint(e.MinPoint); AddPoint(e.MaxPoint); }
         internal IEnumerable<Point3d> Corners() { for (int i = 0; i < 8; i++) yield return new Point3d((i & 1) == 0 ? _min.X : _max.X, (i & 2) == 0 ? _min.Y : _max.Y, (i & 4) == 0 ? _min.Z : _max.Z); }
-        public void TransformBy(Matrix3d m) { var pts = Corners().Select(p => p.TransformBy(m)).ToList(); _min = _max = pts[0]; foreach (var p in pts) AddPoint(p); }
         public override string ToString() => $"({_min},{_max})";
     }
 
@@ -75,7 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public short TypeCode { get; }
         public object Value { get; }
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
         public bool Equals(TypedValue o) => TypeCode == o.TypeCode && Equals(Value, o.Value);
         public override bool Equals(object o) => o is TypedValue t && Equals(t);
         public override int GetHashCode() => TypeCode ^ (Value?.GetHashCode() ?? 0);
@@ -87,7 +75,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly List<TypedValue> _values = new List<TypedValue>();
         public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { _values.AddRange(values); }
-        public void Add(TypedValue value) => _values.Add(value);
         public TypedValue[] AsArray() => _values.ToArray();
         public IEnumerator<TypedValue> GetEnumerator() => _values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -107,13 +94,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle { get; internal set; }
         public ObjectId OwnerId { get; internal set; }
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
-        public ObjectId Id => ObjectId;
         public bool IsErased { get; internal set; }
         public bool IsDisposed { get; private set; }
-        public bool IsNewObject => Database == null;
         public bool IsWriteEnabled { get => Database == null || _write; internal set => _write = value; }
         bool _write;
-        public bool IsReadEnabled => true;
 
         internal void CheckWrite() { if (!IsWriteEnabled) throw new Exception(ErrorStatus.NotOpenForWrite); }
         internal ObjectId AddKid(DBObject kid)
@@ -126,7 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal IEnumerable<ObjectId> LiveKidIds() => (Kids ?? new List<DBObject>()).Where(k => !k.IsErased && k.Database != null).Select(k => k.ObjectId).ToList();
 
         public void UpgradeOpen() { var t = Database?.TransactionManager.TopTransaction; if (t != null) t.MarkWrite(this); else _write = true; }
-        public void DowngradeOpen() => _write = false;
         public void Erase() => Erase(true);
         public void Erase(bool erasing)
         {
@@ -162,7 +145,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Filename { get; set; } = "";
         public bool IsDisposed { get; private set; }
         public MeasurementValue Measurement { get; set; } = MeasurementValue.Metric;
-        public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
         public ObjectId BlockTableId { get; } public ObjectId LayerTableId { get; } public ObjectId LinetypeTableId { get; }
         public ObjectId TextStyleTableId { get; } public ObjectId DimStyleTableId { get; } public ObjectId NamedObjectsDictionaryId { get; }
         public ObjectId ByLayerLinetype { get; } public ObjectId ByBlockLinetype { get; } public ObjectId ContinuousLinetype { get; }
@@ -230,7 +212,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly List<DBObject> _new = new List<DBObject>(), _opened = new List<DBObject>();
         bool _ended;
         internal Transaction(TransactionManager tm) { _tm = tm; }
-        public TransactionManager TransactionManager => _tm;
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
@@ -261,13 +242,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public event EventHandler TransactionEnded;
         internal void RaiseEnded(Transaction t) => TransactionEnded?.Invoke(t, EventArgs.Empty);
         public Transaction StartTransaction() { var t = new Transaction(this); _stack.Add(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
         public int NumberOfActiveTransactions => _stack.Count;
         internal void Pop(Transaction t) => _stack.Remove(t);
         Transaction Top => TopTransaction ?? throw new Exception(ErrorStatus.NoActiveTransactions);
         public DBObject GetObject(ObjectId id, OpenMode mode) => Top.GetObject(id, mode);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => Top.GetObject(id, mode, openErased);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) => Top.AddNewlyCreatedDBObject(obj, add);
     }
 
@@ -294,7 +273,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal SymbolTableRecord Find(string name) => Kids?.OfType<SymbolTableRecord>().FirstOrDefault(r => !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
         public bool Has(string name) => Find(name) != null;
-        public bool Has(ObjectId id) => !id.IsNull && !id.IsErased && Kids != null && Kids.Contains(id.Obj);
         public ObjectId this[string name] => (Find(name) ?? throw new Exception(ErrorStatus.KeyNotFound, name)).ObjectId;
         public ObjectId Add(SymbolTableRecord record)
         {
@@ -316,7 +294,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         string _name = "";
         // Entities name their layer and linetype; renaming a record in a drawing renames it on them too, as AutoCAD's id link does.
         public string Name { get => _name; set { var old = _name; _name = value; if (Database != null && old != value) Database.Rename(this, old); } }
-        public bool IsDependent => Name.Contains("|");
     }
 
     public class LayerTableRecord : SymbolTableRecord
@@ -324,18 +301,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
         public ObjectId LinetypeObjectId { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsOff { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
-        public string Description { get; set; } = "";
     }
 
     public class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; } = "";
-        public string Comments { get => AsciiDescription; set => AsciiDescription = value; }
-        public double PatternLength { get; set; }
     }
 
 
@@ -343,10 +313,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public FontDescriptor Font { get; set; } = new FontDescriptor("", false, false, 0, 0);
         public string FileName { get; set; } = "";
-        public string BigFontFileName { get; set; } = "";
         public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
-        public double ObliquingAngle { get; set; }
         public byte FlagBits { get; set; }
     }
 
@@ -355,26 +322,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Dimtxt { get; set; } = 2.5;
         public double Dimasz { get; set; } = 2.5;
         public double Dimscale { get; set; } = 1;
-        public int Dimdec { get; set; } = 2;
-        public ObjectId Dimtxsty { get; set; }
     }
 
     public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
-        public Point3d Origin { get; set; }
-        public string Comments { get; set; } = "";
-        public string PathName { get; set; } = "";
         public ObjectId LayoutId { get; set; }
-        public bool IsFromExternalReference { get; set; }
-        public bool IsFromOverlayReference { get; set; }
         public bool IsLayout => Name.StartsWith(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
-        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
         public bool HasAttributeDefinitions => Kids != null && Kids.Any(k => k is AttributeDefinition && !k.IsErased);
         public ObjectId AppendEntity(Entity entity) { CheckWrite(); return AddKid(entity); }
-        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
-            => new ObjectIdCollection(Database == null ? new ObjectId[0] : Database.AllObjects.OfType<BlockReference>().Where(r => !r.IsErased && r.BlockTableRecord.Obj == this).Select(r => r.ObjectId).ToArray());
         public IEnumerator<ObjectId> GetEnumerator() => LiveKidIds().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -384,7 +341,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string LayoutName { get; set; } = "";
         public ObjectId BlockTableRecordId { get; set; }
         public int TabOrder { get; set; }
-        public bool ModelType => BlockTableRecordId.Obj is BlockTableRecord b && b.Name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase);
     }
 
     // ---- dictionaries and records ----
@@ -392,7 +348,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string Key { get; } public ObjectId Value { get; }
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
-        public ObjectId m_value => Value;
     }
 
     public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
@@ -400,10 +355,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Dictionary<DBObject, string> _keys = new Dictionary<DBObject, string>();
         DBObject Find(string key) => Kids?.FirstOrDefault(k => !k.IsErased && string.Equals(_keys[k], key, StringComparison.OrdinalIgnoreCase));
         public int Count => Kids?.Count(k => !k.IsErased) ?? 0;
-        public bool Contains(string key) => Find(key) != null;
-        public bool Contains(ObjectId id) => !id.IsNull && _keys.ContainsKey(id.Obj) && !id.IsErased;
         public ObjectId GetAt(string key) => (Find(key) ?? throw new Exception(ErrorStatus.KeyNotFound, key)).ObjectId;
-        public string NameAt(ObjectId id) => _keys.TryGetValue(id.Obj, out var k) ? k : throw new Exception(ErrorStatus.KeyNotFound);
         public ObjectId SetAt(string key, DBObject value) { CheckWrite(); return AddEntry(key, value); }
         internal ObjectId AddEntry(string key, DBObject value)
         {
@@ -411,13 +363,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (old != null) { Kids.Remove(old); _keys.Remove(old); }
             _keys[value] = key;
             return AddKid(value);
-        }
-        public ObjectId Remove(string key)
-        {
-            CheckWrite();
-            var o = Find(key) ?? throw new Exception(ErrorStatus.KeyNotFound, key);
-            Kids.Remove(o); _keys.Remove(o);
-            return o.ObjectId;
         }
         protected internal override void CopyState(DBObject source) { var src = (DBDictionary)source; _keys = new Dictionary<DBObject, string>(); for (int i = 0; i < (Kids?.Count ?? 0); i++) _keys[Kids[i]] = src._keys[src.Kids[i]]; }
         public IEnumerator<DBDictionaryEntry> GetEnumerator() => (Kids ?? new List<DBObject>()).Where(k => !k.IsErased).Select(k => new DBDictionaryEntry(_keys[k], k.ObjectId)).ToList().GetEnumerator();

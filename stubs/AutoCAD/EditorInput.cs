@@ -86,7 +86,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public Document Document { get; }
         public Editor(Document doc) { Document = doc; }
         public void WriteMessage(string message) => Console.Out.Write(message);
-        public void WriteMessage(string format, params object[] args) => Console.Out.Write(string.Format(format, args));
 
         // Host part: answers to the next prompts, in order; a prompt with nothing queued answers Cancel.
         public void QueueString(string value) => _answers.Enqueue(value);

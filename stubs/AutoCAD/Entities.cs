@@ -40,17 +40,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract class Entity : DBObject
     {
         public string Layer { get; set; } = "0";
-        public ObjectId LayerId { get => Lookup(Database?.LayerTableId, Layer); set => Layer = ((SymbolTableRecord)value.Obj).Name; }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-        public short ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, value); }
         public string Linetype { get; set; } = "ByLayer";
         public ObjectId LinetypeId { get => Lookup(Database?.LinetypeTableId, Linetype); set => Linetype = ((SymbolTableRecord)value.Obj).Name; }
         public double LinetypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public Transparency Transparency { get; set; } = new Transparency(TransparencyMethod.ByLayer);
         public bool Visible { get; set; } = true;
-        public ObjectId BlockId => OwnerId;
-        public string BlockName => (OwnerId.Obj as BlockTableRecord)?.Name ?? "";
         static ObjectId Lookup(ObjectId? table, string name) => table?.Obj is SymbolTable t ? t.Find(name)?.ObjectId ?? ObjectId.Null : ObjectId.Null;
         public Extents3d GeometricExtents
         {
@@ -63,7 +59,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         protected internal virtual IEnumerable<Point3d> ExtentPoints() => new Point3d[0];
         public virtual void TransformBy(Matrix3d transform) { }
-        public Entity GetTransformedCopy(Matrix3d transform) { var c = (Entity)Clone(); c.TransformBy(transform); return c; }
         public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
         public virtual void SetDatabaseDefaults(Database db)
         {
@@ -87,13 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected virtual int Samples => 32;
         internal IEnumerable<Point3d> Sample() { int n = Samples; for (int i = 0; i <= n; i++) yield return GetPointAtParameter(StartParam + (EndParam - StartParam) * i / n); }
         protected internal override IEnumerable<Point3d> ExtentPoints() => Sample();
-        public double GetDistanceAtParameter(double value)
-        {
-            double d = 0; int n = Samples; var prev = GetPointAtParameter(StartParam);
-            for (int i = 1; i <= n; i++) { var p = GetPointAtParameter(StartParam + (value - StartParam) * i / n); d += prev.DistanceTo(p); prev = p; }
-            return d;
-        }
-        public double Length => GetDistanceAtParameter(EndParam);
     }
 
     public class Line : Curve
@@ -104,9 +92,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d StartPoint { get => _s; set => _s = value; }
         public override Point3d EndPoint { get => _e; set => _e = value; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Thickness { get; set; }
         public Vector3d Delta => _e - _s;
-        public double Angle => new Vector2d(Delta.X, Delta.Y).Angle;
         public override double EndParam => Delta.Length;
         protected override bool IsClosedCore() => false;
         protected override int Samples => 1;
@@ -120,25 +106,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<V> _v = new List<V>();
         bool _closed;
         public Polyline() { }
-        public Polyline(int vertices) { }
         public int NumberOfVertices => _v.Count;
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Thickness { get; set; }
-        public double ConstantWidth { get; set; }
-        public bool HasBulges => _v.Any(v => v.B != 0);
         protected override bool IsClosedCore() => _closed;
         protected override void SetClosed(bool value) => _closed = value;
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) => _v.Insert(index, new V { P = pt, B = bulge, SW = startWidth, EW = endWidth });
-        public void RemoveVertexAt(int index) => _v.RemoveAt(index);
         public Point2d GetPoint2dAt(int index) => _v[index].P;
         public Point3d GetPoint3dAt(int index) => ToWorld(_v[index].P);
         Point3d ToWorld(Point2d p) => new Point3d(p.X, p.Y, Elevation).TransformBy(Matrix3d.PlaneToWorld(Normal));
-        public void SetPointAt(int index, Point2d pt) { var v = _v[index]; v.P = pt; _v[index] = v; }
         public double GetBulgeAt(int index) => _v[index].B;
-        public void SetBulgeAt(int index, double bulge) { var v = _v[index]; v.B = bulge; _v[index] = v; }
-        public double GetStartWidthAt(int index) => _v[index].SW;
-        public double GetEndWidthAt(int index) => _v[index].EW;
         public override double EndParam => _v.Count == 0 ? 0 : _closed ? _v.Count : _v.Count - 1;
         protected override int Samples => Math.Max(1, (int)EndParam * 16);
         public override Point3d GetPointAtParameter(double t)
@@ -183,7 +160,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public class PolylineVertex3d : Vertex { public PolylineVertex3d() { } public PolylineVertex3d(Point3d position) { Position = position; } }
     public class PolyFaceMeshVertex : Vertex { public PolyFaceMeshVertex() { } public PolyFaceMeshVertex(Point3d position) { Position = position; } }
-    public class PolygonMeshVertex : Vertex { public PolygonMeshVertex() { } public PolygonMeshVertex(Point3d position) { Position = position; } }
+    public class PolygonMeshVertex : Vertex { public PolygonMeshVertex() { } }
 
     // Vertex numbers are 1-based; a negative number hides the edge that starts at it; 0 = unused corner.
     public class FaceRecord : Vertex
@@ -192,10 +169,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public FaceRecord() { }
         public FaceRecord(short vertex0, short vertex1, short vertex2, short vertex3) { _v = new[] { vertex0, vertex1, vertex2, vertex3 }; }
         public short GetVertexAt(short faceIndex) => (short)Math.Abs((int)_v[faceIndex]);
-        public void SetVertexAt(short faceIndex, short vertexIndex) => _v[faceIndex] = vertexIndex;
-        public bool IsEdgeVisibleAt(short faceIndex) => _v[faceIndex] >= 0;
-        public void MakeEdgeVisibleAt(short faceIndex) => _v[faceIndex] = GetVertexAt(faceIndex);
-        public void MakeEdgeInvisibleAt(short faceIndex) => _v[faceIndex] = (short)-GetVertexAt(faceIndex);
         protected internal override IEnumerable<Point3d> ExtentPoints() => new Point3d[0];
         protected internal override void CopyState(DBObject source) => _v = (short[])_v.Clone();
     }
@@ -206,7 +179,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed) { PolyType = type; _closed = closed; foreach (var p in vertices) KidList.Add(new PolylineVertex3d(p)); }
         public Poly3dType PolyType { get; set; }
-        public ObjectId AppendVertex(PolylineVertex3d vertexToAppend) { CheckWrite(); return AddKid(vertexToAppend); }
         List<Point3d> Pts => (Kids ?? new List<DBObject>()).Where(k => !k.IsErased).Select(k => ((Vertex)k).Position).ToList();
         protected override bool IsClosedCore() => _closed;
         protected override void SetClosed(bool value) => _closed = value;
@@ -225,9 +197,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Thickness { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
-        public double Circumference => 2 * Math.PI * Radius;
         public override double EndParam => 2 * Math.PI;
         protected override bool IsClosedCore() => true;
         public override Point3d GetPointAtParameter(double t) => Center + Geo.Dir(t, Normal) * Radius;
@@ -237,12 +206,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Arc : Curve
     {
         public Arc() { }
-        public Arc(Point3d center, double radius, double startAngle, double endAngle) : this(center, Vector3d.ZAxis, radius, startAngle, endAngle) { }
-        public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle) { Center = center; Normal = normal.GetNormal(); Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Thickness { get; set; }
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
         public double TotalAngle { get { var a = (EndAngle - StartAngle) % (2 * Math.PI); return a <= 0 ? a + 2 * Math.PI : a; } }
@@ -264,12 +230,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<Point3d> _pts = new List<Point3d>();
         public int NumVertices => _pts.Count;
         public Point3d VertexAt(int index) => _pts[index];
-        public void SetVertexAt(int index, Point3d point) => _pts[index] = point;
         public bool AppendVertex(Point3d vertex) { _pts.Add(vertex); return true; }
-        public void RemoveLastVertex() => _pts.RemoveAt(_pts.Count - 1);
         public bool HasArrowHead { get; set; } = true;
-        public bool HasHookLine { get; set; }
-        public bool IsSplined { get; set; }
         public ObjectId Annotation { get; set; }
         public ObjectId DimensionStyle { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
@@ -290,7 +252,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public double Thickness { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double EcsRotation { get; set; }
         protected internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
         public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal(); }
     }
@@ -308,7 +269,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1;
         public double Oblique { get; set; }
-        public double Thickness { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId TextStyleId { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
@@ -350,12 +310,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class AttributeDefinition : DBText
     {
         public string Tag { get; set; } = "";
-        public string Prompt { get; set; } = "";
-        public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool Verifiable { get; set; }
-        public bool Preset { get; set; }
-        public bool LockPositionInBlock { get; set; }
     }
 
     public class AttributeReference : DBText
@@ -382,7 +337,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; }
         public double Rotation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public Vector3d Direction { get => Geo.Dir(Rotation, Normal); set => Rotation = Geo.AngleIn(value, Normal); }
         public ObjectId TextStyleId { get; set; }
         public double LineSpacingFactor { get; set; } = 1;
         AttachmentPoint _attachment = AttachmentPoint.TopLeft;
@@ -438,8 +392,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BlockReference(Point3d position, ObjectId blockTableRecord) { _xf = Matrix3d.Displacement(position.GetAsVector()); BlockTableRecord = blockTableRecord; }
         public ObjectId BlockTableRecord { get; set; }
         public ObjectId AnonymousBlockTableRecord => ObjectId.Null;
-        public ObjectId DynamicBlockTableRecord => BlockTableRecord;
-        public bool IsDynamicBlock => false;
         public string Name => (BlockTableRecord.Obj as BlockTableRecord)?.Name ?? "";
         public Matrix3d BlockTransform { get => _xf; set => _xf = value; }
         Vector3d Col(int c) => new Vector3d(_xf[0, c], _xf[1, c], _xf[2, c]);
@@ -466,7 +418,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly BlockReference _owner;
         internal AttributeCollection(BlockReference owner) { _owner = owner; }
-        public int Count => _owner.LiveKidIds().Count();
         public ObjectId this[int index] => _owner.LiveKidIds().ElementAt(index);
         public ObjectId AppendAttribute(AttributeReference attributeToAdd) { _owner.CheckWrite(); return _owner.AddKid(attributeToAdd); }
         public IEnumerator<ObjectId> GetEnumerator() => _owner.LiveKidIds().GetEnumerator();

@@ -16,11 +16,7 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public double X { get; } public double Y { get; }
         public Point2d(double x, double y) { X = x; Y = y; }
-        public static Point2d Origin => new Point2d(0, 0);
-        public double GetDistanceTo(Point2d p) => (p - this).Length;
-        public Point3d Convert3d(double z = 0) => new Point3d(X, Y, z);
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
-        public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
         public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
@@ -34,16 +30,8 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public double X { get; } public double Y { get; }
         public Vector2d(double x, double y) { X = x; Y = y; }
-        public static Vector2d XAxis => new Vector2d(1, 0);
-        public static Vector2d YAxis => new Vector2d(0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y);
-        public double Angle { get { var a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
-        public Vector2d GetNormal() => this / Length;
-        public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
-        public static Vector2d operator *(double s, Vector2d a) => a * s;
         public static Vector2d operator /(Vector2d a, double s) => new Vector2d(a.X / s, a.Y / s);
         public bool Equals(Vector2d o) => X == o.X && Y == o.Y;
         public override bool Equals(object o) => o is Vector2d v && Equals(v);
@@ -55,21 +43,14 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public double X { get; } public double Y { get; } public double Z { get; }
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => (p - this).Length;
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-        public Point2d Convert2d(Plane plane) { var p = TransformBy(Matrix3d.WorldToPlane(plane)); return new Point2d(p.X, p.Y); }
-        public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
         public Point3d TransformBy(Matrix3d m) => m.Apply(X, Y, Z, 1);
-        public double[] ToArray() => new[] { X, Y, Z };
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance t) => DistanceTo(p) <= t.EqualPoint;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator *(Matrix3d m, Point3d p) => p.TransformBy(m);
         public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
         public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
         public bool Equals(Point3d o) => X == o.X && Y == o.Y && Z == o.Z;
@@ -82,34 +63,18 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public double X { get; } public double Y { get; } public double Z { get; }
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Vector3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
         public Vector3d GetNormal() => this / Length;
-        public Vector3d Negate() => -this;
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-        public double GetAngleTo(Vector3d v) => Math.Atan2(CrossProduct(v).Length, DotProduct(v));
-        public double GetAngleTo(Vector3d v, Vector3d reference) { var a = GetAngleTo(v); return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - a : a; }
-        public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= 1e-10 * Length * v.Length;
-        public bool IsPerpendicularTo(Vector3d v) => Math.Abs(DotProduct(v)) <= 1e-10 * Length * v.Length;
-        public Vector3d GetPerpendicularVector() => Matrix3d.ArbitraryXAxis(this);
-        public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public Vector3d TransformBy(Matrix3d m) { var p = m.Apply(X, Y, Z, 0); return new Vector3d(p.X, p.Y, p.Z); }
-        public double[] ToArray() => new[] { X, Y, Z };
-        public bool IsEqualTo(Vector3d v) => (this - v).Length <= Tolerance.Global.EqualVector;
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3d operator *(double s, Vector3d a) => a * s;
         public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
-        public static Vector3d operator *(Matrix3d m, Vector3d v) => v.TransformBy(m);
-        public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-        public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
         public bool Equals(Vector3d o) => X == o.X && Y == o.Y && Z == o.Z;
         public override bool Equals(object o) => o is Vector3d v && Equals(v);
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 31) ^ (Z.GetHashCode() * 961);
@@ -119,23 +84,8 @@ namespace Autodesk.AutoCAD.Geometry
     public struct Scale3d
     {
         public double X { get; } public double Y { get; } public double Z { get; }
-        public Scale3d(double s) : this(s, s, s) { }
         public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public override string ToString() => $"({X},{Y},{Z})";
-    }
-
-    public struct CoordinateSystem3d
-    {
-        public Point3d Origin { get; } public Vector3d Xaxis { get; } public Vector3d Yaxis { get; } public Vector3d Zaxis { get; }
-        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; Zaxis = xAxis.CrossProduct(yAxis); }
-    }
-
-    public class Plane
-    {
-        public Point3d PointOnPlane { get; } public Vector3d Normal { get; }
-        public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
-        public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
-        public CoordinateSystem3d GetCoordinateSystem() { var x = Matrix3d.ArbitraryXAxis(Normal); return new CoordinateSystem3d(PointOnPlane, x, Normal.CrossProduct(x)); }
     }
 
     // Row-major 4x4 matrix; points are column vectors (p' = M * p).
@@ -146,9 +96,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Matrix3d(double[] values) { _m = (double[])values.Clone(); }
         public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
         public double this[int row, int column] => M[row * 4 + column];
-        public double[] ToArray() => (double[])M.Clone();
         public Vector3d Translation => new Vector3d(M[3], M[7], M[11]);
-        public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(new Point3d(M[3], M[7], M[11]), new Vector3d(M[0], M[4], M[8]), new Vector3d(M[1], M[5], M[9]));
         internal Point3d Apply(double x, double y, double z, double w)
         {
             var m = M;
@@ -160,10 +108,7 @@ namespace Autodesk.AutoCAD.Geometry
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) { double s = 0; for (int k = 0; k < 4; k++) s += x[i * 4 + k] * y[k * 4 + j]; r[i * 4 + j] = s; }
             return new Matrix3d(r);
         }
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-        public static Matrix3d Scaling(double s, Point3d c) => new Matrix3d(new double[] { s, 0, 0, c.X * (1 - s), 0, s, 0, c.Y * (1 - s), 0, 0, s, c.Z * (1 - s), 0, 0, 0, 1 });
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
         {
             var u = axis.GetNormal(); double c = Math.Cos(angle), s = Math.Sin(angle), t = 1 - c;
@@ -174,13 +119,6 @@ namespace Autodesk.AutoCAD.Geometry
                 t * u.X * u.Z - s * u.Y, t * u.Y * u.Z + s * u.X, t * u.Z * u.Z + c, 0, 0, 0, 0, 1 });
             return Displacement(center.GetAsVector()) * r * Displacement(-center.GetAsVector());
         }
-        public static Matrix3d Mirroring(Plane plane)
-        {
-            var n = plane.Normal; var d = n.DotProduct(plane.PointOnPlane.GetAsVector());
-            return new Matrix3d(new double[] { 1 - 2 * n.X * n.X, -2 * n.X * n.Y, -2 * n.X * n.Z, 2 * d * n.X, -2 * n.X * n.Y, 1 - 2 * n.Y * n.Y, -2 * n.Y * n.Z, 2 * d * n.Y, -2 * n.X * n.Z, -2 * n.Y * n.Z, 1 - 2 * n.Z * n.Z, 2 * d * n.Z, 0, 0, 0, 1 });
-        }
-        public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ, Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ)
-            => Frame(toOrigin, toX, toY, toZ) * Frame(fromOrigin, fromX, fromY, fromZ).Inverse();
         static Matrix3d Frame(Point3d o, Vector3d x, Vector3d y, Vector3d z) => new Matrix3d(new double[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1 });
         // AutoCAD's arbitrary axis rule: the X axis of an object coordinate system for a normal.
         internal static Vector3d ArbitraryXAxis(Vector3d normal)
@@ -190,10 +128,7 @@ namespace Autodesk.AutoCAD.Geometry
             return ax.GetNormal();
         }
         public static Matrix3d PlaneToWorld(Vector3d normal) { var n = normal.GetNormal(); var x = ArbitraryXAxis(n); return Frame(Point3d.Origin, x, n.CrossProduct(x), n); }
-        public static Matrix3d PlaneToWorld(Plane plane) { var cs = plane.GetCoordinateSystem(); return Frame(cs.Origin, cs.Xaxis, cs.Yaxis, cs.Zaxis); }
         public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
-        public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
-        public Matrix3d Transpose() { var r = new double[16]; for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[j * 4 + i] = M[i * 4 + j]; return new Matrix3d(r); }
         public double Determinant => Det3(M) * M[15];
         static double Det3(double[] m) => m[0] * (m[5] * m[10] - m[6] * m[9]) - m[1] * (m[4] * m[10] - m[6] * m[8]) + m[2] * (m[4] * m[9] - m[5] * m[8]);
         public Matrix3d Inverse()
@@ -217,7 +152,6 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public Point3dCollection() { }
         public Point3dCollection(IEnumerable<Point3d> points) { foreach (var p in points) Add(p); }
-        public Point3d[] ToArray() { var a = new Point3d[Count]; CopyTo(a, 0); return a; }
     }
     public class Point2dCollection : Collection<Point2d>
     {
@@ -232,7 +166,6 @@ namespace Autodesk.AutoCAD.Geometry
     public class KnotCollection : Collection<double>
     {
         public KnotCollection() { }
-        public KnotCollection(IEnumerable<double> values) { foreach (var v in values) Add(v); }
     }
     public class Int32Collection : Collection<int>
     {

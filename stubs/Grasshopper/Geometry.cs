@@ -59,7 +59,6 @@ namespace Grasshopper.Kernel
 
     public interface IGH_PreviewData
     {
-        BoundingBox ClippingBox { get; }
         void DrawViewportWires(GH_PreviewWireArgs args);
         void DrawViewportMeshes(GH_PreviewMeshArgs args);
     }
@@ -106,7 +105,6 @@ namespace Grasshopper.Kernel
     public abstract class GH_PersistentGeometryParam<T> : GH_PersistentParam<T> where T : class, IGH_GeometricGoo
     {
         protected GH_PersistentGeometryParam(IGH_InstanceDescription tag) : base(tag) { }
-        protected GH_PersistentGeometryParam(IGH_InstanceDescription tag, GH_ParamAccess access) : base(tag, access) { }
         protected BoundingBox Preview_ComputeClippingBox() => PreviewOf.Box(new IGH_Param[] { this });
         protected void Preview_DrawWires(IGH_PreviewArgs args) => PreviewOf.Wires(new IGH_Param[] { this }, args);
         protected void Preview_DrawMeshes(IGH_PreviewArgs args) => PreviewOf.Meshes(new IGH_Param[] { this }, args);
@@ -178,9 +176,6 @@ namespace Grasshopper.Kernel.Types
         BoundingBox Boundingbox { get; }
         Guid ReferenceID { get; set; }
         IGH_GeometricGoo DuplicateGeometry();
-        BoundingBox GetBoundingBox(Transform xform);
-        IGH_GeometricGoo Transform(Transform xform);
-        IGH_GeometricGoo Morph(SpaceMorph xmorph);
     }
 
     public abstract class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo
@@ -208,7 +203,6 @@ namespace Grasshopper.Kernel.Types
         public override IGH_GeometricGoo Transform(Transform xform) { var g = (GH_RhinoGeometryGoo<T>)DuplicateGeometry(); g.m_value?.Transform(xform); g.ReferenceID = Guid.Empty; return g; }
         public override IGH_GeometricGoo Morph(SpaceMorph xmorph) => null;
         public override string ToString() => m_value == null ? "Null " + TypeName : TypeName;
-        public BoundingBox ClippingBox => Boundingbox;
         public virtual void DrawViewportWires(GH_PreviewWireArgs args) { }
         public virtual void DrawViewportMeshes(GH_PreviewMeshArgs args) { }
     }
@@ -226,7 +220,6 @@ namespace Grasshopper.Kernel.Types
         public override IGH_GeometricGoo DuplicateGeometry() => (IGH_GeometricGoo)MemberwiseClone();
         public override IGH_GeometricGoo Transform(Transform xform) { var g = (GH_RhinoValueGoo<T>)MemberwiseClone(); g.m_value = Transformed(m_value, xform); g.ReferenceID = Guid.Empty; return g; }
         public override IGH_GeometricGoo Morph(SpaceMorph xmorph) => null;
-        public BoundingBox ClippingBox => Boundingbox;
         public virtual void DrawViewportWires(GH_PreviewWireArgs args) { }
         public virtual void DrawViewportMeshes(GH_PreviewMeshArgs args) { }
     }
@@ -310,7 +303,7 @@ namespace Grasshopper.Kernel.Types
             return false;
         }
     }
-    public class GH_Surface : GH_RhinoGeometryGoo<Brep> { public GH_Surface() { } public GH_Surface(Brep b) : base(b) { } public override string TypeName => "Surface"; }
+    public class GH_Surface : GH_RhinoGeometryGoo<Brep> { public GH_Surface() { } public override string TypeName => "Surface"; }
     public class GH_SubD : GH_RhinoGeometryGoo<SubD> { public GH_SubD() { } public GH_SubD(SubD s) : base(s) { } public override string TypeName => "SubD"; }
     public class GH_TextEntity : GH_RhinoGeometryGoo<TextEntity> { public GH_TextEntity() { } public GH_TextEntity(TextEntity t) : base(t) { } public override string TypeName => "Text"; }
     public class GH_Leader : GH_RhinoGeometryGoo<Leader> { public GH_Leader() { } public GH_Leader(Leader l) : base(l) { } public override string TypeName => "Leader"; }
@@ -327,7 +320,7 @@ namespace Grasshopper.Kernel.Types
         public Color BackgroundColor { get; set; } = Color.Empty;
     }
 
-    // Kept off the GH_GeometricGoo<T> chain and with Transform/Morph implemented explicitly, so that inside a subclass the simple
+    // Kept off the GH_GeometricGoo<T> chain, so that inside a subclass the simple
     // name "Transform" still means Rhino's Transform type (subclasses write Transform.ZeroTransformation).
     public class GH_InstanceReference : GH_Goo<InstanceReferenceGeometry>, IGH_GeometricGoo, IGH_PreviewData
     {
@@ -341,10 +334,6 @@ namespace Grasshopper.Kernel.Types
         public virtual IGH_GeometricGoo DuplicateGeometry() { var g = (GH_InstanceReference)MemberwiseClone(); g.m_value = (InstanceReferenceGeometry)m_value?.Duplicate(); return g; }
         public Guid ReferenceID { get; set; }
         public BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
-        public BoundingBox GetBoundingBox(Rhino.Geometry.Transform xform) => m_value?.GetBoundingBox(xform) ?? BoundingBox.Empty;
-        IGH_GeometricGoo IGH_GeometricGoo.Transform(Rhino.Geometry.Transform xform) { var g = (GH_InstanceReference)DuplicateGeometry(); g.m_value?.Transform(xform); g.ReferenceID = Guid.Empty; return g; }
-        IGH_GeometricGoo IGH_GeometricGoo.Morph(SpaceMorph xmorph) => null;
-        public BoundingBox ClippingBox => Boundingbox;
         public void DrawViewportWires(GH_PreviewWireArgs args) { }
         public void DrawViewportMeshes(GH_PreviewMeshArgs args) { }
     }

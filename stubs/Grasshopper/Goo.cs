@@ -10,9 +10,7 @@ namespace Grasshopper.Kernel.Types
     public interface IGH_Goo
     {
         bool IsValid { get; }
-        string IsValidWhyNot { get; }
         string TypeName { get; }
-        string TypeDescription { get; }
         IGH_Goo Duplicate();
         bool CastFrom(object source);
         bool CastTo<T>(out T target);
@@ -26,7 +24,6 @@ namespace Grasshopper.Kernel.Types
         protected T m_value;
         protected GH_Goo() { }
         protected GH_Goo(T value) { m_value = value; }
-        protected GH_Goo(GH_Goo<T> other) { m_value = other.m_value; }
         public virtual T Value { get => m_value; set => m_value = value; }
         public virtual bool IsValid => m_value != null;
         public virtual string IsValidWhyNot => IsValid ? string.Empty : "Null " + TypeName;
@@ -50,7 +47,6 @@ namespace Grasshopper.Kernel.Types
         public override bool CastTo<Q>(out Q target) => GH_Convert.TryCast(m_value, out target);
         public override bool Write(GH_IWriter w) { w.SetString("value", m_value); return true; }
         public override bool Read(GH_IReader r) => r.TryGetString("value", ref m_value);
-        public static implicit operator string(GH_String g) => g?.m_value;
     }
 
     public class GH_Integer : GH_Goo<int>
@@ -62,8 +58,6 @@ namespace Grasshopper.Kernel.Types
         public override bool CastTo<Q>(out Q target) => GH_Convert.TryCast(m_value, out target);
         public override bool Write(GH_IWriter w) { w.SetInt32("value", m_value); return true; }
         public override bool Read(GH_IReader r) => r.TryGetInt32("value", ref m_value);
-        public static implicit operator int(GH_Integer g) => g.m_value;
-        public static implicit operator double(GH_Integer g) => g.m_value;
     }
 
     public class GH_Number : GH_Goo<double>
@@ -76,7 +70,6 @@ namespace Grasshopper.Kernel.Types
         public override bool Write(GH_IWriter w) { w.SetDouble("value", m_value); return true; }
         public override bool Read(GH_IReader r) => r.TryGetDouble("value", ref m_value);
         public override string ToString() => m_value.ToString(CultureInfo.InvariantCulture);
-        public static implicit operator double(GH_Number g) => g.m_value;
     }
 
     public class GH_Boolean : GH_Goo<bool>
@@ -88,7 +81,6 @@ namespace Grasshopper.Kernel.Types
         public override bool CastTo<Q>(out Q target) => GH_Convert.TryCast(m_value, out target);
         public override bool Write(GH_IWriter w) { w.SetBoolean("value", m_value); return true; }
         public override bool Read(GH_IReader r) => r.TryGetBoolean("value", ref m_value);
-        public static implicit operator bool(GH_Boolean g) => g.m_value;
     }
 
     public class GH_Colour : GH_Goo<Color>
@@ -101,7 +93,6 @@ namespace Grasshopper.Kernel.Types
         public override bool Write(GH_IWriter w) { w.SetInt32("argb", m_value.ToArgb()); return true; }
         public override bool Read(GH_IReader r) { int a = 0; if (!r.TryGetInt32("argb", ref a)) return false; m_value = Color.FromArgb(a); return true; }
         public override string ToString() => $"{m_value.R},{m_value.G},{m_value.B}" + (m_value.A == 255 ? "" : $",{m_value.A}");
-        public static implicit operator Color(GH_Colour g) => g.m_value;
     }
 
     public class GH_ObjectWrapper : GH_Goo<object>

@@ -288,7 +288,6 @@ namespace Grasshopper.Kernel
     {
         readonly GH_Structure<T> _persistent = new GH_Structure<T>();
         protected GH_PersistentParam(IGH_InstanceDescription tag) : base(tag) { }
-        protected GH_PersistentParam(IGH_InstanceDescription tag, GH_ParamAccess access) : base(tag, access) { }
         public GH_Structure<T> PersistentData => _persistent;
         public void SetPersistentData(params object[] values) { _persistent.Clear(); foreach (var v in values) _persistent.Append(Cast(v), new GH_Path(0)); }
         public void SetPersistentData(IEnumerable<T> values) { _persistent.Clear(); _persistent.AppendRange(values, new GH_Path(0)); }

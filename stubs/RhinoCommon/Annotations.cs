@@ -27,7 +27,6 @@ namespace Rhino.Geometry
     public override ObjectType ObjectType => ObjectType.Annotation;
     public Plane Plane { get; set; } = Plane.WorldXY;
     public string PlainText { get => _plain; set { _plain = value ?? string.Empty; _rich = null; } }
-    public string Text { get => PlainText; set => PlainText = value; }
     public string RichText
     {
       get => _rich ?? "{\\rtf1\\deff0{\\fonttbl{\\f0 " + (Font?.FaceName ?? "") + ";}}\\f0 " + string.Join("\\par ", _plain.Replace("\r\n", "\n").Split('\n').Select(RtfEscape)) + "}";
@@ -100,16 +99,6 @@ namespace Rhino.Geometry
     }
     public TextJustification Justification { get; set; } = TextJustification.BottomLeft;
     public double FormatWidth { get; set; }
-    public TextHorizontalAlignment TextHorizontalAlignment
-    {
-      get => (Justification & TextJustification.Right) != 0 ? TextHorizontalAlignment.Right : (Justification & TextJustification.Center) != 0 ? TextHorizontalAlignment.Center : TextHorizontalAlignment.Left;
-      set => Justification = (Justification & (TextJustification.Top | TextJustification.Middle | TextJustification.Bottom)) | (value == TextHorizontalAlignment.Right ? TextJustification.Right : value == TextHorizontalAlignment.Center ? TextJustification.Center : TextJustification.Left);
-    }
-    public TextVerticalAlignment TextVerticalAlignment
-    {
-      get => (Justification & TextJustification.Top) != 0 ? TextVerticalAlignment.Top : (Justification & TextJustification.Middle) != 0 ? TextVerticalAlignment.Middle : TextVerticalAlignment.Bottom;
-      set => Justification = (Justification & (TextJustification.Left | TextJustification.Center | TextJustification.Right)) | (value <= TextVerticalAlignment.BottomOfTop ? TextJustification.Top : value == TextVerticalAlignment.Middle ? TextJustification.Middle : TextJustification.Bottom);
-    }
     // Approximate text box: 0.6 x height per character, lines 1.6 x height apart, placed by the justification.
     internal override IEnumerable<Point3d> BoxPts
     {
@@ -165,13 +154,6 @@ namespace Rhino.Geometry
   public class RadialDimension : Dimension
   {
     public RadialDimension() { P = new Point2d[3]; }
-    public static RadialDimension Create(DimensionStyle dimStyle, AnnotationType dimtype, Plane plane, Point3d centerpoint, Point3d radiuspoint, Point3d dimlinepoint)
-    {
-      var pl = plane; pl.Origin = centerpoint;
-      var d = new RadialDimension { Plane = pl, DimensionStyle = dimStyle?.Duplicate(), TextHeight = dimStyle?.TextHeight ?? 1.0, IsDiameterDimension = dimtype == AnnotationType.Diameter };
-      d.P = new[] { d.P2(centerpoint), d.P2(radiuspoint), d.P2(dimlinepoint) };
-      return d;
-    }
     public bool IsDiameterDimension { get; set; }
     public Point2d CenterPoint { get => P[0]; set => P[0] = value; }
     public Point2d RadiusPoint { get => P[1]; set => P[1] = value; }
@@ -181,15 +163,6 @@ namespace Rhino.Geometry
   public class AngularDimension : Dimension
   {
     public AngularDimension() { P = new Point2d[4]; }
-    public static AngularDimension Create(DimensionStyle dimStyle, Plane plane, Vector3d horizontal, Point3d centerpoint, Point3d defpoint1, Point3d defpoint2, Point3d dimlinepoint)
-    {
-      var pl = new Plane(centerpoint, horizontal - (horizontal * plane.ZAxis) * plane.ZAxis, Vector3d.CrossProduct(plane.ZAxis, horizontal));
-      if (!pl.XAxis.IsValid || pl.XAxis.IsTiny()) { pl = plane; pl.Origin = centerpoint; }
-      var d = new AngularDimension { Plane = pl, DimensionStyle = dimStyle?.Duplicate(), TextHeight = dimStyle?.TextHeight ?? 1.0 };
-      d.P = new[] { d.P2(centerpoint), d.P2(defpoint1), d.P2(defpoint2), d.P2(dimlinepoint) };
-      return d;
-    }
-    public Point2d CenterPoint { get => P[0]; set => P[0] = value; }
     public Point2d DimlinePoint { get => P[3]; set => P[3] = value; }
   }
 

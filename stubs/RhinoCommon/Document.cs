@@ -19,7 +19,6 @@ namespace Rhino
     // A new document becomes the active one when none is active yet.
     public static RhinoDoc Create(string modelTemplateFileName) { var d = new RhinoDoc(); if (ActiveDoc == null) ActiveDoc = d; return d; }
     RhinoDoc() { InstanceDefinitions = new InstanceDefinitionTable(); HatchPatterns = new HatchPatternTable(); }
-    public string Name { get; set; } = string.Empty;
     public InstanceDefinitionTable InstanceDefinitions { get; }
     public HatchPatternTable HatchPatterns { get; }
     public double ModelAbsoluteTolerance { get; set; } = 0.001;
@@ -48,8 +47,6 @@ namespace Rhino.DocObjects
     None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100, Annotation = 0x200,
     InstanceDefinition = 0x800, InstanceReference = 0x1000, TextDot = 0x2000, Hatch = 0x10000, SubD = 0x40000, Extrusion = 0x40000000
   }
-
-  public enum TextHorizontalAlignment { Left = 0, Center = 1, Right = 2, Auto = 3 }
   public enum TextVerticalAlignment { Top = 0, MiddleOfTop = 1, BottomOfTop = 2, Middle = 3, MiddleOfBottom = 4, Bottom = 5, BottomOfBoundingBox = 6 }
 
   public class Font
@@ -72,12 +69,9 @@ namespace Rhino.DocObjects
   {
     public enum ArrowType { None, SolidTriangle, Dot, Tick, OpenArrow, Rectangle }
     public string Name { get; set; } = string.Empty;
-    public Guid Id { get; } = Guid.NewGuid();
     public Font Font { get; set; } = new Font("Arial");
     public double TextHeight { get; set; } = 1.0;
-    public double DimensionScale { get; set; } = 1.0;
     public TextVerticalAlignment TextVerticalAlignment { get; set; } = TextVerticalAlignment.Bottom;
-    public TextHorizontalAlignment TextHorizontalAlignment { get; set; } = TextHorizontalAlignment.Left;
     public DimensionStyle Duplicate() => (DimensionStyle)MemberwiseClone();
   }
 
@@ -91,7 +85,6 @@ namespace Rhino.DocObjects
     public int DashCount => _d.Count;
     public double DashAt(int index) => _d[index];
     public void SetDashes(IEnumerable<double> dashes) { _d = dashes.ToList(); }
-    public double PatternLength => _d.Sum(Math.Abs);
     public bool IsValid => RhinoMath.IsValidDouble(Angle) && RhinoMath.IsValidDouble(BasePoint.X) && RhinoMath.IsValidDouble(BasePoint.Y) && RhinoMath.IsValidDouble(Offset.X) && RhinoMath.IsValidDouble(Offset.Y);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}, {3}", RhinoMath.ToDegrees(Angle), BasePoint, Offset, string.Join(",", _d));
   }
@@ -102,7 +95,6 @@ namespace Rhino.DocObjects
     public HatchPattern() { }
     public string Name { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
-    public Guid Id { get; } = Guid.NewGuid();
     public int Index { get; internal set; } = -1;
     public IEnumerable<HatchLine> HatchLines => _l.ToList();
     public int AddHatchLine(HatchLine line) { _l.Add(line); return _l.Count - 1; }
@@ -142,10 +134,8 @@ namespace Rhino.DocObjects
   public class RhinoObject
   {
     internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes) { Geometry = geometry; Attributes = attributes ?? new ObjectAttributes(); }
-    public Guid Id { get; } = Guid.NewGuid();
     public GeometryBase Geometry { get; }
     public ObjectAttributes Attributes { get; }
-    public ObjectType ObjectType => Geometry?.ObjectType ?? ObjectType.None;
   }
 
   public class InstanceDefinition

@@ -20,10 +20,6 @@ namespace Rhino.Geometry
     internal virtual void DeepCopy() { }
     public virtual GeometryBase Duplicate() { var g = (GeometryBase)MemberwiseClone(); g._ud = _ud?.Clone(); g.DeepCopy(); return g; }
     public virtual bool Transform(Transform xform) => false;
-    public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
-    public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
-    public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
-    public bool Scale(double f) => Transform(Geometry.Transform.Scale(Point3d.Origin, f));
     public BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(BoxPts);
     public BoundingBox GetBoundingBox(Transform xform) => new BoundingBox(BoxPts.Select(p => xform * p));
     public BoundingBox GetBoundingBox(Plane plane) => new BoundingBox(BoxPts.Select(p => { plane.RemapToPlaneSpace(p, out var m); return m; }));
@@ -65,8 +61,6 @@ namespace Rhino.Geometry
     public virtual bool TryGetPolyline(out Polyline polyline) { polyline = null; return false; }
     public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, 1e-6);
     public bool TryGetPlane(out Plane plane, double tolerance) => Geo.FitPlane(Pts, tolerance, out plane);
-    public bool IsPolyline() => TryGetPolyline(out _);
-    public virtual NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, Pts);
     public Curve DuplicateCurve() => (Curve)Duplicate();
   }
 
@@ -74,7 +68,6 @@ namespace Rhino.Geometry
   {
     public LineCurve(Line line) { Line = line; }
     public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
-    public LineCurve(Point2d from, Point2d to) : this(new Point3d(from.X, from.Y, 0), new Point3d(to.X, to.Y, 0)) { }
     public Line Line { get; set; }
     internal override List<Point3d> Pts => new List<Point3d> { Line.From, Line.To };
     public override bool TryGetPolyline(out Polyline p) { p = new Polyline(Pts); return true; }
@@ -88,8 +81,6 @@ namespace Rhino.Geometry
     public PolylineCurve(IEnumerable<Point3d> points) { _p = points.ToList(); }
     internal override List<Point3d> Pts => _p;
     internal override void DeepCopy() { _p = new List<Point3d>(_p); }
-    public Point3d Point(int index) => _p[index];
-    public void SetPoint(int index, Point3d p) { _p[index] = p; }
     public Polyline ToPolyline() => new Polyline(_p);
     public override bool TryGetPolyline(out Polyline p) { p = ToPolyline(); return true; }
     public override bool Transform(Transform x) { for (int i = 0; i < _p.Count; i++) _p[i] = x * _p[i]; return true; }
@@ -131,7 +122,6 @@ namespace Rhino.Geometry
     public int Count => L.Count;
     public ControlPoint this[int i] { get => L[i]; set => L[i] = value; }
     public bool SetPoint(int i, Point3d p) { L[i] = new ControlPoint(p, L[i].Weight); return true; }
-    public bool SetPoint(int i, Point3d p, double weight) { L[i] = new ControlPoint(p, weight); return true; }
     public IEnumerator<ControlPoint> GetEnumerator() => L.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
@@ -165,7 +155,6 @@ namespace Rhino.Geometry
       return c;
     }
     public int Degree { get; private set; }
-    public int Order => Degree + 1;
     public NurbsCurvePointList Points { get; private set; } = new NurbsCurvePointList();
     public NurbsCurveKnotList Knots { get; private set; } = new NurbsCurveKnotList();
     internal override void DeepCopy()
@@ -199,7 +188,6 @@ namespace Rhino.Geometry
       }
     }
     public override bool TryGetPolyline(out Polyline p) { p = Degree == 1 ? new Polyline(Pts) : null; return p != null; }
-    public override NurbsCurve ToNurbsCurve() => (NurbsCurve)Duplicate();
     public override bool Transform(Transform x) { for (int i = 0; i < Points.Count; i++) Points.SetPoint(i, x * Points[i].Location); return true; }
   }
 
@@ -225,10 +213,7 @@ namespace Rhino.Geometry
     public int Add(float x, float y, float z) { L.Add(new Point3f(x, y, z)); return L.Count - 1; }
     public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
     public int Add(Point3d p) => Add(p.X, p.Y, p.Z);
-    public int Add(Point3f p) { L.Add(p); return L.Count - 1; }
     public bool SetVertex(int i, Point3d p) { L[i] = new Point3f((float)p.X, (float)p.Y, (float)p.Z); return true; }
-    public bool SetVertex(int i, double x, double y, double z) => SetVertex(i, new Point3d(x, y, z));
-    public void Clear() => L.Clear();
     public IEnumerator<Point3f> GetEnumerator() => L.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
@@ -237,12 +222,10 @@ namespace Rhino.Geometry
   {
     internal List<MeshFace> L = new List<MeshFace>();
     public int Count => L.Count;
-    public MeshFace this[int i] { get => L[i]; set => L[i] = value; }
     public MeshFace GetFace(int i) => L[i];
     public int AddFace(MeshFace f) { L.Add(f); return L.Count - 1; }
     public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
     public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
-    public void Clear() => L.Clear();
     public IEnumerator<MeshFace> GetEnumerator() => L.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
@@ -283,7 +266,6 @@ namespace Rhino.Geometry
       Vertices.L.AddRange(other.Vertices.L);
       foreach (var f in other.Faces) Faces.AddFace(f.A + o, f.B + o, f.C + o, f.D + o);
     }
-    public bool IsClosed => Faces.Count > 0 && GetNakedEdges().Length == 0;
     public Polyline[] GetNakedEdges()
     {
       var count = new Dictionary<(int, int), int>(); var dir = new List<(int, int)>();
@@ -332,7 +314,6 @@ namespace Rhino.Geometry
   public class BrepFace
   {
     internal Plane Pl; internal List<List<Point3d>> L;
-    public bool TryGetPlane(out Plane plane) { plane = Pl; return true; }
     public Interval Domain(int direction) { var p = Geo.To2d(Pl, L[0]); return direction == 0 ? new Interval(p.Min(q => q.X), p.Max(q => q.X)) : new Interval(p.Min(q => q.Y), p.Max(q => q.Y)); }
     public Point3d PointAt(double u, double v) => Pl.PointAt(u, v);
   }
@@ -340,8 +321,6 @@ namespace Rhino.Geometry
   public class BrepFaceList : IEnumerable<BrepFace>
   {
     internal Brep B;
-    public int Count => B.F.Count;
-    public BrepFace this[int i] => B.F[i];
     public IEnumerator<BrepFace> GetEnumerator() => B.F.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
@@ -377,7 +356,6 @@ namespace Rhino.Geometry
       foreach (var f in F) { f.Pl.Transform(x); foreach (var l in f.L) for (int i = 0; i < l.Count; i++) l[i] = x * l[i]; }
       return true;
     }
-    public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
     public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
     {
       var groups = Geo.GroupLoops(inputLoops, tolerance);
@@ -388,8 +366,6 @@ namespace Rhino.Geometry
       int[][] q = { new[] { 0, 3, 2, 1 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 1, 2, 6, 5 }, new[] { 2, 3, 7, 6 }, new[] { 3, 0, 4, 7 } };
       return FromFaces(q.Select(f => { var l = f.Select(i => c[i]).ToList(); Geo.FitPlane(l, double.MaxValue, out var pl); return (pl, new List<List<Point3d>> { l }); }));
     }
-    public static Brep CreateFromBox(BoundingBox box) => CreateFromBox(box.GetCorners());
-    public static Brep CreateFromBox(Box box) => box.ToBrep();
   }
 
   public abstract class Surface : GeometryBase
@@ -402,12 +378,6 @@ namespace Rhino.Geometry
   public class Extrusion : Surface
   {
     List<Point3d> _p; Vector3d _v;
-    public static Extrusion Create(Curve planarCurve, double height, bool cap)
-    {
-      if (planarCurve == null || !planarCurve.TryGetPlane(out var pl)) return null;
-      var p = planarCurve.Pts.ToList();
-      return new Extrusion { _p = p, _v = pl.ZAxis * height, IsCapped = cap && planarCurve.IsClosed };
-    }
     public override ObjectType ObjectType => ObjectType.Extrusion;
     public bool IsCapped { get; private set; }
     public Point3d PathStart => _p[0];

@@ -22,7 +22,6 @@ namespace Rhino.Geometry
   public struct Point3d : IEquatable<Point3d>
   {
     public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-    public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
     public Point3d(Point3f p) : this(p.X, p.Y, p.Z) { }
     public double X { get; set; }
     public double Y { get; set; }
@@ -31,14 +30,10 @@ namespace Rhino.Geometry
     public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
     public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
     public double DistanceTo(Point3d o) => (this - o).Length;
-    public void Transform(Transform x) { this = x * this; }
     public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Point3d operator -(Point3d a, Vector3d b) => new Point3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3d operator *(Point3d a, double s) => new Point3d(a.X * s, a.Y * s, a.Z * s);
-    public static Point3d operator *(double s, Point3d a) => a * s;
-    public static Point3d operator /(Point3d a, double s) => new Point3d(a.X / s, a.Y / s, a.Z / s);
     public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(Point3d a, Point3d b) => !(a == b);
     public static implicit operator Point3d(Point3f p) => new Point3d(p);
@@ -58,19 +53,9 @@ namespace Rhino.Geometry
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
   }
 
-  public struct Vector3f
-  {
-    public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-    public float X { get; set; }
-    public float Y { get; set; }
-    public float Z { get; set; }
-    public static implicit operator Vector3d(Vector3f v) => new Vector3d(v.X, v.Y, v.Z);
-  }
-
   public struct Vector3d : IEquatable<Vector3d>
   {
     public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-    public Vector3d(Point3d p) : this(p.X, p.Y, p.Z) { }
     public double X { get; set; }
     public double Y { get; set; }
     public double Z { get; set; }
@@ -84,8 +69,6 @@ namespace Rhino.Geometry
     public bool IsZero => X == 0 && Y == 0 && Z == 0;
     public bool IsTiny(double tol = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tol && Math.Abs(Y) <= tol && Math.Abs(Z) <= tol;
     public bool Unitize() { var l = Length; if (l <= 0) return false; X /= l; Y /= l; Z /= l; return true; }
-    public void Reverse() { X = -X; Y = -Y; Z = -Z; }
-    public void Transform(Transform x) { this = x * this; }
     public bool PerpendicularTo(Vector3d v)
     {
       var n = v; if (!n.Unitize()) return false;
@@ -99,17 +82,11 @@ namespace Rhino.Geometry
       return c >= Math.Cos(angleTol) ? 1 : c <= -Math.Cos(angleTol) ? -1 : 0;
     }
     public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-    public static double VectorAngle(Vector3d a, Vector3d b)
-    {
-      double l = a.Length * b.Length; if (l <= 0) return RhinoMath.UnsetValue;
-      return Math.Acos(Math.Max(-1, Math.Min(1, a * b / l)));
-    }
     public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
     public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
     public static Vector3d operator *(double s, Vector3d a) => a * s;
-    public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
     public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
     public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
@@ -124,11 +101,9 @@ namespace Rhino.Geometry
     public Point2d(double x, double y) { X = x; Y = y; }
     public double X { get; set; }
     public double Y { get; set; }
-    public static Point2d Origin => new Point2d(0, 0);
     public double DistanceTo(Point2d o) => (this - o).Length;
     public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
     public static Point2d operator +(Point2d a, Vector2d b) => new Point2d(a.X + b.X, a.Y + b.Y);
-    public static Point2d operator -(Point2d a, Vector2d b) => new Point2d(a.X - b.X, a.Y - b.Y);
     public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(Point2d a, Point2d b) => !(a == b);
     public bool Equals(Point2d o) => this == o;
@@ -143,13 +118,10 @@ namespace Rhino.Geometry
     public double X { get; set; }
     public double Y { get; set; }
     public double Length => Math.Sqrt(X * X + Y * Y);
-    public bool Unitize() { var l = Length; if (l <= 0) return false; X /= l; Y /= l; return true; }
     public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
     public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-    public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
     public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
     public static Vector2d operator *(double s, Vector2d a) => a * s;
-    public static Vector2d operator /(Vector2d a, double s) => new Vector2d(a.X / s, a.Y / s);
     public static double operator *(Vector2d a, Vector2d b) => a.X * b.X + a.Y * b.Y;
     public static bool operator ==(Vector2d a, Vector2d b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
@@ -165,10 +137,6 @@ namespace Rhino.Geometry
     public double T0 { get; set; }
     public double T1 { get; set; }
     public double Length => T1 - T0;
-    public double Min => Math.Min(T0, T1);
-    public double Max => Math.Max(T0, T1);
-    public double Mid => (T0 + T1) / 2;
-    public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
     public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", T0, T1);
   }
@@ -176,21 +144,10 @@ namespace Rhino.Geometry
   public struct Line
   {
     public Line(Point3d from, Point3d to) { From = from; To = to; }
-    public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
     public Point3d From { get; set; }
     public Point3d To { get; set; }
-    public double Length => From.DistanceTo(To);
-    public Vector3d Direction => To - From;
-    public bool IsValid => From.IsValid && To.IsValid && From != To;
     public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
-    public Point3d PointAt(double t) => From + (To - From) * t;
-    public double ClosestParameter(Point3d p) { var d = Direction; var l = d * d; return l <= 0 ? 0 : (p - From) * d / l; }
-    public Point3d ClosestPoint(Point3d p, bool limitToFiniteSegment)
-    {
-      var t = ClosestParameter(p); if (limitToFiniteSegment) t = Math.Max(0, Math.Min(1, t)); return PointAt(t);
-    }
     public bool Transform(Transform x) { From = x * From; To = x * To; return true; }
-    public LineCurve ToNurbsCurve() => new LineCurve(this);
     public override string ToString() => From + "," + To;
   }
 
@@ -209,7 +166,6 @@ namespace Rhino.Geometry
       var y = yDirection - (yDirection * x) * x; y.Unitize();
       Origin = origin; XAxis = x; YAxis = y; ZAxis = Vector3d.CrossProduct(x, y);
     }
-    public Plane(Plane other) : this() { this = other; }
     public Point3d Origin { get; set; }
     public Vector3d XAxis { get; set; }
     public Vector3d YAxis { get; set; }
@@ -224,7 +180,6 @@ namespace Rhino.Geometry
     public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
     public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
     public bool ClosestParameter(Point3d p, out double s, out double t) { var d = p - Origin; s = d * XAxis; t = d * YAxis; return true; }
-    public Point3d ClosestPoint(Point3d p) { ClosestParameter(p, out var s, out var t); return PointAt(s, t); }
     public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
     public bool RemapToPlaneSpace(Point3d p, out Point3d mapped) { var d = p - Origin; mapped = new Point3d(d * XAxis, d * YAxis, d * ZAxis); return true; }
     public bool Rotate(double angle, Vector3d axis) => Rotate(angle, axis, Origin);
@@ -242,16 +197,12 @@ namespace Rhino.Geometry
   public struct BoundingBox
   {
     public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-    public BoundingBox(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
     public BoundingBox(IEnumerable<Point3d> points) : this(new Point3d(1, 0, 0), new Point3d(-1, 0, 0)) { foreach (var p in points) Union(p); }
     public Point3d Min { get; set; }
     public Point3d Max { get; set; }
     public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
-    public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
     public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
     public Vector3d Diagonal => Max - Min;
-    public Point3d Center => (Min + Max) * 0.5;
-    public double Area { get { var d = Diagonal; return 2 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X); } }
     public void Union(Point3d p)
     {
       if (!IsValid) { Min = Max = p; return; }
@@ -259,8 +210,6 @@ namespace Rhino.Geometry
       Max = new Point3d(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z));
     }
     public void Union(BoundingBox b) { if (!b.IsValid) return; Union(b.Min); Union(b.Max); }
-    public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
-    public bool Contains(Point3d p) => IsValid && p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z;
     public Point3d[] GetCorners()
     {
       if (!IsValid) return null;
@@ -273,7 +222,6 @@ namespace Rhino.Geometry
       if (!IsValid) return false;
       var c = GetCorners(); this = new BoundingBox(c.Select(p => x * p)); return true;
     }
-    public Brep ToBrep() => IsValid ? new Box(this).ToBrep() : null;
     public override string ToString() => Min + " - " + Max;
   }
 
@@ -305,17 +253,8 @@ namespace Rhino.Geometry
     }
     public static Transform Identity => new Transform(1);
     public static Transform ZeroTransformation => new Transform(0);
-    public static Transform Unset { get { var t = new Transform(); for (int i = 0; i < 16; i++) t[i / 4, i % 4] = RhinoMath.UnsetValue; return t; } }
     public bool IsValid { get { for (int i = 0; i < 16; i++) if (!RhinoMath.IsValidDouble(this[i / 4, i % 4])) return false; return true; } }
     public static Transform Translation(Vector3d v) { var t = Identity; t.M03 = v.X; t.M13 = v.Y; t.M23 = v.Z; return t; }
-    public static Transform Translation(double dx, double dy, double dz) => Translation(new Vector3d(dx, dy, dz));
-    public static Transform Scale(Point3d anchor, double f) => Scale(new Plane(anchor, Vector3d.ZAxis), f, f, f);
-    public static Transform Scale(Plane plane, double x, double y, double z)
-    {
-      var t = Identity; t.M00 = x; t.M11 = y; t.M22 = z;
-      return PlaneToPlane(Plane.WorldXY, plane) * t * PlaneToPlane(plane, Plane.WorldXY);
-    }
-    public static Transform Rotation(double angle, Point3d center) => Rotation(angle, Vector3d.ZAxis, center);
     public static Transform Rotation(double angle, Vector3d axis, Point3d center)
     {
       var a = axis; a.Unitize();
@@ -327,22 +266,6 @@ namespace Rhino.Geometry
       var o = (Vector3d)center;
       return Translation(o) * r * Translation(-o);
     }
-    public static Transform Rotation(Vector3d startDirection, Vector3d endDirection, Point3d center)
-    {
-      var ax = Vector3d.CrossProduct(startDirection, endDirection);
-      var ang = Vector3d.VectorAngle(startDirection, endDirection);
-      if (ax.IsTiny(1e-12)) { if (ang < 1e-12) return Identity; ax.PerpendicularTo(startDirection); }
-      return Rotation(ang, ax, center);
-    }
-    static Transform FromPlane(Plane p)
-    {
-      var t = Identity;
-      t.M00 = p.XAxis.X; t.M01 = p.YAxis.X; t.M02 = p.ZAxis.X; t.M03 = p.Origin.X;
-      t.M10 = p.XAxis.Y; t.M11 = p.YAxis.Y; t.M12 = p.ZAxis.Y; t.M13 = p.Origin.Y;
-      t.M20 = p.XAxis.Z; t.M21 = p.YAxis.Z; t.M22 = p.ZAxis.Z; t.M23 = p.Origin.Z;
-      return t;
-    }
-    public static Transform PlaneToPlane(Plane from, Plane to) { FromPlane(from).TryGetInverse(out var inv); return FromPlane(to) * inv; }
     public static Transform Multiply(Transform a, Transform b) => a * b;
     public static Transform operator *(Transform a, Transform b)
     {
@@ -357,28 +280,7 @@ namespace Rhino.Geometry
       if (w != 0 && w != 1) { x /= w; y /= w; z /= w; }
       return new Point3d(x, y, z);
     }
-    public static Vector3d operator *(Transform m, Vector3d v) =>
-      new Vector3d(m.M00 * v.X + m.M01 * v.Y + m.M02 * v.Z, m.M10 * v.X + m.M11 * v.Y + m.M12 * v.Z, m.M20 * v.X + m.M21 * v.Y + m.M22 * v.Z);
     double[] ToArray() { var a = new double[16]; for (int i = 0; i < 16; i++) a[i] = this[i / 4, i % 4]; return a; }
-    public bool TryGetInverse(out Transform inverse)
-    {
-      var a = ToArray(); var b = Identity.ToArray(); inverse = ZeroTransformation;
-      for (int c = 0; c < 4; c++)
-      {
-        int p = c; for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r * 4 + c]) > Math.Abs(a[p * 4 + c])) p = r;
-        if (Math.Abs(a[p * 4 + c]) < 1e-300) return false;
-        for (int k = 0; k < 4; k++) { (a[c * 4 + k], a[p * 4 + k]) = (a[p * 4 + k], a[c * 4 + k]); (b[c * 4 + k], b[p * 4 + k]) = (b[p * 4 + k], b[c * 4 + k]); }
-        var d = a[c * 4 + c];
-        for (int k = 0; k < 4; k++) { a[c * 4 + k] /= d; b[c * 4 + k] /= d; }
-        for (int r = 0; r < 4; r++)
-        {
-          if (r == c) continue; var f = a[r * 4 + c]; if (f == 0) continue;
-          for (int k = 0; k < 4; k++) { a[r * 4 + k] -= f * a[c * 4 + k]; b[r * 4 + k] -= f * b[c * 4 + k]; }
-        }
-      }
-      var t = new Transform(); for (int i = 0; i < 16; i++) t[i / 4, i % 4] = b[i];
-      inverse = t; return true;
-    }
     public static bool operator ==(Transform a, Transform b) { for (int i = 0; i < 16; i++) if (a[i / 4, i % 4] != b[i / 4, i % 4]) return false; return true; }
     public static bool operator !=(Transform a, Transform b) => !(a == b);
     public bool Equals(Transform o) => this == o;
@@ -390,68 +292,27 @@ namespace Rhino.Geometry
   public class Polyline : List<Point3d>
   {
     public Polyline() { }
-    public Polyline(int capacity) : base(capacity) { }
     public Polyline(IEnumerable<Point3d> points) : base(points) { }
-    public bool IsValid => Count >= 2;
-    public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
-    public int SegmentCount => Math.Max(0, Count - 1);
-    public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
-    public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-    public Point3d PointAt(double t) { int i = Math.Max(0, Math.Min(SegmentCount - 1, (int)Math.Floor(t))); return SegmentAt(i).PointAt(t - i); }
-    public BoundingBox BoundingBox => new BoundingBox(this);
-    public bool Transform(Transform x) { for (int i = 0; i < Count; i++) this[i] = x * this[i]; return true; }
-    public Polyline Duplicate() => new Polyline(this);
     public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, this);
   }
 
   public struct Circle
   {
-    public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-    public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius) { }
-    public Circle(Plane plane, Point3d center, double radius) : this(plane, radius) { var p = plane; p.Origin = center; Plane = p; }
     public Plane Plane { get; set; }
     public double Radius { get; set; }
-    public Point3d Center => Plane.Origin;
-    public Vector3d Normal => Plane.ZAxis;
-    public double Diameter => 2 * Radius;
-    public double Circumference => 2 * Math.PI * Radius;
-    public bool IsValid => Radius > 0 && Plane.IsValid;
     public BoundingBox BoundingBox => new ArcCurve(this).GetBoundingBox(true);
-    public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
     public bool Transform(Transform x) { var a = new Arc(this, new Interval(0, 2 * Math.PI)); if (!a.Transform(x)) return false; Plane = a.Plane; Radius = a.Radius; return true; }
-    public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
   }
 
   public struct Arc
   {
-    public Arc(Plane plane, double radius, double angleRadians) { Plane = plane; Radius = radius; AngleDomain = new Interval(0, angleRadians); }
-    public Arc(Plane plane, Point3d center, double radius, double angleRadians) : this(plane, radius, angleRadians) { var p = plane; p.Origin = center; Plane = p; }
-    public Arc(Circle circle, double angleRadians) : this(circle.Plane, circle.Radius, angleRadians) { }
     public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
-    public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint) : this()
-    {
-      Vector3d a = pointOnInterior - startPoint, b = endPoint - startPoint, n = Vector3d.CrossProduct(a, b);
-      double d = 2 * (n * n);
-      if (d <= 0) { Plane = Plane.Unset; Radius = 0; AngleDomain = new Interval(0, 0); return; }
-      var c = startPoint + (Vector3d.CrossProduct(n, a) * (b * b) + Vector3d.CrossProduct(b, n) * (a * a)) / d;
-      var pl = new Plane(c, startPoint - c, Vector3d.CrossProduct(n, startPoint - c));
-      Plane = pl; Radius = c.DistanceTo(startPoint);
-      AngleDomain = new Interval(0, Angle2(pl, endPoint));
-    }
-    static double Angle2(Plane pl, Point3d p) { pl.ClosestParameter(p, out var u, out var v); var t = Math.Atan2(v, u); return t <= 0 ? t + 2 * Math.PI : t; }
     public Plane Plane { get; set; }
     public double Radius { get; set; }
     public Interval AngleDomain { get; set; }
-    public double StartAngle => AngleDomain.T0;
-    public double EndAngle => AngleDomain.T1;
     public double Angle => AngleDomain.Length;
-    public Point3d Center => Plane.Origin;
-    public double Length => Math.Abs(Angle) * Radius;
-    public bool IsValid => Radius > 0 && Angle != 0 && Plane.IsValid;
     public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) < 1e-12;
     public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-    public Point3d StartPoint => PointAt(StartAngle);
-    public Point3d EndPoint => PointAt(EndAngle);
     public BoundingBox BoundingBox => new ArcCurve(this).GetBoundingBox(true);
     public bool Transform(Transform x)
     {
@@ -461,26 +322,13 @@ namespace Rhino.Geometry
       if (Vector3d.CrossProduct(px, py) * pl.ZAxis < 0) pl = new Plane(o, px, -py);
       Plane = pl; Radius *= s; return true;
     }
-    public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
   }
 
   public struct Rectangle3d
   {
-    public Rectangle3d(Plane plane, double width, double height) : this(plane, new Interval(0, width), new Interval(0, height)) { }
-    public Rectangle3d(Plane plane, Interval width, Interval height) { Plane = plane; X = width; Y = height; }
-    public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB) : this()
-    {
-      plane.ClosestParameter(cornerA, out var a0, out var a1); plane.ClosestParameter(cornerB, out var b0, out var b1);
-      Plane = plane; X = new Interval(a0, b0); Y = new Interval(a1, b1);
-    }
     public Plane Plane { get; set; }
     public Interval X { get; set; }
     public Interval Y { get; set; }
-    public double Width => Math.Abs(X.Length);
-    public double Height => Math.Abs(Y.Length);
-    public double Area => Width * Height;
-    public bool IsValid => Plane.IsValid && X.Length != 0 && Y.Length != 0;
-    public Point3d Center => Plane.PointAt(X.Mid, Y.Mid);
     public Point3d Corner(int i) => i switch
     {
       0 => Plane.PointAt(X.T0, Y.T0), 1 => Plane.PointAt(X.T1, Y.T0), 2 => Plane.PointAt(X.T1, Y.T1), _ => Plane.PointAt(X.T0, Y.T1)
@@ -498,14 +346,10 @@ namespace Rhino.Geometry
 
   public struct Box
   {
-    public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize) { Plane = basePlane; X = xSize; Y = ySize; Z = zSize; }
-    public Box(BoundingBox bbox) : this(Plane.WorldXY, new Interval(bbox.Min.X, bbox.Max.X), new Interval(bbox.Min.Y, bbox.Max.Y), new Interval(bbox.Min.Z, bbox.Max.Z)) { }
     public Plane Plane { get; set; }
     public Interval X { get; set; }
     public Interval Y { get; set; }
     public Interval Z { get; set; }
-    public bool IsValid => Plane.IsValid && X.Length >= 0 && Y.Length >= 0 && Z.Length >= 0;
-    public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
     public Point3d[] GetCorners()
     {
       var r = new Point3d[8];

@@ -11,7 +11,7 @@ namespace Rhino.Inside.AutoCAD.Core.Interfaces
     public interface IObjectId { long Value { get; } bool IsValid { get; } bool IsErased { get; } }
     public interface IDbObject : IDisposable { IObjectId Id { get; } Type Type { get; } bool IsValid { get; } IDbObject ShallowClone(); }
     public interface IEntity : IDbObject { string LayerName { get; } }
-    public interface IEntitySet : IEnumerable<IEntity> { int Count { get; } void Add(IEntity entity); }
+    public interface IEntitySet : IEnumerable<IEntity> { void Add(IEntity entity); }
     public interface IXRecord { IReadOnlyList<(short TypeCode, object Value)> Data { get; } IXRecord ShallowClone(); }
     public interface IColor { byte Red { get; } byte Green { get; } byte Blue { get; } byte Alpha { get; } bool IsEqualTo(IColor other); }
     public interface IAutocadColor : IColor { }

@@ -75,7 +75,6 @@ namespace Rhino.Inside.AutoCAD.Interop
     public class EntitySet : IEntitySet
     {
         readonly List<IEntity> _entities = new List<IEntity>();
-        public int Count => _entities.Count;
         public void Add(IEntity entity) => _entities.Add(entity);
         public IEnumerator<IEntity> GetEnumerator() => _entities.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

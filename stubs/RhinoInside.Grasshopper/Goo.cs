@@ -140,7 +140,6 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
         }
 
         public override object ScriptVariable() => m_value;
-        public BoundingBox ClippingBox => Boundingbox;
         public void DrawViewportWires(GH_PreviewWireArgs args) => DrawViewportGeometryWires(args);
         public void DrawViewportMeshes(GH_PreviewMeshArgs args) => DrawViewportGeometryMeshes(args);
 
@@ -351,7 +350,6 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
     public class GH_AutocadDictionaryEntry : GH_Goo<NamedId>
     {
         public GH_AutocadDictionaryEntry() { }
-        public GH_AutocadDictionaryEntry(NamedId entry) : base(entry) { }
         public override string TypeName => "AutoCAD Dictionary Entry";
     }
 
@@ -365,7 +363,6 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
     public class GH_AutocadDocument : GH_Goo<AutocadDocument>
     {
         public GH_AutocadDocument() { }
-        public GH_AutocadDocument(AutocadDocument document) : base(document) { }
         public override string TypeName => "AutoCAD Document";
         public override string ToString() => m_value == null ? "Null " + TypeName : m_value.AutocadObject.Name;
     }
@@ -373,7 +370,6 @@ namespace Rhino.Inside.AutoCAD.GrasshopperLibrary
     public class GH_BakeSettings : GH_Goo<IBakeSettings>
     {
         public GH_BakeSettings() { }
-        public GH_BakeSettings(IBakeSettings settings) : base(settings) { }
         public override string TypeName => "Bake Settings";
     }
 }
