@@ -113,13 +113,9 @@ namespace GartaNex.Components
                 return results;
             }
 
-            // The geometry is collected only when the Grasshopper definition carries a non-empty
-            // name; an unnamed definition yields an empty list even after the Rhino definition was
-            // found.
-            if (string.IsNullOrEmpty(defName.HasValue ? (string)defName.Value : null) == false)
-            {
-                CollectDefinitionGeometry(definition, instanceReference.Value.Xform, 0, results);
-            }
+            // The Rhino definition was found by id, so its geometry is collected whether or not the
+            // Grasshopper definition carries a name.
+            CollectDefinitionGeometry(definition, instanceReference.Value.Xform, 0, results);
 
             return results;
         }

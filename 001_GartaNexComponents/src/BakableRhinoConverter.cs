@@ -55,10 +55,9 @@ namespace GartaNex.Components
             {
                 var unwrap = entity.Unwrap();
 
-                // Order matters: the entity is added to the transaction, given the database
-                // defaults, then given the bake settings, so layer, line type and colour from the
-                // settings override the defaults.
-                autocadTransactionManagerwrapper.AddNewlyCreatedDBObject(unwrap, true);
+                // Order matters: the entity is given the database defaults, then the bake
+                // settings, so layer, line type and colour from the settings override the
+                // defaults; it is added to the transaction once model space holds it.
                 // The defaults are applied only when the manager is the concrete wrapper, since
                 // the database is reached through it.
                 if (autocadTransactionManager is AutocadTransactionManagerWrapper autocadTransactionManagerWrapper)
@@ -66,6 +65,7 @@ namespace GartaNex.Components
                 ApplySettings(settings, unwrap);
 
                 var objId = blkTbl.AppendEntity(unwrap);
+                autocadTransactionManagerwrapper.AddNewlyCreatedDBObject(unwrap, true);
 
                 // Dimensions take the drawing's current dimension style, overriding any style set
                 // during conversion.

@@ -173,8 +173,14 @@ namespace GartaNex.Components
                 // resource file must be named after the class, for example
                 // GartaNex.Components.Icons.AutocadBakeComponent.png.
                 var resName = typeof(ComponentIcons).Namespace + ".Icons." + className + ".png";
+                // The icon is copied out of the loaded image, so the cached bitmap no longer needs
+                // the stream that is closed here.
                 using (var stream = asm.GetManifestResourceStream(resName))
-                    return stream != null ? new Bitmap(stream) : new Bitmap(24, 24);
+                {
+                    if (stream == null) return new Bitmap(24, 24);
+                    using (var loaded = new Bitmap(stream))
+                        return new Bitmap(loaded);
+                }
             }
             catch
             {

@@ -98,10 +98,10 @@ namespace GartaNex.Components
         {
             get
             {
-                if (base.Value != null)
+                if (base.Value == null)
                     return "No AutoCAD leader data";
 
-                return "Null";
+                return string.Empty;
             }
         }
 

@@ -239,7 +239,10 @@ namespace GartaNex.Components
                         break;
                 }
 
-                return center + xAxis * localX + yAxis * localY;
+                // The extents are in AutoCAD units; the origin is converted like the height and
+                // the fallback anchor.
+                var origin = center + xAxis * localX + yAxis * localY;
+                return new Point3d(UnitConverter.ToRhinoLength(origin.X), UnitConverter.ToRhinoLength(origin.Y), UnitConverter.ToRhinoLength(origin.Z));
             }
             catch
             {

@@ -430,17 +430,17 @@ namespace GartaNex.Components
                 return;
             }
 
-            // The whole persistent set is replaced by the current selection. An empty selection
-            // leaves the input with no stored blocks.
+            // The undo record keeps the previous blocks. The whole persistent set is then replaced
+            // by the current selection; an empty selection leaves the input with no stored blocks.
+            RecordPersistentDataEvent(
+                "设置: " + NickName);
+
             PersistentData.Clear();
 
             PersistentData.AppendRange(
                 listBox.SelectedItems
                     .OfType<BlockDefinitionItem>()
                     .Select(item => item.Goo));
-
-            RecordPersistentDataEvent(
-                "设置: " + NickName);
 
             // The reference table is cleared before expiring, so stale references are not reused
             // by the new solution.

@@ -537,8 +537,10 @@ namespace GartaNex.Components
                 }
 
                 int volatileBefore2 = m_data?.DataCount ?? 0;
+                // m_data is emptied first so a repeated sync does not append the items again.
                 // Merging a duplicate keeps m_data from sharing the persistent tree's lists and
                 // goo instances.
+                m_data.Clear();
                 m_data.MergeStructure(persistentData.Duplicate());
                 PreviewLog($"SyncVolatile: {this.GetType().Name} persistent={persistentData.DataCount} volatile(前)={volatileBefore2} → volatile={m_data.DataCount}");
             }
@@ -578,10 +580,10 @@ namespace GartaNex.Components
                 TGoo res = default;
                 if (Prompt_Singular(ref res) != GH_GetterResult.cancel && res != null)
                 {
-                    // The data is cleared before the undo record is made and the new value is set,
-                    // so the pick replaces the previous contents rather than adding to them.
-                    PersistentData.Clear();
+                    // The undo record is made before the data is cleared and the new value is set,
+                    // so undo gives back the previous contents and the pick replaces them.
                     RecordPersistentDataEvent("Change data");
+                    PersistentData.Clear();
                     SetPersistentData(res);
                 }
             }
@@ -605,8 +607,8 @@ namespace GartaNex.Components
                 System.Collections.Generic.List<TGoo> res = default;
                 if (Prompt_Plural(ref res) != GH_GetterResult.cancel && res != null)
                 {
-                    PersistentData.Clear();
                     RecordPersistentDataEvent("Change data");
+                    PersistentData.Clear();
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     // The cast selects the IEnumerable overload, so each picked item becomes its
                     // own entry.

@@ -15,7 +15,7 @@ namespace GartaNex.Components
     /// <summary>
     /// 文字类参数
     /// </summary>
-    public class Param_AutocadText : Param_AutocadObjectBase<GH_AutocadText, MText>
+    public partial class Param_AutocadText : Param_AutocadObjectBase<GH_AutocadText, MText>
     {
         // 待恢复的文字引用：键为句柄的十六进制字符串，值为所在数据路径与索引。
         private Dictionary<string, (GH_Path path, int index)> _pendingRestore;
@@ -104,6 +104,15 @@ namespace GartaNex.Components
             // With nothing resolved, no log entry is written and no refresh is requested.
             if (restored.Count == 0)
                 return;
+
+            // 解析到的文字放回各自保存的槽位（路径不存在或索引越界时跳过）。
+            foreach (var kvp in restored)
+            {
+                var slot = pending[kvp.Key];
+                var list = PersistentData.get_DataList(slot.path);
+                if (list != null && slot.index >= 0 && slot.index < list.Count)
+                    list[slot.index] = kvp.Value;
+            }
 
             WbLog(string.Format("RestoreOnce: 解析成功 {0}/{1}", restored.Count, pending.Count));
 

@@ -21,10 +21,10 @@ namespace GartaNex.Components
             try
             {
                 int vc = 0;
-                // AllData(true) skips nulls, so vc stays zero.
+                // AllData(true) skips nulls, so vc counts the items that are present.
                 if (m_data != null)
                     foreach (var g in m_data.AllData(true))
-                        if (g == null) vc++;
+                        if (g != null) vc++;
                 WbLog($"OnVolatileDataCollected: {CountPersistentState()} volatile={vc}");
             }
             catch { }

@@ -144,10 +144,12 @@ namespace GartaNex.Components
 
       if (!cachePresent)
       {
+        bool ghostCleared = false;
         // Clears a leftover blanked slot from an earlier read so stale null items do not linger in
         // the live data.
         if (this.ghostPath != null && this.ghostIndex >= 0)
         {
+          ghostCleared = true;
           var liveList = this.m_data?.EnsurePath(ghostPath);
           if (liveList != null && this.ghostIndex < liveList.Count)
           {
@@ -160,7 +162,9 @@ namespace GartaNex.Components
         // Resetting to the null handle (value 0) means no read is pending.
         pendingHandle = new Handle(0);
 
-        if (currentDoc != null)
+        // Only a cleared slot needs to reach downstream; the plain path expires nothing, or every
+        // collection would start the next solution.
+        if (currentDoc != null && ghostCleared)
         {
           // Starts a new solution only when none is processing, then expires it so the cleared
           // data propagates.
@@ -272,8 +276,8 @@ namespace GartaNex.Components
       try
       {
         var ghDoc = Instances.ActiveCanvas?.Document;
-        // Calls NewSolution only while a solution is processing.
-        if (ghDoc != null && ghDoc.SolutionState == GH_ProcessStep.Process)
+        // Calls NewSolution only while no solution is processing, as CollectVolatileData does.
+        if (ghDoc != null && ghDoc.SolutionState != GH_ProcessStep.Process)
         {
           ghDoc.NewSolution(false);
         }
@@ -343,8 +347,9 @@ namespace GartaNex.Components
                   {
                     // Copies fields into locals because the Idle handler runs later, when these
                     // fields may have changed.
+                    // Without a blanked slot the fresh entity goes to the first branch.
                     var hHex = this.handleHex;
-                    var ghPath = ghostPath;
+                    var ghPath = ghostPath ?? new Grasshopper.Kernel.Data.GH_Path(0);
                     var ghIndex = ghostIndex;
 
                     EventHandler handler = null;

@@ -116,9 +116,9 @@ namespace GartaNex.Components
                     catch (Exception ex3) { WbLog("重算异常: " + ex3); }
                 }));
             }
-            catch
+            catch (Exception ex)
             {
-                // ignore
+                WbLog("Modify事件异常: " + ex);
             }
         }
         /// <summary>

@@ -19,6 +19,15 @@ namespace GartaNex.Components
 
         protected override Bitmap Icon => ComponentIcons.Get("Param_BakeSettings");
 
+        /// <summary>
+        /// Grasshopper creates the parameter from the toolbar and from saved files through this
+        /// constructor, as one item.
+        /// </summary>
+        public Param_BakeSettings()
+            : this(GH_ParamAccess.item)
+        {
+        }
+
         public Param_BakeSettings(IGH_InstanceDescription tag)
             : base(tag)
         {

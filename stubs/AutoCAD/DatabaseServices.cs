@@ -223,7 +223,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return o;
         }
         internal void MarkWrite(DBObject o) { o.IsWriteEnabled = true; if (!_opened.Contains(o)) _opened.Add(o); }
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (!add) { _new.Remove(obj); return; } if (!_new.Contains(obj)) _new.Add(obj); MarkWrite(obj); }
+        // Only an object already in a database (appended to its owner) can be handed to the transaction.
+        public void AddNewlyCreatedDBObject(DBObject obj, bool add)
+        {
+            if (!add) { _new.Remove(obj); return; }
+            if (obj.Database == null) throw new Exception(ErrorStatus.NotInDatabase);
+            if (!_new.Contains(obj)) _new.Add(obj); MarkWrite(obj);
+        }
         void End() { _ended = true; _tm.Pop(this); foreach (var o in _opened) o.IsWriteEnabled = false; }
         public void Commit()
         {

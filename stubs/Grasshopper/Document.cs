@@ -10,6 +10,7 @@ namespace Grasshopper.Kernel
         readonly List<IGH_DocumentObject> _objects = new List<IGH_DocumentObject>();
         bool _solveAgain;
         public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
+        public GH_UndoServer UndoServer { get; } = new GH_UndoServer();
         public string FilePath { get; set; }
         public GH_ProcessStep SolutionState { get; private set; } = GH_ProcessStep.PostProcess;
 
@@ -66,5 +67,13 @@ namespace Grasshopper.Kernel
             if (a.Phase == GH_SolutionPhase.Computed || a.Phase == GH_SolutionPhase.Failed || a.Phase == GH_SolutionPhase.Collected) return;
             if (obj is IGH_Param fp) fp.CollectData(); else a.ComputeData();
         }
+    }
+
+    // The document's undo list: each record puts back what it saved; Undo takes the newest one.
+    public class GH_UndoServer
+    {
+        readonly Stack<Action> _records = new Stack<Action>();
+        internal void PushUndoRecord(Action undo) => _records.Push(undo);
+        public void Undo() { if (_records.Count > 0) _records.Pop()(); }
     }
 }

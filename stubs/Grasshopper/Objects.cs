@@ -298,7 +298,12 @@ namespace Grasshopper.Kernel
         // The host window is not hidden or shown again here.
         protected void PrepareForPrompt() { }
         protected void RecoverFromPrompt() { }
-        public void RecordPersistentDataEvent(string undoName) { }
+        // The undo record keeps a copy of the persistent data as it stands now.
+        public void RecordPersistentDataEvent(string undoName)
+        {
+            var before = _persistent.Duplicate();
+            OnPingDocument()?.UndoServer.PushUndoRecord(() => { _persistent.Clear(); _persistent.MergeStructure(before); ExpireSolution(true); });
+        }
 
         public override bool AppendMenuItems(ToolStripDropDown menu)
         {

@@ -79,6 +79,7 @@ namespace GartaNex.Tests
             Assert.Contains(Instances.ComponentServer.Libraries, l => l.Name == "野猪CAD组件");
             Assert.Equal("野猪CAD", Instances.ComponentServer.FindObjectProxy(new Guid("C8C6508F-7C0B-52AB-9628-952A8D38E6BC")).Desc.Category);
             Assert.Contains(Instances.ComponentServer.ObjectProxies, p => p.Desc.Name == "CAD文字" && p.Exposure == GH_Exposure.primary);
+            Assert.IsType<Param_BakeSettings>(Instances.ComponentServer.FindObjectProxy(new Guid("77D47184-2E07-5BCF-8187-2843912408FF")).CreateInstance());
             var text = Add(new DBText { TextString = "t" }, "0");
             Assert.IsType<GH_AutocadDBText>(GooTypeRegistry.Instance.CreateGeometryGoo(new AutocadEntityWrapper(Read(text, o => (Entity)o))));
 

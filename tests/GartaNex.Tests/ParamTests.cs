@@ -118,6 +118,14 @@ namespace GartaNex.Tests
                 Ed.QueueSelection(accepted.Last());
                 Menu(p, "设置一个");
                 Assert.Equal(Handles(accepted.Last()), Handles(sink));
+
+                // Undo gives back what each pick replaced.
+                Ed.QueueSelection(accepted);
+                Menu(p, "设置多个");
+                _gh.UndoServer.Undo();
+                Assert.Equal(Handles(accepted.Last()), Handles(sink));
+                _gh.UndoServer.Undo();
+                Assert.Equal(Handles(accepted), Handles(sink));
             }
 
             // The DBText comes in as text, and a connected component turns it into a Rhino text.
@@ -140,6 +148,10 @@ namespace GartaNex.Tests
             Menu(p, "设置多个");
             Rhino.Geometry.Curve First() => ((GH_AutocadNativeCurve)sink.VolatileData.AllData(true).First()).RhinoGeometry.Geometry;
             Assert.Equal(10, First().PointAtEnd.X);
+
+            p.SyncVolatileFromPersistent();
+            p.SyncVolatileFromPersistent();
+            Assert.Equal(2, p.VolatileData.DataCount);
 
             Edit(a, o => ((Line)o).EndPoint = new Point3d(20, 0, 0));
             Assert.Equal(GH_SolutionPhase.Blank, p.Phase);
