@@ -400,7 +400,8 @@ namespace Rhino.Inside.AutoCAD.Interop
 
         /// <summary>
         /// Starts a transaction only for a valid, non-erased id; the caller owns and must dispose
-        /// it. The out transaction stays null when the record is returned as null for that reason.
+        /// it. The out transaction is null whenever the record is null: a transaction started for
+        /// an id that is no block record, or whose lookup throws, is ended here.
         /// </summary>
         private static BlockTableRecord OpenBlockTableRecord(ObjectId objectId, out Transaction transaction)
         {
@@ -408,7 +409,10 @@ namespace Rhino.Inside.AutoCAD.Interop
             if (!objectId.IsValid || objectId.IsErased)
                 return null;
             transaction = objectId.Database.TransactionManager.StartTransaction();
-            return transaction.GetObject(objectId, OpenMode.ForRead) as BlockTableRecord;
+            BlockTableRecord record = null;
+            try { record = transaction.GetObject(objectId, OpenMode.ForRead) as BlockTableRecord; }
+            finally { if (record == null) { transaction.Dispose(); transaction = null; } }
+            return record;
         }
 
         private static BlockReference OpenBlockReference(ObjectId objectId, out Transaction transaction)
@@ -417,7 +421,10 @@ namespace Rhino.Inside.AutoCAD.Interop
             if (!objectId.IsValid || objectId.IsErased)
                 return null;
             transaction = objectId.Database.TransactionManager.StartTransaction();
-            return transaction.GetObject(objectId, OpenMode.ForRead) as BlockReference;
+            BlockReference reference = null;
+            try { reference = transaction.GetObject(objectId, OpenMode.ForRead) as BlockReference; }
+            finally { if (reference == null) { transaction.Dispose(); transaction = null; } }
+            return reference;
         }
 
         private static void EnsureHooked(Database database)

@@ -305,8 +305,10 @@ namespace Rhino.Inside.AutoCAD.Interop
             //使用字体家族+粗细+斜体，避免 GetFont() 返回假字体
             DimensionStyle dimensionStyle = new();
             string fontName = textStyle.Font.TypeFace;
+            // An SHX style gives its file; the family is the file name without folder or extension,
+            // as TryCaptureSourceFont takes it.
             if (string.IsNullOrEmpty(fontName))
-                fontName = textStyle.FileName;
+                fontName = System.IO.Path.GetFileNameWithoutExtension(textStyle.FileName);
             var newFont = new Font(fontName,
                 textStyle.Font.Bold ? Font.FontWeight.Bold : Font.FontWeight.Normal,
                 textStyle.Font.Italic ? Font.FontStyle.Italic : Font.FontStyle.Upright,
@@ -315,7 +317,7 @@ namespace Rhino.Inside.AutoCAD.Interop
 
             // 设置文本大小（如果CAD文本样式有指定大小）
             if (textStyle.TextSize > 0)
-                dimensionStyle.TextHeight = textStyle.TextSize;
+                dimensionStyle.TextHeight = UnitConverter.ToRhinoLength(textStyle.TextSize);
             if ((textStyle.FlagBits & 4) != 0)
                 dimensionStyle.TextVerticalAlignment = TextVerticalAlignment.Top;
 

@@ -51,8 +51,9 @@ namespace Rhino.Inside.AutoCAD.Interop
             if (brep == null)
                 return;
 
+            // The wires are copies, so they stay usable after the caller disposes the brep.
             var disp = brep.Curves3D;
-            data.Wires.AddRange(disp);
+            data.Wires.AddRange(disp.Select(c => c.DuplicateCurve()));
 
             // mesh
             var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.Default);
@@ -272,8 +273,8 @@ namespace Rhino.Inside.AutoCAD.Interop
                     // 网格
                     if (goo is GH_Mesh gh_m)
                     {
-                        // naked edge
-                        foreach (var poly in gh_m.Value.GetNakedEdges())
+                        // naked edge (a closed mesh has none, and the query gives null)
+                        foreach (var poly in gh_m.Value.GetNakedEdges() ?? Array.Empty<Polyline>())
                         {
                             data.Wires.Add(new PolylineCurve(poly));
                         }

@@ -330,11 +330,12 @@ namespace Rhino.Inside.AutoCAD.Interop
                 patPos += len;
             }
             // Rounding can leave phase at the period end itself; this wraps to the start of the
-            // pattern.
+            // pattern, where the walk is not yet into the first dash.
             if (j >= dashes.Count)
             {
                 j = 0;
                 patPos = 0;
+                phase = 0;
             }
 
             int added = 0;
@@ -368,9 +369,9 @@ namespace Rhino.Inside.AutoCAD.Interop
 
         private static Vector2d FamilyBase(WbHatchLineDef def, double scale, double rotation, Vector2d uvOrigin)
         {
-            // The pattern base point is rotated by the line angle and then by the hatch rotation,
-            // the same order ToUvOffset uses for offsets. The two must stay in step.
-            var o = Rotate(def.BaseX, def.BaseY, def.Angle) * scale;
+            // The pattern base point is already in pattern coordinates, so only the hatch rotation
+            // applies; the offsets of ToUvOffset are along the line and are turned by its angle.
+            var o = new Vector2d(def.BaseX, def.BaseY) * scale;
             return uvOrigin + Rotate(o.X, o.Y, rotation);
         }
 

@@ -99,7 +99,7 @@ namespace Rhino.Inside.AutoCAD.Interop
       // Alpha from System.Drawing is ignored; only RGB is carried over, and opacity comes from the
       // Transparency below.
       var cadColor = Autodesk.AutoCAD.Colors.Color.FromRgb(_color.R, _color.G, _color.B);
-      var noAlpha = new Autodesk.AutoCAD.Colors.Transparency((byte)0); // fully transparent
+      var noAlpha = new Autodesk.AutoCAD.Colors.Transparency((byte)255); // fully opaque
 
       // Quads are split along the A–C diagonal, so a mesh of 10 quads gives 20 Solids. The face
       // cap counts faces, not triangles, so up to 8000 Solids are possible.

@@ -113,8 +113,9 @@ namespace Rhino.Inside.AutoCAD.Interop
                 }
                 // Polls every 50 ms until the deadline, so timeoutMs = 3000 checks the flag about
                 // 60 times.
-                int end = Environment.TickCount + timeoutMs;
-                while (Environment.TickCount < end)
+                // Elapsed time is taken as a difference, which stays right when TickCount wraps.
+                int start = Environment.TickCount;
+                while (unchecked(Environment.TickCount - start) < timeoutMs)
                 {
                     if (_loadingScreenManager.IsMediaPlayedToEnd)
                     {

@@ -44,6 +44,8 @@ namespace Rhino.Inside.AutoCAD.Interop
 
         entries.Add((entry.TypeCode, entry.Value));
       }
+      // Data hands out a new buffer on each read; its values are copied, so it is released here.
+      data.Dispose();
 
       return entries;
     }

@@ -292,7 +292,8 @@ namespace Rhino.Geometry
         }
         r.Add(new Polyline(chain.Select(i => (Point3d)Vertices[i])));
       }
-      return r.ToArray();
+      // A closed mesh has no naked edges: null, not an empty array.
+      return r.Count == 0 ? null : r.ToArray();
     }
     public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
     {

@@ -104,7 +104,7 @@ namespace GartaNex.Tests
         [Fact]
         public void Ansi31FromThePatFileGivesClippedParallelWires()
         {
-            SupportPat("*ANSI31, ANSI Iron, Brick, Stone masonry\n45, 0,0, 0,3.175\n");
+            SupportPat("*ANSI31, ANSI Iron, Brick, Stone masonry\n45, 0,0, 0,3.175\n*POSTS\n90, 1,0, 0,2\n*GAPDASH\n0, 0,0.5, 0,1, -1,1\n");
             var def = Assert.Single(AcadPatternResolver.GetLineDefs("ANSI31"));
             Assert.Equal(Math.PI / 4, def.Angle, 9);
             Assert.Equal(3.175, def.OffsetY, 9);
@@ -119,6 +119,17 @@ namespace GartaNex.Tests
                 foreach (var p in new[] { wire.PointAtStart, wire.PointAtEnd })
                     Assert.True(p.X > -1e-6 && p.X < 10 + 1e-6 && p.Y > -1e-6 && p.Y < 10 + 1e-6, p.ToString());
             }
+
+            // The base point (1,0) is in pattern coordinates: vertical lines at x = 1 and 3, not turned onto x = 0, 2, 4.
+            var posts = NewPreview();
+            Assert.True(HatchPatternPreview.TryAddPatternWires(Square(4), posts, "POSTS"));
+            Assert.Equal(new[] { 1.0, 3.0 }, posts.Wires.Select(w => Math.Round(w.PointAtStart.X, 6)).Distinct().OrderBy(x => x));
+
+            // A boundary starting a hair before a whole period: the first gap and dash begin there, not a dash before it.
+            var dashed = NewPreview();
+            var hatch = Hatch.Create(new PolylineCurve(new[] { new Point3d(-1e-13, 0, 0), new Point3d(4, 0, 0), new Point3d(4, 1, 0), new Point3d(-1e-13, 1, 0), new Point3d(-1e-13, 0, 0) }), 0, 0, 1, 0.001)[0];
+            Assert.True(HatchPatternPreview.TryAddPatternWires(hatch, dashed, "GAPDASH"));
+            Assert.Equal(new[] { (1.0, 2.0), (3.0, 4.0) }, dashed.Wires.Select(w => (Math.Round(w.PointAtStart.X, 6), Math.Round(w.PointAtEnd.X, 6))));
 
             var none = NewPreview();
             Assert.False(HatchPatternPreview.TryAddPatternWires(Square(10), none, "NO_SUCH_PATTERN"));
@@ -198,6 +209,8 @@ namespace GartaNex.Tests
             var leader = Leader.Create("Note", Plane.WorldXY, new Rhino.DocObjects.DimensionStyle(), points);
             var preview = (AD.MLeader)One(leader);
             Assert.Equal(new AG.Point3d(3, 3, 0), preview.GetVertex((int)preview.GetLeaderLineIndexes(0)[0], 1));
+            var solid = (AD.Solid)((AutocadEntityWrapper)new RhinoConvertibleColoredMesh(mesh, System.Drawing.Color.Red).Convert(tm)[0]).AutocadObject;
+            Assert.Equal(255, solid.Transparency.Alpha);
             var hatch = (AD.Hatch)One(Square(8));
             Assert.Contains(hatch.GetLoopAt(0).Polyline.Cast<AD.BulgeVertex>(), bv => bv.Vertex == new AG.Point2d(8, 8));
 
@@ -223,14 +236,17 @@ namespace GartaNex.Tests
             var mesh = new Mesh();
             mesh.Vertices.Add(20, 0, 0); mesh.Vertices.Add(21, 0, 0); mesh.Vertices.Add(21, 1, 0);
             mesh.Faces.AddFace(0, 1, 2);
+            var closed = new Mesh();
+            closed.Vertices.Add(0, 0, 0); closed.Vertices.Add(1, 0, 0); closed.Vertices.Add(0, 1, 0); closed.Vertices.Add(0, 0, 1);
+            closed.Faces.AddFace(0, 2, 1); closed.Faces.AddFace(0, 1, 3); closed.Faces.AddFace(1, 2, 3); closed.Faces.AddFace(2, 0, 3);
             var curve = new LineCurve(new Point3d(0, 10, 0), new Point3d(5, 10, 0));
             var param = new Param_Geometry();
-            param.SetPersistentData(curve, mesh, hatch);
+            param.SetPersistentData(curve, mesh, closed, hatch);
 
             var extractor = new GrasshopperGeometryExtractor(new RhinoConvertibleFactory());
             var data = extractor.ExtractPreviewGeometry(param);
             Assert.Contains(data.Wires, w => w.PointAtStart == curve.PointAtStart && w.PointAtEnd == curve.PointAtEnd);
-            Assert.Same(mesh, Assert.Single(data.Meshes));
+            Assert.Equal(new[] { mesh, closed }, data.Meshes);
             // Curve, mesh edge, hatch boundary, and the horizontal pattern lines y = 1, 2, 3 inside the square.
             Assert.Equal(3, data.Wires.Count(w => w.PointAtStart.Y == w.PointAtEnd.Y && w.PointAtStart.Y > 0.5 && w.PointAtStart.Y < 3.5));
 
