@@ -127,6 +127,9 @@ namespace GartaNex.Tests
             // WBGH and WBRHINO through the runtime tab's buttons, WBCADUPDATE as typed.
             GartaNexConfig.Show();
             var tabs = Ui.Find<TabControl>(Application.OpenForms.Cast<Form>().Single(f => f.Text == "野猪CAD 配置"));
+            // The account tab refreshes the account online, and does not log out on the server.
+            Assert.True(Ui.Pump(() => Count("/api/auth/me") > 0));
+            Assert.Equal(0, Count("/api/auth/logout"));
             tabs.SelectedIndex = 2;
             var commands = new Action[] { Ui.Button(tabs.TabPages[2], "启动 CAD GH").PerformClick, Ui.Button(tabs.TabPages[2], "打开 Rhino 窗口").PerformClick, GartaNexCommands.WB_UPDATE };
             foreach (var command in commands)

@@ -132,7 +132,8 @@ namespace GartaNex.Tests
         [Fact]
         public void ToolsTabSavesToTheIniKeepingOtherLinesAndShowsTheValuesAgain()
         {
-            File.AppendAllText(Ini, "; 用户注释\n");
+            // A key added to the file after it was read keeps its line.
+            File.AppendAllText(Ini, "; 用户注释\nAddedLater=1\n");
             var page = ConfigPage(1);
             Ui.Find<CheckBox>(page, c => c.Text.StartsWith("预览点")).Checked = false;
             Ui.Find<NumericUpDown>(page).Value = 7;
@@ -142,7 +143,7 @@ namespace GartaNex.Tests
 
             Assert.Equal("预览增强设置已保存并生效。", seen.Single());
             var lines = File.ReadAllLines(Ini);
-            foreach (var line in new[] { "; 用户注释", "ServerUrl=" + Srv.Auth.Url, "PreviewPointXEnabled=false", "PreviewPointSizePixels=7", "UnstableComponentsVisible=true" })
+            foreach (var line in new[] { "; 用户注释", "AddedLater=1", "ServerUrl=" + Srv.Auth.Url, "PreviewPointXEnabled=false", "PreviewPointSizePixels=7", "UnstableComponentsVisible=true" })
                 Assert.Contains(line, lines);
             Assert.False(PreviewLineWeightOverrule.Instance.PointXEnabled);
             Assert.Equal(7, PreviewLineWeightOverrule.Instance.PointSizePixels);

@@ -191,12 +191,15 @@ namespace GartaNex
                         string val;
                         // Each key is written once, at its first place in the file. A later
                         // duplicate line is dropped because the key has already been removed from
-                        // existing.
+                        // existing. A key the cache does not know (added to the file after it was
+                        // read) keeps its line.
                         if (existing.TryGetValue(key, out val))
                         {
                             lines.Add(key + "=" + val);
                             existing.Remove(key);
                         }
+                        else if (!cache.ContainsKey(key))
+                            lines.Add(orig[i]);
                     }
                 }
                 foreach (var kv in existing)

@@ -303,6 +303,9 @@ namespace App.Auth
             }
 
             string message = root.Value<string>("message") ?? "";
+            // 200 이라도 본문이 success=false 이면 서버가 변경을 거절한 것이다.
+            if (root.Value<bool?>("success") == false)
+                return AuthResult.Fail("비밀번호 변경 실패: " + message);
             Debug.LogMessage("WB_Auth", "response success=true message=" + message, Debug.DebugLevel.BASIC);
 
             return AuthResult.Ok(success: true, message: message, licenseJson: "");

@@ -71,13 +71,13 @@ namespace GartaNex.Entry
                     foreach (var sub in Directory.GetDirectories(roamingDir))
                     {
                         var ver = System.IO.Path.GetFileName(sub);
-                        // The highest version folder wins, but best changes only when that folder
-                        // has Win64\NET48. If the highest one lacks it, an earlier match is kept.
-                        if (bestVersion == null || UpdateState.CompareVersions(ver, bestVersion) > 0)
+                        // The highest version folder that has Win64\NET48 wins; folders without it
+                        // are not counted.
+                        var net48 = System.IO.Path.Combine(sub, "Win64", "NET48");
+                        if (Directory.Exists(net48) && (bestVersion == null || UpdateState.CompareVersions(ver, bestVersion) > 0))
                         {
                             bestVersion = ver;
-                            var net48 = System.IO.Path.Combine(sub, "Win64", "NET48");
-                            if (Directory.Exists(net48)) best = net48;
+                            best = net48;
                         }
                     }
                     if (best != null) return best;
