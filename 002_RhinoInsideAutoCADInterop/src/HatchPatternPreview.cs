@@ -163,13 +163,13 @@ namespace Rhino.Inside.AutoCAD.Interop
                 var lineRotation = rotation + def.Angle;
                 // This vector is the line normal. It matches the normal computed in AddLineFamily,
                 // so both methods give the same index range.
-                var direction = new Vector2d(-Math.Sin(lineRotation), Math.Cos(lineRotation));
+                var normal = new Vector2d(-Math.Sin(lineRotation), Math.Cos(lineRotation));
                 var uvOffset = ToUvOffset(def, scale, rotation);
                 // The projection of the offset onto the normal is the perpendicular spacing
                 // between neighbouring lines. Dividing by it turns normal distance into a line
                 // index.
-                var det = uvOffset * direction;
-                if (Math.Abs(det) < 1e-9)
+                var spacing = uvOffset * normal;
+                if (Math.Abs(spacing) < 1e-9)
                 {
                     total++;
                     continue;
@@ -181,7 +181,7 @@ namespace Rhino.Inside.AutoCAD.Interop
                 {
                     // The value is the line index through this corner. Example: with a spacing of
                     // 0.5 and a corner 2.0 along the normal, the index is 4.
-                    var v = ((uv - familyBase) * direction) / det;
+                    var v = ((uv - familyBase) * normal) / spacing;
                     min = Math.Min(min, v);
                     max = Math.Max(max, v);
                 }
@@ -203,9 +203,9 @@ namespace Rhino.Inside.AutoCAD.Interop
             var familyBase = FamilyBase(def, scale, rotation, uvOrigin);
 
             // 沿法向的半周期范围
-            var det = uvOffset * normal;
+            var spacing = uvOffset * normal;
             int start, end;
-            if (Math.Abs(det) < 1e-9)
+            if (Math.Abs(spacing) < 1e-9)
             {
                 // With a spacing of zero, every index would land on the same line, so only the
                 // base line is cast.
@@ -217,7 +217,7 @@ namespace Rhino.Inside.AutoCAD.Interop
                 var max = double.MinValue;
                 foreach (var uv in bboxUvs)
                 {
-                    var v = ((uv - familyBase) * normal) / det;
+                    var v = ((uv - familyBase) * normal) / spacing;
                     min = Math.Min(min, v);
                     max = Math.Max(max, v);
                 }
