@@ -511,8 +511,8 @@ namespace Rhino.Inside.AutoCAD.Interop
             try
             {
                 var dbBucket = _containment.GetOrAdd(database, _ => new ConcurrentDictionary<ObjectId, ConcurrentDictionary<ObjectId, byte>>());
-                var children = dbBucket.GetOrAdd(childRecordId, _ => new ConcurrentDictionary<ObjectId, byte>());
-                children.TryAdd(parentRecordId, 0);
+                var parents = dbBucket.GetOrAdd(childRecordId, _ => new ConcurrentDictionary<ObjectId, byte>());
+                parents.TryAdd(parentRecordId, 0);
             }
             catch { /* ignore */ }
         }
@@ -610,7 +610,7 @@ namespace Rhino.Inside.AutoCAD.Interop
 
                 // An edited entity invalidates the block record that owns it; entities owned by
                 // other objects are ignored.
-                if (dbObject is Entity ownerCheck && ownerCheck.OwnerId is ObjectId owner && owner.IsValid && owner.ObjectClass == RXObject.GetClass(typeof(BlockTableRecord)))
+                if (dbObject is Entity entity && entity.OwnerId is ObjectId owner && owner.IsValid && owner.ObjectClass == RXObject.GetClass(typeof(BlockTableRecord)))
                     InvalidateWithAncestors(database, bucket, owner);
             }
             catch
