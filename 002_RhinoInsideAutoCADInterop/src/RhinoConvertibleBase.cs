@@ -205,9 +205,9 @@ namespace Rhino.Inside.AutoCAD.Interop
       // solids.
       Autodesk.AutoCAD.DatabaseServices.Solid3d[] autocadSolid3ds = RhinoGeometry.ToAutocadSolid3ds(autocadTransactionManager);
       var entities = new List<IEntity>();
-      foreach (var autocadNurbSurface in autocadSolid3ds)
+      foreach (var autocadSolid3d in autocadSolid3ds)
       {
-        var entity = new AutocadEntityWrapper(autocadNurbSurface);
+        var entity = new AutocadEntityWrapper(autocadSolid3d);
         entities.Add(entity);
       }
 
@@ -355,14 +355,14 @@ namespace Rhino.Inside.AutoCAD.Interop
 
       IList<Autodesk.AutoCAD.DatabaseServices.Curve> autocadCurves = curve.ToAutocadCurves();
       var entities = new List<IEntity>();
-      foreach (var autEnt in autocadCurves)
+      foreach (var autocadCurve in autocadCurves)
       {
-        if (autEnt == null)
+        if (autocadCurve == null)
         {
           continue;
         }
 
-        entities.Add(new AutocadEntityWrapper(autEnt));
+        entities.Add(new AutocadEntityWrapper(autocadCurve));
       }
 
       return entities;
