@@ -34,8 +34,8 @@ namespace Rhino.Inside.AutoCAD.Interop
             // but a null list throws.
             LayerName = face?.Layer ?? string.Empty;
 
-            foreach (var handler in faces)
-                Add(handler);
+            foreach (var surface in faces)
+                Add(surface);
         }
 
         private void Add(Surface face)
