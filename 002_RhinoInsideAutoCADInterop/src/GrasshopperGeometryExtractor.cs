@@ -52,8 +52,7 @@ namespace Rhino.Inside.AutoCAD.Interop
                 return;
 
             // The wires are copies, so they stay usable after the caller disposes the brep.
-            var disp = brep.Curves3D;
-            data.Wires.AddRange(disp.Select(c => c.DuplicateCurve()));
+            data.Wires.AddRange(brep.Curves3D.Select(c => c.DuplicateCurve()));
 
             // mesh
             var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.Default);
@@ -254,20 +253,17 @@ namespace Rhino.Inside.AutoCAD.Interop
                     }
                     if (goo is GH_Box gh_box)
                     {
-                        var brep = gh_box.Value.ToBrep();
-                        AddBrep(data, brep);
+                        AddBrep(data, gh_box.Value.ToBrep());
                     }
 
                     // 面
                     if (goo is GH_Surface gh_s)
                     {
-                        var brep = gh_s.Value;
-                        AddBrep(data, brep);
+                        AddBrep(data, gh_s.Value);
                     }
                     if (goo is GH_SubD gh_sd)
                     {
-                        var brep = gh_sd.Value.ToBrep();
-                        AddBrep(data, brep);
+                        AddBrep(data, gh_sd.Value.ToBrep());
                     }
 
                     // 网格
