@@ -340,8 +340,7 @@ namespace Rhino.Inside.AutoCAD.Interop
                 if (dwgDoc == null)
                     return null;
 
-                var tm = dwgDoc.TransactionManager;
-                using (var tr = tm.StartTransaction())
+                using (var tr = dwgDoc.TransactionManager.StartTransaction())
                 {
                     var styleRec = tr.GetObject(cadText.TextStyleId, OpenMode.ForRead) as TextStyleTableRecord;
                     if (styleRec == null)
@@ -352,7 +351,6 @@ namespace Rhino.Inside.AutoCAD.Interop
                         return null;
                     }
 
-                    var primaryFont = styleRec.Font;
                     string name = styleRec.Font.TypeFace;
                     if (string.IsNullOrEmpty(name))
                         name = styleRec.FileName;
