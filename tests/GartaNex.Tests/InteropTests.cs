@@ -15,7 +15,7 @@ using AG = Autodesk.AutoCAD.Geometry;
 
 namespace GartaNex.Tests
 {
-    /// <summary>The interop layer's jobs (issue 3) through its own classes, each on a fresh Rhino document and drawing.</summary>
+    /// <summary>The interop layer's jobs through its own classes, each on a fresh Rhino document and drawing.</summary>
     public class InteropTests : IDisposable
     {
         private readonly RhinoDoc _previousDoc = RhinoDoc.ActiveDoc;
@@ -71,7 +71,7 @@ namespace GartaNex.Tests
             return record;
         }
 
-        // ---- job 1: text ----
+        // ---- text ----
         [Fact]
         public void MTextAndDBTextConvertToRhinoText()
         {
@@ -100,7 +100,7 @@ namespace GartaNex.Tests
             Assert.True(converted.Location.DistanceTo(dbText.Position) < 1e-6, converted.Location.ToString());
         }
 
-        // ---- job 2: hatch patterns ----
+        // ---- hatch patterns ----
         [Fact]
         public void Ansi31FromThePatFileGivesClippedParallelWires()
         {
@@ -136,7 +136,7 @@ namespace GartaNex.Tests
             Assert.Empty(none.Wires);
         }
 
-        // ---- job 3: blocks ----
+        // ---- blocks ----
         [Fact]
         public void NestedBlockConvertsAndAnEditRebuildsItAndItsParent()
         {
@@ -181,7 +181,7 @@ namespace GartaNex.Tests
             Assert.Equal(new Point3d(7, 0, 0), ((Curve)rebuilt.GetObjects().Single().Geometry).PointAtEnd);
         }
 
-        // ---- job 4: Rhino to AutoCAD ----
+        // ---- Rhino to AutoCAD ----
         [Fact]
         public void RhinoGeometryConvertsToAutocadEntitiesWithTheSameCoordinates()
         {
@@ -222,7 +222,7 @@ namespace GartaNex.Tests
             Assert.Equal(dot, mleader.ArrowSymbolId);
         }
 
-        // ---- job 5: preview ----
+        // ---- preview ----
         [Fact]
         public void ParameterPreviewHoldsWiresMeshesAndHatchPatternWires()
         {
@@ -256,7 +256,7 @@ namespace GartaNex.Tests
             Assert.Empty(hidden.Meshes);
         }
 
-        // ---- job 6: launch ----
+        // ---- launch ----
         [Fact]
         public void GrasshopperAndRhinoCommandsLaunchThroughRhinoLauncher()
         {
@@ -273,7 +273,7 @@ namespace GartaNex.Tests
             Assert.Empty(RhinoInsideAutoCadExtension.Application.Alerts);
         }
 
-        // ---- job 7: small pieces ----
+        // ---- small pieces ----
         [Fact]
         public void XRecordGuardRegistryAndColour()
         {
