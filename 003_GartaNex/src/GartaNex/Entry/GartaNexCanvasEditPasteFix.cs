@@ -7,7 +7,7 @@ namespace GartaNex.Entry
 {
   public static class GartaNexCanvasEditPasteFix
   {
-    private delegate IntPtr KeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
+    private delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
     private static bool _installed;
 
     // === 键盘钩子 Win32 ===
@@ -31,7 +31,7 @@ namespace GartaNex.Entry
     // === Hook API（DllImport 声明） ===
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern IntPtr SetWindowsHookEx(int idHook, KeyboardProc lpfn, IntPtr hMod, uint dwThreadId);
+    private static extern IntPtr SetWindowsHookEx(int idHook, HookProc lpfn, IntPtr hMod, uint dwThreadId);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool UnhookWindowsHookEx(IntPtr hhk);
@@ -80,9 +80,9 @@ namespace GartaNex.Entry
 
     // === 钩子状态 ===
     private static IntPtr _getMessageHookHandle = IntPtr.Zero;
-    private static KeyboardProc _getMessageHookDelegate;
+    private static HookProc _getMessageHookDelegate;
     private static IntPtr _keyboardHookHandle = IntPtr.Zero;
-    private static KeyboardProc _keyboardHookDelegate;
+    private static HookProc _keyboardHookDelegate;
 
     public static void Install()
     {
@@ -360,7 +360,7 @@ namespace GartaNex.Entry
         {
           // The hook's lParam points to a MSG structure. The window handle is at offset 0, and the
           // message id is read from offset 8, the field that follows a pointer-sized hwnd.
-          IntPtr msgPtr = Marshal.ReadIntPtr(lParam, 0);
+          IntPtr hwnd = Marshal.ReadIntPtr(lParam, 0);
           int msg = Marshal.ReadInt32(lParam, 8);
 
           if (_altCopyArmed)
@@ -379,9 +379,9 @@ namespace GartaNex.Entry
           // control the mouse is over.
           if (_altCopyArmed && msg == WM_MOUSEMOVE)
           {
-            Control control = Control.FromHandle(msgPtr);
+            Control control = Control.FromHandle(hwnd);
             if (control != null && IsGhCanvasEditBox(control))
-              _dragCanvasHwnd = msgPtr;
+              _dragCanvasHwnd = hwnd;
             if (_dragCanvasHwnd != IntPtr.Zero)
               RedrawWindow(_dragCanvasHwnd, IntPtr.Zero, IntPtr.Zero, RDW_INVALIDATE | RDW_UPDATENOW);
           }
