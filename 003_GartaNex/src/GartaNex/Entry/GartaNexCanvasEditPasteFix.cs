@@ -92,7 +92,7 @@ namespace GartaNex.Entry
       _installed = true;
       try
       {
-        // 赛道 3：键盘钩子（全程接管编辑框键盘）
+        // 键盘钩子（全程接管编辑框键盘）
         InstallKeyboardHook();
         Log("画布编辑框粘贴补丁已安装");
       }
@@ -127,7 +127,7 @@ namespace GartaNex.Entry
       }
       Log(string.Format("键盘钩子已安装 (thread hook, handle=0x{0:X})", _keyboardHookHandle.ToInt64()));
 
-      // === 赛道 3 GETMESSAGE 钩子安装（消息层跟随 Alt 拖动复制）===
+      // === GETMESSAGE 钩子安装（消息层跟随 Alt 拖动复制）===
       if (_getMessageHookHandle != IntPtr.Zero) return;
       _getMessageHookDelegate = OnGetMessageHook;
       _getMessageHookHandle = SetWindowsHookEx(WH_GETMESSAGE, _getMessageHookDelegate, IntPtr.Zero, GetCurrentThreadId());
