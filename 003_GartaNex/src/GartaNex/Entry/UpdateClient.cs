@@ -281,8 +281,7 @@ namespace GartaNex.Entry
                 using (var resp = await http.SendAsync(req, cts.Token).ConfigureAwait(false))
                 {
                     if (!resp.IsSuccessStatusCode) return null;
-                    var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    return body;
+                    return await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
             }
             catch { return null; }

@@ -49,11 +49,9 @@ namespace GartaNex.Entry
                 // The check runs on a pool thread and is then waited on synchronously, so the UI
                 // thread blocks until the manifest returns; awaiting directly on the AutoCAD UI
                 // thread could deadlock on its synchronization context.
-                var task = Task.Run(() => UpdateClient.CheckManifest());
-                var awaiter = task.GetAwaiter();
                 // GetResult rethrows the task's own exception rather than an AggregateException,
                 // so the catch below shows the real message.
-                var status = awaiter.GetResult().Status;
+                var status = Task.Run(() => UpdateClient.CheckManifest()).GetAwaiter().GetResult().Status;
 
                 // Only Available leaves msg set; every other handled status returns, so the text
                 // appended below always extends the Available line.
