@@ -504,10 +504,10 @@ namespace GartaNex
 
                 // 校验通过，进入安装阶段：进度条满格 + "正在安装…" 文字
                 try { _dlProgress.Value = 100; _lblDlSpeed.Text = "校验通过，正在安装…"; } catch { }
-                var au = GartaNex.Entry.UpdateInstaller.Apply();
+                var applied = GartaNex.Entry.UpdateInstaller.Apply();
                 ShowDownloadProgress(false);
                 // Item1 is the success flag and Item2 is the error text shown on failure.
-                if (au.Item1)
+                if (applied.Item1)
                 {
                     RefreshUpdatePanel();
                     MessageBox.Show(this,
@@ -518,7 +518,7 @@ namespace GartaNex
                 }
                 else
                 {
-                    _updateError = au.Item2;
+                    _updateError = applied.Item2;
                     RefreshUpdatePanel();
                 }
             }
