@@ -10,7 +10,7 @@ namespace GartaNex
 {
     /// <summary>
     /// WBCADCONFIG 入口与对话框编排。UI 基础设施（Form 宿主 / Tab 契约 / 共用控件）
-    /// 见 ConfigBase.cs；账户页见 ConfigAccountTab.cs。
+    /// 见 ConfigBase.cs；账户页见 GartaNexAccountTab.cs。
     /// </summary>
     public static class GartaNexConfig
     {
