@@ -9,7 +9,7 @@ namespace GartaNex.Components
     public partial class Param_AutocadText : Param_AutocadObjectBase<GH_AutocadText, MText>
     {
         /// <summary>
-        /// Mode B 的一次性恢复路径：收集已知的 null-slot handle 以及 PersistentData 中
+        /// 一次性恢复路径：收集已知的 null-slot handle 以及 PersistentData 中
         /// Value 为 null 的 slot，把它们的 handle → (path, index) 收进 _pendingRestore 字典。
         /// 后续处理延期到下一次 Application.Idle。
         /// </summary>

@@ -21,7 +21,7 @@ using Acad = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GartaNex.Tests
 {
-    /// <summary>Issue 5: GartaNex.Components loaded by the Grasshopper stand-in, its components solved on a fresh drawing.</summary>
+    /// <summary>GartaNex.Components loaded by the Grasshopper stand-in, its components solved on a fresh drawing.</summary>
     public class ComponentTests
     {
         readonly GH_Document _gh = new GH_Document();

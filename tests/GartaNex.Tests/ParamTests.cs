@@ -21,7 +21,7 @@ using Acad = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GartaNex.Tests
 {
-    /// <summary>Issue 6: the reference parameters, goo and bakers of GartaNex.Components on the AutoCAD stand-in's active drawing.</summary>
+    /// <summary>The reference parameters, goo and bakers of GartaNex.Components on the AutoCAD stand-in's active drawing.</summary>
     public class ParamTests : IDisposable
     {
         readonly GH_Document _gh = new GH_Document();
