@@ -140,10 +140,9 @@ namespace GartaNex.Components
                     if (obj == null) continue;
 
                     // 复制几何，应用当前变换
-                    var dup = obj.Geometry?.Duplicate();
-                    if (dup == null) continue;
+                    var geom = obj.Geometry?.Duplicate();
+                    if (geom == null) continue;
 
-                    var geom = dup as Rhino.Geometry.GeometryBase;
                     // The copy is moved into place before the type test, so a nested reference
                     // already carries the outer transform when it is examined; a copy that cannot
                     // be transformed is dropped rather than returned in local coordinates.

@@ -379,7 +379,7 @@ namespace GartaNex.Components
             if (!string.IsNullOrEmpty(settings.LayerName))
                 entity.Layer = settings.LayerName;
             if (settings.LineType != null)
-                entity.LinetypeId = InteropConverter.Unwrap(((IDbObject)settings.LineType).Id);
+                entity.LinetypeId = InteropConverter.Unwrap(settings.LineType.Id);
             if (settings.Color != null)
                 entity.Color = InteropConverter.Unwrap(settings.Color);
         }

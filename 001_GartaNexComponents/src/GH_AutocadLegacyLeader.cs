@@ -59,13 +59,13 @@ namespace GartaNex.Components
         {
             // Clones the entity but keeps this instance's reference, so the copy still points to
             // the same drawing object.
-            return (GH_AutocadGeometricGoo<Leader, RhinoGeometryAdapter<Rhino.Geometry.Leader>>)new GH_AutocadLegacyLeader((entity as RXObject).Clone() as Leader, this.Reference);
+            return new GH_AutocadLegacyLeader(entity.Clone() as Leader, this.Reference);
         }
 
         protected override GH_AutocadGeometricGoo<Leader, RhinoGeometryAdapter<Rhino.Geometry.Leader>> CreateInstance(
             Leader entity)
         {
-            return (GH_AutocadGeometricGoo<Leader, RhinoGeometryAdapter<Rhino.Geometry.Leader>>)new GH_AutocadLegacyLeader(entity);
+            return new GH_AutocadLegacyLeader(entity);
         }
 
         protected override Leader Convert(
@@ -76,7 +76,7 @@ namespace GartaNex.Components
                 return GartaNexAnnotationConverters.ToAutocadLeader(lead);
 
             // A missing Rhino leader yields a null AutoCAD leader rather than throwing.
-            return (Leader)null;
+            return null;
         }
 
         protected override RhinoGeometryAdapter<Rhino.Geometry.Leader> Convert(Leader wrapperType) => new RhinoGeometryAdapter<Rhino.Geometry.Leader>(wrapperType.ToRhinoLeader());
