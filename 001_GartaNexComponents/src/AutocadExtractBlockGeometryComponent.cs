@@ -83,8 +83,7 @@ namespace GartaNex.Components
             {
                 // Each entity is converted by the shared registry and added as returned, so the
                 // list holds one item per entity.
-                var dd = _gooConverterRegister.CreateGeometryGoo(ent);
-                newObjects.Add(dd);
+                newObjects.Add(_gooConverterRegister.CreateGeometryGoo(ent));
             }
 
             return newObjects;

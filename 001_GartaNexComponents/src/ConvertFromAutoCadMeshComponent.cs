@@ -35,7 +35,6 @@ namespace GartaNex.Components
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            Mesh mesh = null;
             PolyFaceMesh pfMesh = null;
 
             // GetData returns false when the input has no usable value; returning early leaves the
@@ -43,8 +42,7 @@ namespace GartaNex.Components
             if (!DA.GetData(0, ref pfMesh)) return;
             if (pfMesh == null) return;
 
-            mesh = pfMesh.ToRhinoMesh();
-            DA.SetData(0, mesh);
+            DA.SetData(0, pfMesh.ToRhinoMesh());
         }
     }
 }

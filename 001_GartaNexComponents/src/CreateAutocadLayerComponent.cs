@@ -84,13 +84,11 @@ namespace GartaNex.Components
 
             if (shouldHave)
             {
-                var param = CreateCreateParam();
-                Params.RegisterInputParam(param, CreateParamIndex);
+                Params.RegisterInputParam(CreateCreateParam(), CreateParamIndex);
             }
             else
             {
-                var param = Params.Input[CreateParamIndex];
-                Params.UnregisterInputParameter(param);
+                Params.UnregisterInputParameter(Params.Input[CreateParamIndex]);
             }
 
             // Grasshopper is told about the added or removed parameter so the layout and wiring
@@ -262,8 +260,7 @@ namespace GartaNex.Components
                 _drivenButtonEnabled = false;
                 return;
             }
-            var hasProxySource = createInput.ProxySourceCount > 0;
-            if (hasProxySource)
+            if (createInput.ProxySourceCount > 0)
             {
                 _drivenButtonEnabled = false;
                 return;

@@ -111,8 +111,7 @@ namespace GartaNex.Components
             }
             else
             {
-                var input = Params.Input[ModifyParamIndex];
-                Params.UnregisterInputParameter(input);
+                Params.UnregisterInputParameter(Params.Input[ModifyParamIndex]);
             }
             // Tells the canvas that the parameter layout changed so wires and the node's shape are
             // redrawn.
@@ -128,8 +127,6 @@ namespace GartaNex.Components
         // ── 求解实例 ────────────────────────────────────────────────────────
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var gp = this;
-
             var doc = RhinoInsideAutoCadExtension.Application?.RhinoInsideManager?.AutoCadInstance?.ActiveDocument
                        as AutocadDocument;
             if (doc is null)
@@ -179,7 +176,7 @@ namespace GartaNex.Components
 
             var table = transactionManager.PerformTask<IAutocadLayerTableRecord>(() =>
             {
-                if (!gp.TryGetByName(transactionManager, layerName, out var layer))
+                if (!TryGetByName(transactionManager, layerName, out var layer))
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"不存在名称为 {layerName} 的图层");
                     return null;
@@ -305,8 +302,7 @@ namespace GartaNex.Components
 
         public override bool Write(GH_IWriter writer)
         {
-            var ok = base.Write(writer);
-            if (!ok) return false;
+            if (!base.Write(writer)) return false;
             writer.SetBoolean(DrivenButtonEnabledKey, _drivenButtonEnabled);
             return true;
         }
