@@ -24,7 +24,7 @@ namespace GartaNex.Components
     [ComponentVersion("1.0.0")]
     public class AutocadExtractBlockGeometryComponent : RhinoInsideAutocad_ComponentBase
     {
-        private readonly GooTypeRegistry _gooConverterRegister = GooTypeRegistry.Instance;
+        private readonly GooTypeRegistry _gooTypeRegistry = GooTypeRegistry.Instance;
 
         public override GH_Exposure Exposure => GH_Exposure.tertiary;
 
@@ -76,14 +76,14 @@ namespace GartaNex.Components
 
             // The entity set is read inside a transaction managed by the wrapper; the geometry goo
             // is built after that call returns.
-            IEntitySet db = transactionManagerWrapper.PerformTask(()=> getObjectsFunc(transactionManagerWrapper), false);
+            IEntitySet entities = transactionManagerWrapper.PerformTask(()=> getObjectsFunc(transactionManagerWrapper), false);
             var newObjects = new List<IGH_GeometricGoo>();
 
-            foreach (var ent in db)
+            foreach (var ent in entities)
             {
                 // Each entity is converted by the shared registry and added as returned, so the
                 // list holds one item per entity.
-                newObjects.Add(_gooConverterRegister.CreateGeometryGoo(ent));
+                newObjects.Add(_gooTypeRegistry.CreateGeometryGoo(ent));
             }
 
             return newObjects;

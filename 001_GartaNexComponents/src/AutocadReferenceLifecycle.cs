@@ -77,7 +77,7 @@ namespace GartaNex.Components
         internal static bool Restore(IGH_Structure persistent, IGH_Structure volatileData, List<Slot> slots)
         {
             if (slots.Count == 0) return false;
-            var remaining = new List<Slot>();
+            var restoredSlots = new List<Slot>();
             foreach (var slot in slots)
             {
                 try
@@ -104,19 +104,18 @@ namespace GartaNex.Components
                                 }
                             }
                             catch { }
-                            // Despite the name, this list holds the slots that were written back,
-                            // so each one is removed from the caller's list below. Slots that
-                            // failed stay behind for a later Restore call.
-                            remaining.Add(slot);
+                            // Slots written back are removed from the caller's list below. Slots
+                            // that failed stay behind for a later Restore call.
+                            restoredSlots.Add(slot);
                         }
                     }
                 }
                 catch { }
             }
-            foreach (var slot in remaining) slots.Remove(slot);
+            foreach (var slot in restoredSlots) slots.Remove(slot);
             // True only if at least one slot was written back, so false can mean nothing was
             // pending or that every lookup failed.
-            return remaining.Count > 0;
+            return restoredSlots.Count > 0;
         }
 
         private static IGH_Goo RestoreGoo(IGH_Goo goo)

@@ -47,13 +47,13 @@ namespace GartaNex.Components
                 entities = rhinoConvertible.Convert(autocadTransactionManager);
 
 
-            var autocadTransactionManagerwrapper = autocadTransactionManager.Unwrap();
-            var blkTbl = autocadTransactionManager.GetModelSpace(true).Unwrap();
+            var transaction = autocadTransactionManager.Unwrap();
+            var modelSpace = autocadTransactionManager.GetModelSpace(true).Unwrap();
             var ids = new List<IObjectId>();
 
             foreach (var entity in entities)
             {
-                var unwrap = entity.Unwrap();
+                var cadEntity = entity.Unwrap();
 
                 // Order matters: the entity is given the database defaults, then the bake
                 // settings, so layer, line type and colour from the settings override the
@@ -61,22 +61,22 @@ namespace GartaNex.Components
                 // The defaults are applied only when the manager is the concrete wrapper, since
                 // the database is reached through it.
                 if (autocadTransactionManager is AutocadTransactionManagerWrapper autocadTransactionManagerWrapper)
-                    unwrap.SetDatabaseDefaults(autocadTransactionManagerWrapper.Database);
-                ApplySettings(settings, unwrap);
+                    cadEntity.SetDatabaseDefaults(autocadTransactionManagerWrapper.Database);
+                ApplySettings(settings, cadEntity);
 
-                var objId = blkTbl.AppendEntity(unwrap);
-                autocadTransactionManagerwrapper.AddNewlyCreatedDBObject(unwrap, true);
+                var objId = modelSpace.AppendEntity(cadEntity);
+                transaction.AddNewlyCreatedDBObject(cadEntity, true);
 
                 // Dimensions take the drawing's current dimension style, overriding any style set
                 // during conversion.
-                if (unwrap is Dimension dimension)
+                if (cadEntity is Dimension dimension)
                 {
                     if (autocadTransactionManager is AutocadTransactionManagerWrapper autocadTransactionManagerWrapper1)
                         dimension.DimensionStyle =
                             autocadTransactionManagerWrapper1.Database.Dimstyle;
                 }
 
-                var dimension2 = unwrap as Dimension;
+                var dimension2 = cadEntity as Dimension;
                 if (dimension2 != null)
                 {
                     // A failure to lay out the dimension is ignored so that the other entities

@@ -186,8 +186,8 @@ namespace GartaNex.Components
                 var lineId = InteropConverter.Unwrap(autocadLayer.LineTypeId);
                 if (!lineId.IsNull)
                 {
-                    var line = (LinetypeTableRecord)InteropConverter.Unwrap(transactionManager).GetObject(lineId, OpenMode.ForRead);
-                    lineTypeOut = new GH_AutocadLineType(new AutocadLinetypeTableRecordWrapper(line));
+                    var lineType = (LinetypeTableRecord)InteropConverter.Unwrap(transactionManager).GetObject(lineId, OpenMode.ForRead);
+                    lineTypeOut = new GH_AutocadLineType(new AutocadLinetypeTableRecordWrapper(lineType));
                 }
                 return true;
             });

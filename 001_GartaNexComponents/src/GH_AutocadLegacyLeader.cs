@@ -43,13 +43,13 @@ namespace GartaNex.Components
 
             // Both supported targets start from the same multi-leader converted from this leader,
             // so the conversion runs once.
-            var goo = GartaNexAnnotationConverters.ToAutocadMLeader(this.Value);
+            var mleader = GartaNexAnnotationConverters.ToAutocadMLeader(this.Value);
 
             // The goo target wraps the multi-leader, while an MLeader target receives it directly.
             if (typeof(Q) == typeof(Rhino.Inside.AutoCAD.GrasshopperLibrary.GH_AutocadLeader))
-                target = (Q)(object)new Rhino.Inside.AutoCAD.GrasshopperLibrary.GH_AutocadLeader(goo);
+                target = (Q)(object)new Rhino.Inside.AutoCAD.GrasshopperLibrary.GH_AutocadLeader(mleader);
             else
-                target = (Q)(object)goo;
+                target = (Q)(object)mleader;
 
             return true;
         }
@@ -109,12 +109,12 @@ namespace GartaNex.Components
             if (leader == null)
                 return;
 
-            Curve ldr = leader.Curve;
-            if (ldr == null)
+            Curve curve = leader.Curve;
+            if (curve == null)
                 return;
 
             // The AutoCAD preview shows the same single curve as the Rhino wire preview.
-            previewData.Wires.Add(ldr);
+            previewData.Wires.Add(curve);
         }
         #endregion
     }

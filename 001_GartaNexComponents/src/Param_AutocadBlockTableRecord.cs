@@ -186,14 +186,14 @@ namespace GartaNex.Components
                     AllowSpaces = true
                 };
 
-                var name = ed.GetString(prompt);
+                var nameResult = ed.GetString(prompt);
                 // Escape or any non-OK prompt status cancels without changing the stored value.
-                if (name.Status != PromptStatus.OK) {
+                if (nameResult.Status != PromptStatus.OK) {
                     return GH_GetterResult.cancel;
                 }
 
                 // A blank or whitespace-only name is treated as a cancel, not as a lookup.
-                if (string.IsNullOrWhiteSpace(name.StringResult)) {
+                if (string.IsNullOrWhiteSpace(nameResult.StringResult)) {
                     return GH_GetterResult.cancel;
                 }
 
@@ -207,14 +207,14 @@ namespace GartaNex.Components
 
                 // Has is checked first because the BlockTable indexer throws for a name that is
                 // not present.
-                if (!bt.Has(name.StringResult)) {
+                if (!bt.Has(nameResult.StringResult)) {
                     ed.WriteMessage(
-                        $"\n块定义 '{name.StringResult}' 在当前文档中不存在。");
+                        $"\n块定义 '{nameResult.StringResult}' 在当前文档中不存在。");
                     return GH_GetterResult.cancel;
                 }
 
                 var record = tr.GetObject(
-                    bt[name.StringResult],
+                    bt[nameResult.StringResult],
                     OpenMode.ForRead) as BlockTableRecord;
 
                 if (record == null) {

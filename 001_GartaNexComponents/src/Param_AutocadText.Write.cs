@@ -26,7 +26,7 @@ namespace GartaNex.Components
             // 写Handle字符串（rescue用）— 按insertion序收集
             try
             {
-                List<KeyValuePair<string, (GH_Path path, int index)>> sortedNulls;
+                List<KeyValuePair<string, (GH_Path path, int index)>> nullSlots;
                 lock (_nullSlotHandles)
                 {
                     // No slots recorded means no count or chunks are written at all, so a reader
@@ -34,18 +34,18 @@ namespace GartaNex.Components
                     if (_nullSlotHandles.Count == 0)
                         return true;
                     // Copy under the lock so the chunks are written without holding it.
-                    sortedNulls = new List<KeyValuePair<string, (GH_Path path, int index)>>();
+                    nullSlots = new List<KeyValuePair<string, (GH_Path path, int index)>>();
                     foreach (var kvp in _nullSlotHandles)
-                        sortedNulls.Add(new KeyValuePair<string, (GH_Path path, int index)>(kvp.Key, (kvp.Value.Path, kvp.Value.Index)));
+                        nullSlots.Add(new KeyValuePair<string, (GH_Path path, int index)>(kvp.Key, (kvp.Value.Path, kvp.Value.Index)));
                 }
-                writer.SetInt32("GartaNexNullSlotCount", sortedNulls.Count);
-                for (int i = 0; i < sortedNulls.Count; i++)
+                writer.SetInt32("GartaNexNullSlotCount", nullSlots.Count);
+                for (int i = 0; i < nullSlots.Count; i++)
                 {
                     // Chunk index i runs 0 to count-1, matching the count written above.
                     var chunk = writer.CreateChunk("GartaNexNullSlot", i);
-                    chunk.SetString("Handle", sortedNulls[i].Key);
-                    chunk.SetString("Path", sortedNulls[i].Value.path.ToString());
-                    chunk.SetInt32("Index", sortedNulls[i].Value.index);
+                    chunk.SetString("Handle", nullSlots[i].Key);
+                    chunk.SetString("Path", nullSlots[i].Value.path.ToString());
+                    chunk.SetInt32("Index", nullSlots[i].Value.index);
                 }
             }
             catch { /* silent — never crash the file */ }

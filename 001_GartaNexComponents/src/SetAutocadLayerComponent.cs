@@ -174,7 +174,7 @@ namespace GartaNex.Components
                 return;
             }
 
-            var table = transactionManager.PerformTask<IAutocadLayerTableRecord>(() =>
+            var modifiedLayer = transactionManager.PerformTask<IAutocadLayerTableRecord>(() =>
             {
                 if (!TryGetByName(transactionManager, layerName, out var layer))
                 {
@@ -236,9 +236,9 @@ namespace GartaNex.Components
             }, false);
 
             // Null means the layer was not found or the write failed, and the output stays empty.
-            if (table is null) return;
+            if (modifiedLayer is null) return;
 
-            DA.SetData(0, table.Name);
+            DA.SetData(0, modifiedLayer.Name);
         }
 
         // ── 组件上下文菜单 ──────────────────────────────────────────────────
