@@ -79,16 +79,16 @@ namespace GartaNex.Components
                             // in case or spacing.
                             DA.SetData(0, layer.Name);
                             DA.SetData(1, ColorPortConversion.ToGhColour(layer.Color));
-                            GH_AutocadLineType ltr;
+                            GH_AutocadLineType lineType;
                             var id = Rhino.Inside.AutoCAD.Interop.InteropConverter.Unwrap(layer.LineTypeId);
                             // A null line type id leaves the LineType output null instead of
                             // opening a record.
                             if (!id.IsNull)
-                                ltr = new GH_AutocadLineType(new AutocadLinetypeTableRecordWrapper((LinetypeTableRecord)Rhino.Inside.AutoCAD.Interop.InteropConverter.Unwrap(transactionManager).GetObject(id, OpenMode.ForRead)));
+                                lineType = new GH_AutocadLineType(new AutocadLinetypeTableRecordWrapper((LinetypeTableRecord)Rhino.Inside.AutoCAD.Interop.InteropConverter.Unwrap(transactionManager).GetObject(id, OpenMode.ForRead)));
                             else
-                                ltr = null;
+                                lineType = null;
 
-                            DA.SetData(2, ltr);
+                            DA.SetData(2, lineType);
                             DA.SetData(3, layer.IsLocked);
                             return true;
                         }

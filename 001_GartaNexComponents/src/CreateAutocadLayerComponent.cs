@@ -156,11 +156,11 @@ namespace GartaNex.Components
 
             var transactionManager = autocadDocument.CreateTransactionManager();
 
-            var gH_Colour = default(GH_Colour);
-            DA.GetData(2, ref gH_Colour);
+            var colourGoo = default(GH_Colour);
+            DA.GetData(2, ref colourGoo);
 
             // A missing or unconvertible colour falls back to ByLayer.
-            AutocadColorWrapper cadColor = ColorPortConversion.FromGhColour(gH_Colour) ?? AutocadColorWrapper.CreateByLayer();
+            AutocadColorWrapper cadColor = ColorPortConversion.FromGhColour(colourGoo) ?? AutocadColorWrapper.CreateByLayer();
 
             var lineTypeGoo = default(GH_AutocadLineType);
             DA.GetData(3, ref lineTypeGoo);

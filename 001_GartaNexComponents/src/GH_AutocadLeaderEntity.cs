@@ -235,17 +235,17 @@ namespace GartaNex.Components
                 return true;
             }
 
-            if (source is GH_AutocadLeader other2)
+            if (source is GH_AutocadLeader leaderGoo)
             {
-                this.Value = other2.Value;
-                Reference = other2.Reference;
+                this.Value = leaderGoo.Value;
+                Reference = leaderGoo.Reference;
                 return true;
             }
 
-            if (source is GH_AutocadLegacyLeader other3)
+            if (source is GH_AutocadLegacyLeader legacyLeaderGoo)
             {
-                this.Value = other3.Value;
-                Reference = other3.Reference;
+                this.Value = legacyLeaderGoo.Value;
+                Reference = legacyLeaderGoo.Reference;
                 return true;
             }
 
@@ -386,18 +386,18 @@ namespace GartaNex.Components
 
         public override bool Read(GH_IO.Serialization.GH_IReader reader)
         {
-            var Result = string.Empty;
+            var handleHex = string.Empty;
 
-            // If the key is missing, Result stays empty and nothing is restored.
-            reader.TryGetString(_referenceHandleDictionaryName, ref Result);
+            // If the key is missing, handleHex stays empty and nothing is restored.
+            reader.TryGetString(_referenceHandleDictionaryName, ref handleHex);
 
-            if (!string.IsNullOrEmpty(Result))
+            if (!string.IsNullOrEmpty(handleHex))
             {
                 // Handles are resolved against the active document only.
                 var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
                 // The handle is stored as hexadecimal text, so "1A3" becomes 419. Text that is not
                 // hex makes Convert throw.
-                var handle = new Autodesk.AutoCAD.DatabaseServices.Handle(System.Convert.ToInt64(Result, 16));
+                var handle = new Autodesk.AutoCAD.DatabaseServices.Handle(System.Convert.ToInt64(handleHex, 16));
 
                 using (var tr = db.TransactionManager.StartTransaction())
                 {

@@ -173,8 +173,8 @@ namespace GartaNex.Components
             var matchers = new List<Func<string, bool>>();
             foreach (string name in layerNames)
             {
-                var m = CreateMatcher(name);
-                if (m != null) matchers.Add(m);
+                var matcher = CreateMatcher(name);
+                if (matcher != null) matchers.Add(matcher);
             }
             // This is reached only when every pattern was an invalid regex. A warning has already
             // been added for each one.
@@ -414,11 +414,11 @@ namespace GartaNex.Components
                     // Regex.Escape turns * and ? into \* and \?, so those escaped forms are
                     // swapped for .* and . while every other character stays literal. Example:
                     // "A-*" becomes ^A-.*$, which matches "A-墙" and "A-" but not "XA-1".
-                    string pattern2 = Regex.Escape(pattern)
+                    string wildcardPattern = Regex.Escape(pattern)
                         .Replace("\\*", ".*").Replace("\\?", ".");
                     // Anchoring with ^ and $ makes the wildcard match the whole layer name, unlike
                     // Regex mode, which matches anywhere unless the user anchors the pattern.
-                    var wildcardRegex = new Regex("^" + pattern2 + "$", RegexOptions.IgnoreCase);
+                    var wildcardRegex = new Regex("^" + wildcardPattern + "$", RegexOptions.IgnoreCase);
                     return name => wildcardRegex.IsMatch(name);
             }
         }

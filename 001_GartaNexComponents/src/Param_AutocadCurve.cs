@@ -30,8 +30,8 @@ namespace GartaNex.Components
         {
             // The base class decides whether to expire. This override only adds marking the
             // snapshots stale and returns the base result unchanged.
-            bool flag = base.NeedsToBeExpired(change, includeModified);
-            if (flag)
+            bool expired = base.NeedsToBeExpired(change, includeModified);
+            if (expired)
             {
                 try
                 {
@@ -42,7 +42,7 @@ namespace GartaNex.Components
                 }
                 catch { }
             }
-            return flag;
+            return expired;
         }
     }
 }

@@ -57,8 +57,8 @@ namespace GartaNex.Components
             {
                 try
                 {
-                    if (goo is IGH_AutocadReference sdk &&
-                        change.DoesEffectObject(sdk.Reference.ObjectId, includeModified))
+                    if (goo is IGH_AutocadReference reference &&
+                        change.DoesEffectObject(reference.Reference.ObjectId, includeModified))
                         return true;
                 }
                 catch { }

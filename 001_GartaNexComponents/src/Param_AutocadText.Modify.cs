@@ -73,13 +73,13 @@ namespace GartaNex.Components
                 // The stored position comes from the plane origin of the converted Rhino text. If
                 // the conversion gave no geometry, there is nothing to compare against, and the
                 // event is dropped.
-                var rg = ((GH_AutocadGeometricGoo<MText, RhinoGeometryAdapter<TextEntity>>)target).RhinoGeometry;
-                var gTE = rg != null ? rg.Geometry : null;
+                var rhinoGeometry = ((GH_AutocadGeometricGoo<MText, RhinoGeometryAdapter<TextEntity>>)target).RhinoGeometry;
+                var gooTextEntity = rhinoGeometry != null ? rhinoGeometry.Geometry : null;
 
                 Point3d gooLoc;
-                if (gTE != null)
+                if (gooTextEntity != null)
                 {
-                    var gooPlane = gTE.Plane;
+                    var gooPlane = gooTextEntity.Plane;
                     gooLoc = gooPlane.Origin;
                 }
                 else
@@ -111,9 +111,9 @@ namespace GartaNex.Components
                 canvas.BeginInvoke((Action)(() =>
                 {
                     try { UpdateMessage(); canvas.Refresh(); }
-                    catch (Exception ex2) { WbLog("刷新异常: " + ex2); }
+                    catch (Exception ex) { WbLog("刷新异常: " + ex); }
                     try { ExpireSolutionAuto(); }
-                    catch (Exception ex3) { WbLog("重算异常: " + ex3); }
+                    catch (Exception ex) { WbLog("重算异常: " + ex); }
                 }));
             }
             catch (Exception ex)

@@ -44,19 +44,19 @@ namespace GartaNex.Components
                         // at the first missing chunk.
                         while (chunk != null && idx < nullCount)
                         {
-                            string handle = string.Empty, pathStr = string.Empty; int t = 0;
+                            string handle = string.Empty, pathStr = string.Empty; int index = 0;
                             chunk.TryGetString("Handle", ref handle);
                             chunk.TryGetString("Path", ref pathStr);
                             // A chunk without a handle ends the whole rebuild, so later chunks are
                             // not read.
                             if (string.IsNullOrEmpty(handle)) break;
-                            GH_Path gp = new GH_Path();
+                            GH_Path path = new GH_Path();
                             // An empty path string keeps the default GH_Path.
-                            if (!string.IsNullOrEmpty(pathStr)) gp.FromString(pathStr);
-                            chunk.TryGetInt32("Index", ref t);
+                            if (!string.IsNullOrEmpty(pathStr)) path.FromString(pathStr);
+                            chunk.TryGetInt32("Index", ref index);
                             // A duplicate handle overwrites the earlier entry, so the last chunk
                             // wins.
-                            _nullSlotHandles[handle] = (gp, t);
+                            _nullSlotHandles[handle] = (path, index);
                             chunk = reader.FindChunk("GartaNexNullSlot", ++idx);
                         }
                     }
@@ -78,12 +78,12 @@ namespace GartaNex.Components
                         if (t.Value == null)
                         {
                             // null 内容 goo → 真正的"AutoCAD Null"槽位（有效 goo，只是没内容），让渡给真实输出。记录 Handle 供无头运行后恢复。
-                            string hStr = t.Reference?.GetSerializedValue();
-                            if (!string.IsNullOrEmpty(hStr))
+                            string handle = t.Reference?.GetSerializedValue();
+                            if (!string.IsNullOrEmpty(handle))
                             {
                                 // The path is copied so the table entry does not share the live
                                 // branch path.
-                                lock (_nullSlotHandles) _nullSlotHandles[hStr] = (new GH_Path(dp), i);
+                                lock (_nullSlotHandles) _nullSlotHandles[handle] = (new GH_Path(dp), i);
                                 // The slot is emptied only when a handle was recorded, so every
                                 // null slot made here can be restored by handle.
                                 branch[i] = null;

@@ -20,12 +20,12 @@ namespace GartaNex.Components
             // collection.
             try
             {
-                int vc = 0;
-                // AllData(true) skips nulls, so vc counts the items that are present.
+                int volatileCount = 0;
+                // AllData(true) skips nulls, so volatileCount counts the items that are present.
                 if (m_data != null)
                     foreach (var g in m_data.AllData(true))
-                        if (g != null) vc++;
-                WbLog($"OnVolatileDataCollected: {CountPersistentState()} volatile={vc}");
+                        if (g != null) volatileCount++;
+                WbLog($"OnVolatileDataCollected: {CountPersistentState()} volatile={volatileCount}");
             }
             catch { }
         }

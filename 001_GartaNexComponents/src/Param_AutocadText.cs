@@ -136,10 +136,10 @@ namespace GartaNex.Components
             base.AddedToDocument(document);
             try
             {
-                string fpAdd = null;
+                string filePath = null;
                 // FilePath is read in its own try so a failure only leaves the logged path null.
-                try { fpAdd = document.FilePath; } catch { }
-                WbLog($"AddedToDocument: doc={document.GetHashCode():X8} file='{fpAdd}' persistent={CountPersistentState()}");
+                try { filePath = document.FilePath; } catch { }
+                WbLog($"AddedToDocument: doc={document.GetHashCode():X8} file='{filePath}' persistent={CountPersistentState()}");
             }
             catch { }
             HookEvents();
