@@ -240,9 +240,9 @@ namespace GartaNex.Components
                             // m_data is looked up with the same path and index, so it is only
                             // updated when its tree still has the layout of the persistent data.
                             // An index past its end is skipped.
-                            var allData = m_data.get_DataList(new GH_Path(path));
-                            if (allData != null && i < allData.Count)
-                                allData[i] = null;
+                            var volatileBranch = m_data.get_DataList(new GH_Path(path));
+                            if (volatileBranch != null && i < volatileBranch.Count)
+                                volatileBranch[i] = null;
                         }
                         catch { }
                     }
@@ -299,12 +299,12 @@ namespace GartaNex.Components
                     {
                         list[r.index] = r.newGoo;
                     }
-                    var allData = m_data.get_DataList(r.path);
-                    if (allData != null && r.index < allData.Count)
+                    var volatileBranch = m_data.get_DataList(r.path);
+                    if (volatileBranch != null && r.index < volatileBranch.Count)
                     {
                         // m_data gets a duplicate, so the persistent and volatile trees do not
                         // share one goo instance.
-                        allData[r.index] = (TGoo)r.newGoo.Duplicate();
+                        volatileBranch[r.index] = (TGoo)r.newGoo.Duplicate();
                     }
                 }
                 catch
@@ -422,9 +422,9 @@ namespace GartaNex.Components
                             // 同步更新 m_data
                             try
                             {
-                                var allData = m_data.get_DataList(new GH_Path(path));
-                                if (allData != null && i < allData.Count)
-                                    allData[i] = null;
+                                var volatileBranch = m_data.get_DataList(new GH_Path(path));
+                                if (volatileBranch != null && i < volatileBranch.Count)
+                                    volatileBranch[i] = null;
                             }
                             catch { }
                         }

@@ -52,16 +52,16 @@ namespace GartaNex.Components
 
                             for (int i = 0; i < branch.Count; i++)
                             {
-                                var r = branch[i];
+                                var goo = branch[i];
 
                                 // Slots that are null or already emptied by an earlier erase are
                                 // skipped, so they are never matched twice.
-                                if (r == null || r.Value == null)
+                                if (goo == null || goo.Value == null)
                                     continue;
 
                                 // Handles are compared as hex strings without regard to case; only
                                 // the first match is removed.
-                                if (!string.Equals(r.Reference.GetSerializedValue(), handleHex,
+                                if (!string.Equals(goo.Reference.GetSerializedValue(), handleHex,
                                         StringComparison.OrdinalIgnoreCase))
                                     continue;
 

@@ -73,12 +73,12 @@ namespace GartaNex.Components
                     if (branch == null) continue;
                     for (int i = 0; i < branch.Count; i++)
                     {
-                        var t = branch[i];
-                        if (t == null) continue;
-                        if (t.Value == null)
+                        var goo = branch[i];
+                        if (goo == null) continue;
+                        if (goo.Value == null)
                         {
                             // null 内容 goo → 真正的"AutoCAD Null"槽位（有效 goo，只是没内容），让渡给真实输出。记录 Handle 供无头运行后恢复。
-                            string handle = t.Reference?.GetSerializedValue();
+                            string handle = goo.Reference?.GetSerializedValue();
                             if (!string.IsNullOrEmpty(handle))
                             {
                                 // The path is copied so the table entry does not share the live
